@@ -1,0 +1,4 @@
+namespace CY.Belge;
+
+public class BelgeIcerigi { }
+public class BelgeYazici : BelgeIcerigi { }
