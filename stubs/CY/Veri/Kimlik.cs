@@ -1,3 +1,6 @@
+// Stand-in for the framework's users, session and role permissions.
+using System.Security.Cryptography;
+
 namespace CY.Veri;
 
 /// <summary>A user of the company.</summary>
@@ -10,16 +13,49 @@ public sealed class Kullanici
 }
 
 /// <summary>
-/// Users, the session and role permissions. With no signed-in user every right is granted (the
-/// program treats that as the administrator).
+/// Users, the session and role permissions (from the definitions' roles). With no signed-in user
+/// every right is granted (the program treats that as the administrator).
 /// </summary>
 public sealed class KimlikServisi
 {
+    private readonly Uygulama _app;
+    internal KimlikServisi(Uygulama app) => _app = app;
+
     public Kullanici? Kullanici { get; private set; }
     public long? KullaniciId => Kullanici?.Id;
     public string? Rol => Kullanici?.Rol;
-    public bool Yonetici => throw new NotImplementedException();
+    public bool Yonetici => Kullanici is { } k && _app.Tanim.Roller.TryGetValue(k.Rol, out var r) && r.Yonetici;
+
     public void OturumAc(Kullanici? kullanici) => Kullanici = kullanici;
-    public Kullanici? KullaniciBul(string ad) => throw new NotImplementedException();
-    public bool Izin(string tablo, string islem) => throw new NotImplementedException();
+
+    /// <summary>A user by e-mail address or by its local part ("bekci" → bekci@…); null when none.</summary>
+    public Kullanici? KullaniciBul(string ad) => Kullanicilar().FirstOrDefault(k =>
+        k.Eposta.Equals(ad, StringComparison.OrdinalIgnoreCase) || k.Eposta.Split('@')[0].Equals(ad, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>Every user of the company, for the sign-in choice.</summary>
+    public List<Kullanici> Kullanicilar() => _app.Db.Satirlar("SELECT * FROM `kullanici` ORDER BY `id`")
+        .Select(s => new Kullanici { Id = s.Id, AdSoyad = s.Metin("ad_soyad"), Eposta = s.Metin("eposta"), Rol = s.Metin("rol") })
+        .ToList();
+
+    /// <summary>Whether the session may read ("oku") or write ("yaz") a table; writing implies reading.</summary>
+    public bool Izin(string tablo, string islem)
+    {
+        if (Kullanici is null) return true;
+        if (!_app.Tanim.Roller.TryGetValue(Kullanici.Rol, out var r)) return false;
+        if (r.Yonetici) return true;
+        bool Var(List<string> l) => l.Contains("*") || l.Contains(tablo);
+        return islem == "oku" ? Var(r.Oku) || Var(r.Yaz) : Var(r.Yaz);
+    }
+
+    internal long Olustur(string adSoyad, string eposta, string parola, string rol)
+    {
+        if (KullaniciBul(eposta) is not null) throw new Hata("Bu e-posta adresiyle bir kullanıcı zaten var: " + eposta);
+        var tuz = RandomNumberGenerator.GetBytes(16);
+        var ozet = Rfc2898DeriveBytes.Pbkdf2(parola, tuz, 100_000, HashAlgorithmName.SHA256, 32);
+        return _app.Db.Ekle("kullanici", new Kayit
+        {
+            ["ad_soyad"] = adSoyad, ["eposta"] = eposta, ["rol"] = rol, ["olusturma"] = Tr.Simdi(),
+            ["parola"] = Convert.ToBase64String(tuz) + ":" + Convert.ToBase64String(ozet),
+        });
+    }
 }

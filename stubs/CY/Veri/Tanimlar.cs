@@ -37,8 +37,8 @@ public sealed class TabloTanimi
     [JsonPropertyName("secenekler")] public Dictionary<string, Dictionary<string, string>> Secenekler { get; init; } = new();
     /// <summary>Column → (value → colour name) for badges.</summary>
     [JsonPropertyName("renkler")] public Dictionary<string, Dictionary<string, string>> Renkler { get; init; } = new();
-    /// <summary>Document templates offered on a record of the table.</summary>
-    [JsonPropertyName("belgeler")] public List<string> Belgeler { get; init; } = new();
+    /// <summary>Document templates offered on a record of the table: code → printed title (e.g. "makbuz" → "Tahsilat Makbuzu").</summary>
+    [JsonPropertyName("belgeler")] public Dictionary<string, string> Belgeler { get; init; } = new();
     /// <summary>The table's actions; the first is action 0.</summary>
     [JsonPropertyName("islemler")] public List<IslemTanimi> Islemler { get; init; } = new();
 }
