@@ -1,8 +1,6 @@
 using CY.Arayuz;
 using CY.Belge;
 using CY.Veri;
-using System.Windows;
-using System.Windows.Input;
 
 namespace SuNobetiPro
 {

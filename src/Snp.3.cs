@@ -1,10 +1,8 @@
-using ALMERO.Belge;
-using ALMERO.Veri;
-using ALMERO.Arayuz;
+using CY.Belge;
+using CY.Veri;
+using CY.Arayuz;
 using System;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace SuNobetiPro;
 

@@ -18,9 +18,9 @@ public static partial class Snp
     public static decimal GerekliHacim(decimal dekar, decimal netSuMm, decimal randiman)
         => randiman > 0 ? Yuvarla(dekar * netSuMm / randiman, 2) : 0;
 
-    /// <summary>Sulama süresi (saat) = hacim / (lt/sn × 0.0036).</summary>
+    /// <summary>Sulama süresi (saat) = hacim / (lt/sn × 3.6).</summary>
     public static decimal SulamaSuresi(decimal hacimM3, decimal debiLtSn)
-        => debiLtSn > 0 ? Yuvarla(hacimM3 / (debiLtSn * 0.0036m), 2) : 0;
+        => debiLtSn > 0 ? Yuvarla(hacimM3 / (debiLtSn * 3.6m), 2) : 0;
 
     // ------------------------------------------------------------
     //  SULAMA KAYDI — kaydet öncesi: saat/hacim hesabı, çakışma, ortak bağlama, yetki
@@ -113,13 +113,13 @@ public static partial class Snp
                 k.Tam("hidrant_id"), id, TarihSaatMetni(bit), TarihSaatMetni(bas));
             if (cakisan != null) throw new Hata("Bu hidrantta aynı saatlerde başka bir sulama kaydı var (" + cakisan + ").");
         }
-        // Şüpheli sayaç: beklenen = sa × lt/sn × 0.0036; ölçülen beklenenin %50–%110 aralığı dışındaysa
+        // Şüpheli sayaç: beklenen = sa × lt/sn × 3.6; ölçülen beklenenin %50–%110 aralığı dışındaysa
         bool supheli = false;
         if (hidrant != null && hidrant.Ondalik("debi_lt_sn") > 0 && sayacVar)
         {
-            // l/s × 0.0036 = m³/h. For example, 3 h at 20 l/s gives 216 m³ expected. The reading
+            // l/s × 3.6 = m³/h. For example, 3 h at 20 l/s gives 216 m³ expected. The reading
             // is suspect outside 108–237.6 m³.
-            decimal beklenen = toplamSaat * hidrant.Ondalik("debi_lt_sn") * 0.0036m;
+            decimal beklenen = toplamSaat * hidrant.Ondalik("debi_lt_sn") * 3.6m;
             decimal m = k.Ondalik("m3");
             // m3 comes from the meter difference computed above, because sayacVar is required. So
             // a manually typed m3 is never checked here.
@@ -437,7 +437,7 @@ public static partial class Snp
         => app.Listele("sezon", new Kosul { ["baslangic <"] = sezon.Metin("baslangic") }, "baslangic DESC", 1).FirstOrDefault();
 
     /// <summary>Sezon üzerinde tanımlı bir tarife alanı; sezon yoksa ya da alan boşsa varsayılan değer.</summary>
-    public static decimal SezonOndalik(Kayit? sezon, string alan, decimal varsayilan)
+    public static decimal SezonOndalik(Kayit? sezon, string alan, decimal varsayilan = 0m)
         => sezon != null && !Cevir.NullVeyaBos(sezon[alan]) ? sezon.Ondalik(alan) : varsayilan;
 
     /// <summary>Kesinleşmiş tahakkuklar − iptal edilmemiş tahsilatlar; eksi ise fazla ödenmiş.</summary>

@@ -580,7 +580,7 @@ public static class SnpTestler
                 Sulama(app, Hidrant(app, kay, 40), o1, g + dilim.Gece, 3, 0, OrtakM3);
                 var faturaId = Fatura(app, kay, toplam: 1000m, anaSayac: SayacM3, t2: 50m);   //   Fatura toplamından kooperatif düşer.
                 var s = Snp.PaylastirmaHesapla(app, faturaId, "saat");
-                app.Dogrula(s.KayipOrani == 20m && s.HedefTutar == 800m && s.KooperatifGideri == 200m,
+                app.Dogrula(s.KayipOrani == 0.2m && s.HedefTutar == 800m && s.KooperatifGideri == 200m,
                     "Kayıp %20 → ortaklara 800, kooperatife 200 düşmeli; bulunan " + s.HedefTutar);
                 app.Dogrula(s.Uyarilar.Any(u => u.StartsWith("Kayıp oranı", StringComparison.Ordinal)), "%15 üstü kayıp uyarısı verilmeli.");
             }

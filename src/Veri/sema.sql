@@ -468,7 +468,7 @@ CREATE TABLE IF NOT EXISTS tutanak (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
     tutanak_no TEXT,
     tur TEXT,
-    tarih_saat TEXT,
+    tarih_saat TEXT DEFAULT (strftime('%Y-%m-%d %H:%M:%S', 'now', 'localtime')),
     sezon_id INTEGER,
     ortak_id INTEGER,
     parsel_id INTEGER,

@@ -122,10 +122,10 @@ public sealed partial class Uygulama : IDisposable
 
     /// <summary>
     /// Saves a record: with <paramref name="id"/> the given fields are merged onto the stored row,
-    /// without it a row is inserted. Auto-numbers and derived values are filled, dates normalised,
-    /// the KaydetOnce hooks run (they may change or refuse the record), the row and — when
-    /// <paramref name="kalemler"/> is given — its detail lines are written, the KaydetSonra hooks run;
-    /// all in one transaction. Returns the id.
+    /// without it a row is inserted (fields it leaves out take the schema's defaults). Auto-numbers
+    /// and derived values are filled, dates normalised, the KaydetOnce hooks run (they may change or
+    /// refuse the record), the row and — when <paramref name="kalemler"/> is given — its detail lines
+    /// are written, the KaydetSonra hooks run; all in one transaction. Returns the id.
     /// </summary>
     public long Kaydet(string tablo, Kayit kayit, long? id = null, IEnumerable<Kayit>? kalemler = null, KaydetSecenek? secenek = null)
     {
@@ -142,6 +142,9 @@ public sealed partial class Uygulama : IDisposable
                 foreach (var kalem in liste)
                     foreach (var alan in kalem.Anahtarlar.ToList()) kalem[alan] = TarihDuzelt(kalem[alan]);
             var t = Tanim.Tablo(tablo);
+            if (eski is null)
+                foreach (var (alan, deger) in Db.Varsayilanlar(tablo))
+                    if (!k.Var(alan)) k[alan] = deger;
             if (eski is null && t.Numara is { } n && k.Bos(n.Alan)) k[n.Alan] = YeniNumara(tablo, n);
             Turet(tablo, k, liste, eski?.Id);
             if (Davranis.Oncesi.TryGetValue(tablo, out var onceler))

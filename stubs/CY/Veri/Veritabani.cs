@@ -16,7 +16,7 @@ public sealed class Veritabani : IDisposable
     private static readonly CultureInfo TrKultur = CultureInfo.GetCultureInfo("tr-TR");
     private readonly SqliteConnection _baglanti;
     private SqliteTransaction? _islem;
-    private readonly Dictionary<string, List<string>> _kolonlar = new();
+    private readonly Dictionary<string, List<(string Ad, string? Varsayilan)>> _kolonlar = new();
 
     internal Veritabani(string yol)
     {
@@ -124,11 +124,17 @@ public sealed class Veritabani : IDisposable
         "%" + arama.Trim().ToLower(TrKultur).Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
 
     /// <summary>The column names of a table, in order (cached; the schema does not change while open).</summary>
-    public IReadOnlyList<string> Kolonlar(string tablo)
+    public IReadOnlyList<string> Kolonlar(string tablo) => Yapi(tablo).Select(k => k.Ad).ToList();
+
+    /// <summary>The columns that have a default in the schema, with the default's value now.</summary>
+    internal IEnumerable<(string Ad, object? Deger)> Varsayilanlar(string tablo) =>
+        Yapi(tablo).Where(k => k.Varsayilan is not null).Select(k => (k.Ad, Deger("SELECT " + k.Varsayilan)));
+
+    private List<(string Ad, string? Varsayilan)> Yapi(string tablo)
     {
         if (!_kolonlar.TryGetValue(tablo, out var l))
         {
-            l = Satirlar("PRAGMA table_info(`" + tablo + "`)").Select(s => s.Metin("name")).ToList();
+            l = Satirlar("PRAGMA table_info(`" + tablo + "`)").Select(s => (s.Metin("name"), (string?)s["dflt_value"])).ToList();
             if (l.Count > 0) _kolonlar[tablo] = l;
         }
         return l;
