@@ -105,7 +105,7 @@ namespace SuNobetiPro
                     var yeni = Gezgin.YeniKayit("tutanak", new
                     {
                         tur = "kacak_sulama", su_kaynagi_id = kaynak.Id,
-                        sezon_id = sezon?.Id, tespit_zamani = Tr.Simdi(),
+                        sezon_id = sezon?.Id, tarih_saat = Tr.Simdi(),
                     });
                     if (yeni != null) KayitIslemleri.Duyur("tutanak", 0);
                 }));

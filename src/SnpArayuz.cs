@@ -1,6 +1,6 @@
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -83,7 +83,7 @@ namespace SuNobetiPro
             if (Snp.ParaGorur(app))
             {
                 eylemler.Add(Ui.Buton("Ekstre", "ikincil", "yazdir", () => Gezgin.Yazdir("ortak", k.Id, "hesap-ekstresi")));
-                if (app.Kimlik.Izin("tahsilat", "yaz")) eylemler.Add(Ui.Buton("Tahsilat al", "ana", "cuzdan", () => Gezgin.Sayfa("tahsilat-masasi", new { ortakId = k.Id })));
+                if (app.Kimlik.Izin("tahsilat", "yaz")) eylemler.Add(Ui.Buton("Tahsilat al", "ana", "cuzdan", () => Gezgin.Sayfa("tahsilat-masasi", new { ortak = k.Id })));
             }
             // The WhatsApp button appears only for a number that CepTelefonu accepts as a mobile.
             // The message starts with the member's name.
@@ -169,7 +169,7 @@ namespace SuNobetiPro
                 icerik.Add(Ui.Ipucu("Aktif hidrantların toplam debisi " + Tr.SayiKisa(aktifDebi, 1) + " lt/sn; kaynak debisi " + Tr.SayiKisa(k.Ondalik("debi_lt_sn"), 1) + " lt/sn. Planlayıcı eşzamanlı açık hidrantları kaynak debisiyle sınırlar."));
             }
 
-            if (app.Kimlik.Izin("sulama_plani", "yaz")) icerik.Add(Ui.Buton("Su nöbeti planla", "ana", "takvim", () => Gezgin.Sayfa("su-nobeti", new { kaynakId = k.Id })));
+            if (app.Kimlik.Izin("sulama_plani", "yaz")) icerik.Add(Ui.Buton("Su nöbeti planla", "ana", "takvim", () => Gezgin.Sayfa("su-nobeti", new { kaynak = k.Id })));
 
             return Ui.Bolum("Tahsis, verim ve hidrantlar", Ui.Dikey(10, icerik.ToArray()));
         }
@@ -201,7 +201,7 @@ namespace SuNobetiPro
             var dilim = Snp.SezonDilimleri(k);
             icerik.Add(Ui.Ipucu("Tarife dilimleri: gündüz " + dilim.Gunduz.ToString("hh\\:mm", Snp.Inv) + ", puant " + dilim.Puant.ToString("hh\\:mm", Snp.Inv) + ", gece " + dilim.Gece.ToString("hh\\:mm", Snp.Inv) + " · Su kesme eşiği " + P(k.Ondalik("su_kesme_esik_tutar")) + " ve " + k.Tam("su_kesme_esik_gun") + " gün."));
 
-            if (app.Kimlik.Izin("tahakkuk", "yaz")) icerik.Add(Ui.Buton("Toplu tahakkuk sihirbazı", "ana", "hesap", () => Gezgin.Sayfa("toplu-tahakkuk", new { sezonId = k.Id })));
+            if (app.Kimlik.Izin("tahakkuk", "yaz")) icerik.Add(Ui.Buton("Toplu tahakkuk sihirbazı", "ana", "hesap", () => Gezgin.Sayfa("toplu-tahakkuk", new { sezon = k.Id })));
 
             return Ui.Bolum("Sezon özeti", Ui.Dikey(10, icerik.ToArray()));
         }
@@ -221,7 +221,7 @@ namespace SuNobetiPro
                 icerik.Add(Ui.Uyari(uyumsuz.Count + " satırda saha tespiti beyandan farklı; büyük alan ücretlenir. Gerekirse tutanak açın.", uyariTuru: "hata"));
                 if (app.Kimlik.Izin("tutanak", "yaz"))
                     icerik.Add(Ui.Buton("Fazla alan tutanağı aç", "tehlike", "kalkan",
-                        () => { if (Gezgin.YeniKayit("tutanak", new { tur = "fazla_alan", sezonId = k.Tam("sezon_id"), ortakId = k.Tam("ortak_id"), parselId = uyumsuz[0].Tam("parsel_id"), urunId = uyumsuz[0].Tam("urun_id"), dekar = uyumsuz[0].Ondalik("tespit_dekar"), bulgu = "Saha kontrolünde beyandan fazla alan tespit edildi (" + k.Metin("beyan_no") + ")." }) != null) KayitIslemleri.Duyur("tutanak", 0); }));
+                        () => { if (Gezgin.YeniKayit("tutanak", new { tur = "fazla_alan", sezon_id = k.Tam("sezon_id"), ortak_id = k.Tam("ortak_id"), parsel_id = uyumsuz[0].Tam("parsel_id"), urun_id = uyumsuz[0].Tam("urun_id"), tespit_dekar = uyumsuz[0].Ondalik("tespit_dekar"), aciklama = "Saha kontrolünde beyandan fazla alan tespit edildi (" + k.Metin("beyan_no") + ")." }) != null) KayitIslemleri.Duyur("tutanak", 0); }));
             }
 
             if (Snp.ParaGorur(app))
@@ -262,7 +262,7 @@ namespace SuNobetiPro
 
             icerik.Add(Ui.Yatay(8,
                 Ui.Buton("Çizelgeyi yazdır", "ikincil", "yazdir", () => Gezgin.Yazdir("sulama_plani", k.Id, "su-nobeti-cizelgesi")),
-                app.Kimlik.Izin("sulama_plani", "yaz") ? Ui.Buton("Planlayıcıda aç", "ana", "takvim", () => Gezgin.Sayfa("su-nobeti", new { planId = k.Id })) : null));
+                app.Kimlik.Izin("sulama_plani", "yaz") ? Ui.Buton("Planlayıcıda aç", "ana", "takvim", () => Gezgin.Sayfa("su-nobeti", new { plan = k.Id })) : null));
 
             return Ui.Bolum("Plan özeti", Ui.Dikey(10, icerik.ToArray()));
         }
@@ -292,7 +292,7 @@ namespace SuNobetiPro
             }
 
             icerik.Add(Ui.Yatay(8,
-                Ui.Buton("Paylaştırma ekranı", "ana", "simsek", () => Gezgin.Sayfa("elektrik-paylastirma", new { faturaId = k.Id })),
+                Ui.Buton("Paylaştırma ekranı", "ana", "simsek", () => Gezgin.Sayfa("elektrik-paylastirma", new { fatura = k.Id })),
                 Ui.Buton("Cetvel", "ikincil", "yazdir", () => Gezgin.Yazdir("elektrik_fatura", k.Id, "paylastirma-cetveli"))));
 
             return Ui.Bolum("Dilimler ve paylaştırma", Ui.Dikey(10, icerik.ToArray()));
@@ -565,7 +565,7 @@ namespace SuNobetiPro
                     Ui.Istatistik("Beyansız alan", Snp.Da(beyansizDekar), "harita", beyansizDekar > 0 ? "sari" : "yesil", "Beyanlı " + Snp.Da(beyanliDekar)) },
                     2, 12, 160),
                 son.Length > 0 ? Ui.Ipucu("Beyan son tarihi " + Tr.TarihBicim(son) + (uyumsuz > 0 ? " · " + uyumsuz + " uyumsuz beyan" : "")) : null,
-                Ui.Buton("Beyanlar", "baglanti", "belge", () => Gezgin.Liste("urun_beyan", new { sezonId = sezon.Id })));
+                Ui.Buton("Beyanlar", "baglanti", "belge", () => Gezgin.Liste("urun_beyan", new { sezon_id = sezon.Id })));
         }
 
         public static object PanoBorclular(Uygulama app)
@@ -598,9 +598,9 @@ namespace SuNobetiPro
             }
             // Suspicious meter readings that have not yet been accrued.
             long supheli = app.Say("sulama_kaydi", new Kosul { ["sayac_supheli"] = 1, ["tahakkuk_edildi"] = 0 });
-            if (supheli > 0) icerik.Add(Ui.ListeOgesi("Şüpheli sayaç kaydı", supheli + " kayıt incelenmeli", "kirmizi", acEylem: () => Gezgin.Liste("sulama_kaydi", new { supheli = 1 })));
+            if (supheli > 0) icerik.Add(Ui.ListeOgesi("Şüpheli sayaç kaydı", supheli + " kayıt incelenmeli", "kirmizi", acEylem: () => Gezgin.Liste("sulama_kaydi", new { sayac_supheli = 1 })));
             long fatura = app.Say("elektrik_fatura", new Kosul { ["paylastirma_durumu"] = new[] { "bekliyor", "onizleme" } });
-            if (fatura > 0) icerik.Add(Ui.ListeOgesi("Paylaştırılmamış fatura", fatura + " fatura bekliyor", "sari", acEylem: () => Gezgin.Liste("elektrik_fatura", new { durum = "bekliyor" })));
+            if (fatura > 0) icerik.Add(Ui.ListeOgesi("Paylaştırılmamış fatura", fatura + " fatura bekliyor", "sari", acEylem: () => Gezgin.Liste("elektrik_fatura", new { paylastirma_durumu = "bekliyor" })));
             return icerik.Count == 0 ? Ui.Bos("Arıza, şüpheli sayaç ya da bekleyen fatura yok.", "onay") : (object)Ui.Dikey(2, icerik.ToArray());
         }
 

@@ -182,7 +182,7 @@ public static class SnpBelgeler
     /// <summary>Ortaklık belgesi: ortak defterindeki kayda dayanan ortaklık bilgileri.</summary>
     public static void OrtaklikBelgesi(BelgeYazici b, Kayit o, Uygulama app)
     {
-        b.Paragraf("ORTAKLIK BELGESİ", Hiza.Orta, false, 18);
+        b.Paragraf("ORTAKLIK BELGESİ", Hiza.Ortala, false, 18);
         b.Paragraf($"**{K(o.Metin("ad_soyad_unvan"))}**, " + (o.Bos("giris_tarihi") ? "" : $"{Tr.TarihUzun(o.Metin("giris_tarihi"), false)} tarihinden ") +
                    $"bu yana {K(app.Firma.Ad)} ortağıdır. Ortaklık kaydı 1163 sayılı Kooperatifler Kanunu ve ana sözleşme hükümlerine göre tutulan ortak defterine dayanır.");
         b.TanimTablosu(("Ortak no", o.Metin("ortak_no")), (o.Metin("kisi_turu") == "tuzel" ? "Vergi no" : "TC kimlik no", Kimlik(app, o)), ("Baba adı", K(o.Metin("baba_adi"))),

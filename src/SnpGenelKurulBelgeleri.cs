@@ -27,7 +27,7 @@ public static class SnpGenelKurulBelgeleri
         var tur = t.Metin("tur") == "olaganustu_genel_kurul" ? "olağanüstü" : "olağan";
         // When no second meeting date is stored, the notice refers to the date set in the articles
         // of association instead of printing an empty date.
-        b.Paragraf($"{K(app.Firma.Ad)} {tur} genel kurul toplantısı **{Tr.TarihUzun(t.Metin("toplanti_tarihi"))} saat {Snp.SaatKismi(t.Metin("toplanti_tarihi"))}**'da {K(t.Metin("yer"))} adresinde aşağıdaki gündemle yapılacaktır. Toplantıda yeter sayı sağlanamazsa ikinci toplantı {(t.Bos("ikinci_toplanti_tarihi") ? "ana sözleşmede belirtilen tarihte" : $"**{Tr.TarihUzun(t.Metin("ikinci_toplanti_tarihi"))} saat {Snp.SaatKismi(t.Metin("ikinci_toplanti_tarihi"))}**'da")} aynı yerde ve aynı gündemle yapılacaktır. Ortaklarımızın katılmaları, katılamayacak ortakların vekâletname ile temsil edilmeleri rica olunur.", Hiza.Iki);
+        b.Paragraf($"{K(app.Firma.Ad)} {tur} genel kurul toplantısı **{Tr.TarihUzun(t.Metin("toplanti_tarihi"))} saat {Snp.SaatKismi(t.Metin("toplanti_tarihi"))}**'da {K(t.Metin("yer"))} adresinde aşağıdaki gündemle yapılacaktır. Toplantıda yeter sayı sağlanamazsa ikinci toplantı {(t.Bos("ikinci_toplanti_tarihi") ? "ana sözleşmede belirtilen tarihte" : $"**{Tr.TarihUzun(t.Metin("ikinci_toplanti_tarihi"))} saat {Snp.SaatKismi(t.Metin("ikinci_toplanti_tarihi"))}**'da")} aynı yerde ve aynı gündemle yapılacaktır. Ortaklarımızın katılmaları, katılamayacak ortakların vekâletname ile temsil edilmeleri rica olunur.", Hiza.IkiYana);
 
         b.Bolum("Gündem");
         // Counts printed items so an empty agenda yields a note instead of a bare heading.
@@ -88,7 +88,7 @@ public static class SnpGenelKurulBelgeleri
         {
             if (i > 0) b.Cizgi();
             b.Paragraf("VEKÂLETNAME", Hiza.Ortala, false, 14);
-            b.Paragraf($"{K(app.Firma.Ad)}'nin {Tr.TarihUzun(t.Metin("toplanti_tarihi"), false)} tarihinde yapılacak {app.Goster("toplanti", "tur", t["tur"]).ToLowerInvariant()} toplantısında (yeter sayı sağlanamazsa ikinci toplantısında) beni temsile, gündem maddeleri hakkında oy kullanmaya ve gerekli belgeleri imzalamaya, kooperatif ortağı ........................................................ 'yı vekil tayin ettim.", Hiza.Iki);
+            b.Paragraf($"{K(app.Firma.Ad)}'nin {Tr.TarihUzun(t.Metin("toplanti_tarihi"), false)} tarihinde yapılacak {app.Goster("toplanti", "tur", t["tur"]).ToLowerInvariant()} toplantısında (yeter sayı sağlanamazsa ikinci toplantısında) beni temsile, gündem maddeleri hakkında oy kullanmaya ve gerekli belgeleri imzalamaya, kooperatif ortağı ........................................................ 'yı vekil tayin ettim.", Hiza.IkiYana);
             b.TanimTablosu(new[]
             {
                 ("Vekâlet veren ortak", ""), ("Ortak no", ""), ("TC kimlik no", ""), ("Vekil ortak no", ""),
@@ -129,7 +129,7 @@ public static class SnpGenelKurulBelgeleri
         {
             b.Bolum("Karar " + K(k.Metin("karar_no")) + " · " + K(k.Metin("konu")));
             // An empty decision text prints only the heading and vote line.
-            if (!k.Bos("karar_metni")) b.Paragraf(K(k.Metin("karar_metni")), Hiza.Iki);
+            if (!k.Bos("karar_metni")) b.Paragraf(K(k.Metin("karar_metni")), Hiza.IkiYana);
             // The season reference is appended only when the decision is linked to one.
             b.Not($"Kabul {k.Tam("kabul")} · Ret {k.Tam("ret")} · Çekimser {k.Tam("cekimser")} · Sonuç: {app.Goster("toplanti_karar", "sonuc", k["sonuc"])}" + (k.Bos("sezon_id") ? "" : " · İlgili sezon: " + app.GorunumAdi("sezon", k.Tam("sezon_id"))));
         }

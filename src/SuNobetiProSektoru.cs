@@ -309,7 +309,7 @@ public sealed class SuNobetiProSektoru : ArayuzSektoru
         if (kaynak != null)
         {
             yield return new EkranSenaryosu("sayfa-su-nobeti-oneri", "s:su-nobeti",
-                new { kaynak = kaynak.Id, hafta = "1" });
+                new { kaynak = kaynak.Id, oneri = "1" });
             yield return new EkranSenaryosu("sayfa-saha-giris-kaynak", "s:saha-giris",
                 new { kaynak = kaynak.Id });
         }
@@ -334,13 +334,13 @@ public sealed class SuNobetiProSektoru : ArayuzSektoru
         }
 
         yield return new EkranSenaryosu("sayfa-toplu-tahakkuk-gecikme", "s:toplu-tahakkuk",
-            new { nereden = "gecikme" });
+            new { mod = "gecikme" });
         var dagitilacak = app.Listele("gider",
             new Kosul { ["ortaklara_dagitilacak"] = 1, ["dagitildi"] = 0 }, "id DESC", 1).FirstOrDefault();
         if (dagitilacak != null)
         {
             yield return new EkranSenaryosu("sayfa-toplu-tahakkuk-gider", "s:toplu-tahakkuk",
-                new { nereden = "gider", gider = dagitilacak.Id });
+                new { mod = "gider", id = dagitilacak.Id });
         }
 
         // Picks the member with the largest remaining overdue total on open or partly paid
