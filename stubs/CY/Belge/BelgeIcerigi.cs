@@ -1,6 +1,7 @@
 // Stands in for the framework's document body (CY.Belge): collects the parts a document's code writes and lays them out with MigraDocCore.
 using MigraDocCore.DocumentObjectModel;
 using MigraDocCore.DocumentObjectModel.Tables;
+using PdfSharpCore.Drawing;
 
 namespace CY.Belge;
 
@@ -116,10 +117,9 @@ public abstract class BelgeIcerigi
             t.Borders.Width = 0.5;
             t.Borders.Color = Cerceve;
             t.Format.Font.Size = 8.5;
-            var olculer = Enumerable.Range(0, basliklar.Count).Select(i => SutunOlcusu(basliklar[i],
-                govde.Select(r => i < r.Length ? r[i] : "").Concat(toplam is not null && i < toplam.Count ? [toplam[i]] : []))).ToList();
+            var genislikler = SutunGenislikleri(basliklar, govde, toplam, w, t.LeftPadding.Point + t.RightPadding.Point + 2);
             for (var i = 0; i < basliklar.Count; i++)
-                t.AddColumn(w * olculer[i] / olculer.Sum()).Format.Alignment =
+                t.AddColumn(genislikler[i]).Format.Alignment =
                     sagaHizali?.Contains(i) == true ? ParagraphAlignment.Right : ParagraphAlignment.Left;
             var baslik = Satir(t, basliklar);
             baslik.HeadingFormat = true;
@@ -171,7 +171,10 @@ public abstract class BelgeIcerigi
         var t = Tablo(s);
         t.LeftPadding = Mm(5);
         t.RightPadding = Mm(5);
-        foreach (var _ in imzalar) t.AddColumn(w / imzalar.Length).Format.Alignment = ParagraphAlignment.Center;
+        // A lone signature stands on the right, as under a letter.
+        t.Rows.Alignment = RowAlignment.Right;
+        foreach (var _ in imzalar)
+            t.AddColumn(imzalar.Length == 1 ? Math.Min(w, Mm(75)) : w / imzalar.Length).Format.Alignment = ParagraphAlignment.Center;
         var r = t.AddRow();
         for (var i = 0; i < imzalar.Length; i++)
         {
@@ -231,14 +234,34 @@ public abstract class BelgeIcerigi
     }
 
     /// <summary>
-    /// A column's share of the width: its longest cell in characters (a header may wrap at its
-    /// spaces), kept within bounds. A column left blank for handwriting gets room for it.
+    /// Column widths from the measured text: each column wants its longest cell (a header may wrap at
+    /// its spaces; a column left blank for handwriting wants room for it). If the table is too wide,
+    /// the widest columns are narrowed to a common width, so short ones keep theirs; if narrower, all
+    /// are widened in proportion.
     /// </summary>
-    private static double SutunOlcusu(string baslik, IEnumerable<string> hucreler)
+    private static double[] SutunGenislikleri(IReadOnlyList<string> basliklar, List<string[]> govde, IReadOnlyList<string>? toplam,
+        double w, double bosluk)
     {
-        var enUzun = hucreler.Select(h => BelgeBicim.Duz(h ?? "").Length).DefaultIfEmpty(0).Max();
-        var baslikKelime = BelgeBicim.Duz(baslik).Split(' ').Max(k => k.Length);
-        return enUzun == 0 ? Math.Max(baslikKelime, 14) : Math.Clamp(Math.Max(enUzun, baslikKelime), 3, 40);
+        var olcer = XGraphics.CreateMeasureContext(new XSize(w, w), XGraphicsUnit.Point, XPageDirection.Downwards);
+        var yazi = new XFont(YaziTipiCozucu.Aile, 8.5, XFontStyle.Bold);
+        double En(string metin) => olcer.MeasureString(metin, yazi).Width;
+        var istenen = basliklar.Select((b, i) =>
+        {
+            var baslik = BelgeBicim.Duz(b).Split(' ').Max(En);
+            var hucreler = govde.Select(r => i < r.Length ? r[i] : "").Concat(toplam is not null && i < toplam.Count ? [toplam[i]] : [])
+                .Select(h => BelgeBicim.Duz(h ?? "")).ToList();
+            var enUzun = hucreler.Select(En).DefaultIfEmpty(0).Max();
+            return bosluk + (hucreler.All(h => h.Length == 0) ? Math.Max(baslik, Mm(22)) : Math.Max(baslik, enUzun));
+        }).ToArray();
+        if (istenen.Sum() <= w) return istenen.Select(x => x * w / istenen.Sum()).ToArray();
+        var sirali = istenen.Order().ToArray();
+        double once = 0, tavan = 0;
+        for (var i = 0; i < sirali.Length; once += sirali[i], i++)
+        {
+            tavan = (w - once) / (sirali.Length - i);
+            if (sirali[i] >= tavan) break;
+        }
+        return istenen.Select(x => Math.Min(x, tavan)).ToArray();
     }
 
     /// <summary>Vertical space after a table (a table has no spacing of its own).</summary>
