@@ -385,10 +385,11 @@ public static partial class Snp
         if (!t.Bos("parsel_id"))
         {
             // One aggregate row: n counts the parcel's declaration lines this season, d sums their
-            // planted decares, u is the lowest product id, used only when the report names no
-            // product.
+            // planted decares leaving out second crops (they stand on the same land), u is the
+            // lowest product id, used only when the report names no product.
             Kayit? bb = app.Db.Satir(
-                "SELECT COUNT(*) AS n, COALESCE(SUM(bk.`ekili_dekar`),0) AS d, MIN(bk.`urun_id`) AS u FROM `urun_beyan_kalem` bk JOIN `urun_beyan` b ON b.`id` = bk.`urun_beyan_id` " +
+                "SELECT COUNT(*) AS n, COALESCE(SUM(CASE WHEN ut.`ikinci_urun_mu` = 1 THEN 0 ELSE bk.`ekili_dekar` END),0) AS d, MIN(bk.`urun_id`) AS u FROM `urun_beyan_kalem` bk JOIN `urun_beyan` b ON b.`id` = bk.`urun_beyan_id` " +
+                "LEFT JOIN `urun_tarife` ut ON ut.`id` = bk.`urun_id` " +
                 "WHERE bk.`parsel_id` = ? AND b.`sezon_id` = ?", t.Tam("parsel_id"), t.Tam("sezon_id"));
             selfSayar = bb is not null && bb.Tam("n") > 0;
             beyan = bb == null ? 0m : Cevir.Ondalik(bb["d"]);

@@ -545,7 +545,7 @@ CREATE TABLE IF NOT EXISTS bildirim_kaydi (
     telefon TEXT,
     mesaj TEXT,
     durum TEXT DEFAULT 'kuyrukta',
-    tarih TEXT DEFAULT (strftime('%Y-%m-%d %H:%M:%S', 'now', 'localtime')),
+    tarih TEXT,
     olusturma TEXT,
     guncelleme TEXT,
     olusturan_id INTEGER
