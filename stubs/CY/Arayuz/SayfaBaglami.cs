@@ -1,3 +1,4 @@
+// Stand-in for the framework's page context (CY.Arayuz.SayfaBaglami): a page's parameters, its record and its refresh.
 using System.Globalization;
 
 namespace CY.Arayuz;

@@ -1,3 +1,4 @@
+// Stand-in for the framework's value conversions (CY.Veri.Cevir).
 using System.Globalization;
 
 namespace CY.Veri;

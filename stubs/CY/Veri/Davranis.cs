@@ -1,3 +1,4 @@
+// Stand-in for the framework's registration hub (CY.Veri.Davranis).
 using CY.Arayuz;
 using CY.Belge;
 

@@ -1,3 +1,5 @@
+// Stand-in for the framework's errors (CY.Veri.Hata, DogrulamaHatasi).
+
 namespace CY.Veri;
 
 /// <summary>A domain rule refused the operation; the message is shown to the user as it is.</summary>

@@ -1,3 +1,4 @@
+// Stand-in for the framework's record (CY.Veri.Kayit).
 using System.Collections;
 
 namespace CY.Veri;

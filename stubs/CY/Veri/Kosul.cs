@@ -1,5 +1,5 @@
+// Stand-in for the framework's list filter (CY.Veri.Kosul).
 using System.Collections;
-using System.Text;
 
 namespace CY.Veri;
 
@@ -16,7 +16,6 @@ public sealed class Kosul : IEnumerable
 
     public object? this[string anahtar]
     {
-        get => _kosullar.LastOrDefault(x => x.Anahtar == anahtar).Deger;
         set => _kosullar.Add((anahtar, value));
     }
 

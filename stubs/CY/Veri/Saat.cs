@@ -1,3 +1,5 @@
+// Stand-in for the framework's clock (CY.Veri.Saat).
+
 namespace CY.Veri;
 
 /// <summary>The program's clock. <see cref="Sabitle"/> pins it for a scope (the demo dates its records with it).</summary>

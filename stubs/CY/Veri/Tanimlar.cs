@@ -1,3 +1,4 @@
+// Stand-in for the framework's definitions beside a product's schema (tanim.json).
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
