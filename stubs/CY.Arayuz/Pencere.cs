@@ -35,7 +35,6 @@ internal sealed class Pencere
     private readonly StackPanel _bildirimler = new();
     private readonly Stack<Gorunum> _gecmis = new();
     private readonly Dictionary<string, Dictionary<string, string>> _yabanci = new();
-    private readonly Dictionary<(string, long), string> _adlar = new();
     private Gorunum? _gorunum;
     private bool _bekleyen;
 
@@ -139,7 +138,6 @@ internal sealed class Pencere
     {
         if (_gorunum == null) return;
         double konum = yerinde ? _kaydirici.VerticalOffset : 0;
-        _adlar.Clear();
         SayfaIcerigi s;
         try { s = _gorunum.Ciz(); }
         catch (Hata h) { s = new SayfaIcerigi(Ui.Uyari(h.Message, "hata"), "Hata"); }
@@ -338,12 +336,7 @@ internal sealed class Pencere
         };
     }
 
-    private string KayitAdi(string tablo, long id)
-    {
-        if (!_adlar.TryGetValue((tablo, id), out var ad))
-            _adlar[(tablo, id)] = ad = App.GorunumAdi(tablo, id) is { Length: > 0 } a ? a : "#" + id;
-        return ad;
-    }
+    private string KayitAdi(string tablo, long id) => App.GorunumAdi(tablo, id) is { Length: > 0 } a ? a : "#" + id;
 
     // ----------------------------------------------------------- kayıt formu
 

@@ -72,7 +72,8 @@ public sealed class Veritabani : IDisposable
     /// <summary>Sets the given fields of row <paramref name="id"/>; fields that are not columns are left out.</summary>
     public void Guncelle(string tablo, Kayit degerler, long id)
     {
-        var alanlar = degerler.Anahtarlar.Where(a => a != "id" && Kolonlar(tablo).Contains(a)).ToList();
+        var kolonlar = Kolonlar(tablo);
+        var alanlar = degerler.Anahtarlar.Where(a => a != "id" && kolonlar.Contains(a)).ToList();
         if (alanlar.Count == 0) return;
         Sorgu("UPDATE `" + tablo + "` SET " + string.Join(", ", alanlar.Select(a => "`" + a + "` = ?")) + " WHERE `id` = ?",
             [.. alanlar.Select(a => degerler[a]), id]);
@@ -81,7 +82,8 @@ public sealed class Veritabani : IDisposable
     /// <summary>Inserts the fields that are columns of the table and returns the new id.</summary>
     public long Ekle(string tablo, Kayit kayit)
     {
-        var alanlar = kayit.Anahtarlar.Where(a => Kolonlar(tablo).Contains(a) && (a != "id" || !kayit.Bos("id"))).ToList();
+        var kolonlar = Kolonlar(tablo);
+        var alanlar = kayit.Anahtarlar.Where(a => kolonlar.Contains(a) && (a != "id" || !kayit.Bos("id"))).ToList();
         Sorgu(alanlar.Count == 0 ? "INSERT INTO `" + tablo + "` DEFAULT VALUES"
             : "INSERT INTO `" + tablo + "` (" + string.Join(", ", alanlar.Select(a => "`" + a + "`")) + ") VALUES ("
               + string.Join(", ", alanlar.Select(_ => "?")) + ")", [.. alanlar.Select(a => kayit[a])]);
