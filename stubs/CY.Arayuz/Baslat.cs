@@ -16,7 +16,7 @@ public static class Baslat
 
     /// <summary>
     /// Runs a sector. The company database is a SQLite file in the user's local application-data
-    /// folder; a new one gets the sector's demo company. Arguments: <c>--test</c>, <c>--ekran &lt;klasör&gt;</c>.
+    /// folder; a new one gets the company named at the first start, or the sector's demo company. Arguments: <c>--test</c>, <c>--ekran &lt;klasör&gt;</c>.
     /// </summary>
     public static int Calistir(ArayuzSektoru sektor, string[] args)
     {
@@ -31,9 +31,6 @@ public static class Baslat
         var klasor = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), sektor.Marka.AsciiAd);
         Directory.CreateDirectory(klasor);
         var yol = Path.Combine(klasor, sektor.Marka.AsciiAd + ".db");
-        bool yeni = !File.Exists(yol);
-        using var app = new Uygulama(yol, d, veri);
-        if (yeni) DemoKur(app, sektor);
         DisaAktar.Klasor = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), sektor.Marka.AsciiAd);
         DisaAktar.Ac = dosya => Process.Start(new ProcessStartInfo(dosya) { UseShellExecute = true });
 
@@ -45,6 +42,15 @@ public static class Baslat
             Ileti.Hata(h.Message);
             e.Handled = true;
         };
+        bool yeni = !File.Exists(yol);
+        string? firmaAdi = null;
+        if (yeni && !FirmaSor(sektor, out firmaAdi)) return 0;
+        using var app = new Uygulama(yol, d, veri);
+        if (yeni)
+        {
+            if (firmaAdi is null) DemoKur(app, sektor);
+            else FirmaKur(app, firmaAdi);
+        }
         if (!Pencere.OturumSec(app, sektor, out var kullanici)) return 0;
         app.Kimlik.OturumAc(kullanici);
 
@@ -61,12 +67,47 @@ public static class Baslat
         return uygulama.Run();
     }
 
-    /// <summary>A new company: its name, its administrator account (the role the definitions mark so) and the demo data.</summary>
+    /// <summary>
+    /// The first start, on a new database: the company's name under the sector's label and hint, or the demo company
+    /// (<paramref name="ad"/> null). False when the dialog was closed.
+    /// </summary>
+    private static bool FirmaSor(ArayuzSektoru sektor, out string? ad)
+    {
+        var m = sektor.Marka;
+        var kutu = Ui.Metin(sektor.FirmaEtiketi, null, sektor.FirmaOrnegi);
+        bool tamam = false, demo = false;
+        Window? w = null;
+        var icerik = Ui.Dikey(12,
+            Ui.Yazi(m.Ad + " " + m.Surum, false, 20, true),
+            Ui.Ipucu("Yeni bir veritabanı açılıyor: adını yazıp boş başlayın ya da programı örnek verilerle tanımak için demoyu yükleyin."),
+            kutu,
+            Ui.Yatay(8,
+                Ui.Buton("Başla", "ana", "onay", () =>
+                {
+                    if (kutu.Deger.Trim().Length == 0) { Ileti.Hata(sektor.FirmaEtiketi + " adını yazın."); return; }
+                    tamam = true;
+                    w!.Close();
+                }),
+                Ui.Buton("Demo: " + sektor.DemoFirmaAdi, "ikincil", "", () => { tamam = demo = true; w!.Close(); })));
+        w = Ileti.Diyalog(m.Ad + " — " + sektor.FirmaEtiketi, icerik, 520);
+        w.ShowDialog();
+        ad = demo ? null : kutu.Deger.Trim();
+        return tamam;
+    }
+
+    /// <summary>A new company: its name and its administrator account (the role the definitions mark so).</summary>
+    private static void FirmaKur(Uygulama app, string ad)
+    {
+        app.AyarYaz("firma_adi", ad);
+        app.KullaniciOlustur("Yönetici", "yonetici@demo.local", "Demo1234", app.Tanim.Roller.First(r => r.Value.Yonetici).Key);
+    }
+
+    /// <summary>A new company with the demo data; the notices its hooks raised while loading are dropped.</summary>
     private static void DemoKur(Uygulama app, ArayuzSektoru sektor)
     {
-        app.AyarYaz("firma_adi", sektor.DemoFirmaAdi);
-        app.KullaniciOlustur("Yönetici", "yonetici@demo.local", "Demo1234", app.Tanim.Roller.First(r => r.Value.Yonetici).Key);
+        FirmaKur(app, sektor.DemoFirmaAdi);
         app.Davranis.DemoYukle?.Invoke(app);
+        app.Bildirimler.Clear();
     }
 
     /// <summary>A fresh demo company in a temporary file, deleted afterwards.</summary>
@@ -131,6 +172,7 @@ public static class Baslat
             foreach (var s in sektor.EkranSenaryolari(app).ToList())
             {
                 if (s.Hedef.StartsWith("s:", StringComparison.Ordinal)) pencere.SayfaAc(s.Hedef[2..], SayfaBaglami.Degerler(s.Parametre));
+                else if (s.Hedef.StartsWith("v:", StringComparison.Ordinal) && Cevir.Tam(s.Parametre) is > 0 and var id) pencere.KayitAc(s.Hedef[2..], id);
                 else if (s.Hedef.StartsWith("v:", StringComparison.Ordinal)) pencere.ListeAc(s.Hedef[2..], new());
                 else continue;
                 pencere.Kok.Measure(boyut);

@@ -79,6 +79,8 @@ internal sealed class Pencere
     public Uygulama App { get; }
     public Grid Kok { get; }
     private Davranis D => App.Davranis;
+    /// <summary>The administrator, or a session with no user (full rights).</summary>
+    private bool Yonetici => App.Kimlik.Kullanici == null || App.Kimlik.Yonetici;
 
     // ----------------------------------------------------------- menü, geçmiş, bildirimler
 
@@ -107,15 +109,17 @@ internal sealed class Pencere
         Grup("Sayfalar");
         foreach (var kod in D.Sayfalar.Keys) Git(Ad(kod), () => SayfaAc(kod, new()));
         Grup("Kayıtlar");
+        // Detail-line tables are edited in their parent's form, where its save hooks run.
+        var kalemTablolari = App.Tanim.Tablolar.Values.Select(x => x.Kalem?.Tablo).ToHashSet();
         foreach (var (t, tt) in App.Tanim.Tablolar)
-            if (App.Kimlik.Izin(t, "oku")) Git(tt.Ad ?? Etiket(t), () => ListeAc(t, new()));
+            if (!kalemTablolari.Contains(t) && App.Kimlik.Izin(t, "oku")) Git(tt.Ad ?? Etiket(t), () => ListeAc(t, new()));
         Grup("Raporlar");
         foreach (var kod in D.Raporlar.Keys) Git(Ad(kod), () => RaporAc(kod));
         Grup("Sistem");
         Git("İşlem kaydı", KayitlarAc);
+        if (Yonetici) Git("Ayarlar", AyarlarAc);
         var k = App.Kimlik.Kullanici;
         y.Children.Add(Ui.Ipucu("Oturum: " + (k == null ? "yok (tam yetki)" : k.AdSoyad + " · " + RolAdi(App, k.Rol))));
-        Git("Oturumu değiştir", OturumDegistir);
         _menu.Content = y;
     }
 
@@ -185,16 +189,6 @@ internal sealed class Pencere
             _bekleyen = false;
             if (_gorunum == g) Ciz(true);
         });
-    }
-
-    private void OturumDegistir()
-    {
-        if (!OturumSec(App, _sektor, out var k)) return;
-        App.Kimlik.OturumAc(k);
-        MenuKur();
-        _gecmis.Clear();
-        _gorunum = null;
-        PanoAc();
     }
 
     /// <summary>The sign-in stand-in: pick a user of the company, or none (full rights). False when the dialog was closed.</summary>
@@ -279,11 +273,34 @@ internal sealed class Pencere
         return new SayfaIcerigi(tablo, "İşlem kaydı") { AltBaslik = "En yeni " + ListeSiniri + " kayıt" };
     }));
 
+    /// <summary>The settings the program reads (labels from the definitions), each with its stored value; saved with AyarYaz.</summary>
+    private void AyarlarAc() => Goster(new Gorunum(() =>
+    {
+        var kutular = App.Tanim.Ayarlar.Select(a => (Anahtar: a.Key, Kutu: Ui.Metin(a.Value, App.Ayar(a.Key)))).ToList();
+        var s = new SayfaIcerigi(Ui.Kart(Ui.Form(kutular.Select(x => ((UIElement)x.Kutu, AlanGenisligi.Yarim)).ToArray())), "Ayarlar")
+        {
+            AltBaslik = "Belgelerde, mesajlarda ve hesaplarda kullanılan ayarlar; boş bırakılan ayar varsayılanını kullanır.",
+        };
+        s.Aksiyonlar.Add(Ui.Buton("Kaydet", "ana", "kaydet", () =>
+        {
+            foreach (var (anahtar, kutu) in kutular)
+                if (kutu.Deger.Trim() != (App.Ayar(anahtar) ?? "")) App.AyarYaz(anahtar, kutu.Deger.Trim());
+            MenuKur();
+            Bildir("basari", "Ayarlar kaydedildi.");
+        }));
+        return s;
+    }));
+
     // ----------------------------------------------------------- liste
 
-    public void ListeAc(string tablo, Dictionary<string, object?> filtre) => Goster(new Gorunum(() => ListeCiz(tablo, filtre), tablo));
+    /// <summary>A table's list, newest first, <see cref="ListeSiniri"/> rows at a time ("Daha fazla" adds as many again).</summary>
+    public void ListeAc(string tablo, Dictionary<string, object?> filtre)
+    {
+        int sinir = ListeSiniri;
+        Goster(new Gorunum(() => ListeCiz(tablo, filtre, sinir, () => { sinir += ListeSiniri; Ciz(true); }), tablo));
+    }
 
-    private SayfaIcerigi ListeCiz(string tablo, Dictionary<string, object?> filtre)
+    private SayfaIcerigi ListeCiz(string tablo, Dictionary<string, object?> filtre, int sinir, Action dahaFazla)
     {
         var tt = App.Tanim.Tablo(tablo);
         string ad = tt.Ad ?? Etiket(tablo);
@@ -294,7 +311,7 @@ internal sealed class Pencere
             kosul = new Kosul();
             foreach (var (a, v) in filtre) kosul[a] = v;
         }
-        var kayitlar = App.Listele(tablo, kosul, "id DESC", ListeSiniri);
+        var kayitlar = App.Listele(tablo, kosul, "id DESC", sinir);
         var kolonlar = Kolonlar(tablo).Select(c => c.Ad).Concat(Sanallar(tablo)).ToList();
         var renk = D.SatirRenkleri.GetValueOrDefault(tablo);
         var islem = tt.Islemler.FirstOrDefault();
@@ -313,9 +330,10 @@ internal sealed class Pencere
 
         var s = new SayfaIcerigi(Ui.YatayKaydirici(izgara), ad)
         {
-            AltBaslik = kayitlar.Count + " kayıt" + (kayitlar.Count == ListeSiniri ? " (en yeni " + ListeSiniri + ")" : "")
+            AltBaslik = kayitlar.Count + " kayıt" + (kayitlar.Count == sinir ? " (en yeni " + sinir + ")" : "")
                 + (filtre.Count > 0 ? " · süzgeç: " + string.Join(", ", filtre.Select(f => Etiket(f.Key) + " = " + Cevir.Metin(f.Value))) : ""),
         };
+        if (kayitlar.Count == sinir) s.Aksiyonlar.Add(Ui.Buton("Daha fazla", "hayalet", "", dahaFazla));
         if (filtre.Count > 0) s.Aksiyonlar.Add(Ui.Buton("Süzgeci kaldır", "hayalet", "kapat", () => ListeAc(tablo, new())));
         if (App.Kimlik.Izin(tablo, "yaz"))
             s.Aksiyonlar.Add(Ui.Buton("Yeni", "ana", "ekle", () => { if (YeniKayit(tablo, new()) is { } id) KayitAc(tablo, id); }));
@@ -406,6 +424,7 @@ internal sealed class Pencere
 
         // Detail lines: every value is edited as text and converted by the column's type on save.
         DataTable? satirlar = null;
+        DataGrid? izgara = null;
         var kalemKolonlari = new List<(string Ad, string Tur)>();
         bool kalemDegisti = false;
         if (tt.Kalem is { Tablo.Length: > 0 } kt)
@@ -420,7 +439,7 @@ internal sealed class Pencere
             satirlar.AcceptChanges();
             satirlar.RowChanged += (_, _) => kalemDegisti = true;
             satirlar.RowDeleted += (_, _) => kalemDegisti = true;
-            var izgara = new DataGrid
+            izgara = new DataGrid
             {
                 ItemsSource = satirlar.DefaultView, IsReadOnly = !yaz, CanUserAddRows = yaz, CanUserDeleteRows = yaz, MaxHeight = 420,
                 HeadersVisibility = DataGridHeadersVisibility.Column, Background = Brushes.White, GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
@@ -448,6 +467,8 @@ internal sealed class Pencere
         {
             try
             {
+                // A line still being edited is committed first, so its edit is saved too.
+                izgara?.CommitEdit(DataGridEditingUnit.Row, true);
                 // An existing record sends only the fields that changed; a new one every filled field.
                 var k = new Kayit();
                 foreach (var (a, tur, oku, ilk) in okuyucular)
@@ -511,17 +532,18 @@ internal sealed class Pencere
 
     // ----------------------------------------------------------- tablo bilgisi
 
-    /// <summary>The table's stored columns (name, declared type), without the id and bookkeeping columns.</summary>
+    /// <summary>The table's stored columns (name, declared type), without the id and bookkeeping columns, and without the administrator-only ones for others.</summary>
     private List<(string Ad, string Tur)> Kolonlar(string tablo) =>
         App.Db.Satirlar("PRAGMA table_info(`" + tablo + "`)")
             .Select(r => (Ad: r.Metin("name"), Tur: r.Metin("type").ToUpperInvariant()))
-            .Where(c => !Defter.Contains(c.Ad)).ToList();
+            .Where(c => !Defter.Contains(c.Ad) && (Yonetici || !App.Tanim.Tablo(tablo).YoneticiAlanlari.Contains(c.Ad))).ToList();
 
     private IEnumerable<string> Sanallar(string tablo) => D.Sanallar.TryGetValue(tablo, out var s) ? s.Keys : [];
 
-    /// <summary>The table a column points at: a declared foreign key, else <c>x_id</c> → table <c>x</c>; only tables of the definitions.</summary>
+    /// <summary>The table a column points at: a link of the definitions, a declared foreign key, else <c>x_id</c> → table <c>x</c> (only tables of the definitions).</summary>
     private string? Yabanci(string tablo, string kolon)
     {
+        if (App.Tanim.Tablo(tablo).Baglar.TryGetValue(kolon, out var bag)) return bag;
         if (!_yabanci.TryGetValue(tablo, out var m))
             _yabanci[tablo] = m = App.Db.Satirlar("PRAGMA foreign_key_list(`" + tablo + "`)")
                 .GroupBy(r => r.Metin("from")).ToDictionary(g => g.Key, g => g.First().Metin("table"));

@@ -256,8 +256,8 @@ public static class Ui
         Action<int>? acEylem = null, string? bosMetin = null, bool cizgili = false, Func<int, string?>? satirRengi = null, bool sayac = false)
     {
         var s = sutunlar.ToList();
-        var rows = satirlar.Select(r => r.ToList()).ToList();
-        if (rows.Count == 0) return Yazi(bosMetin ?? "Kayıt yok.", true, 13, false, true);
+        var satirListesi = satirlar.Select(r => r.ToList()).ToList();
+        if (satirListesi.Count == 0) return Yazi(bosMetin ?? "Kayıt yok.", true, 13, false, true);
 
         var g = new Grid();
         foreach (var c in s)
@@ -286,12 +286,12 @@ public static class Ui
         }
 
         Satir(0, s.Select(c => (object?)Yazi(c.Baslik, true, 12, true)).ToList(), true, null);
-        for (int i = 0; i < rows.Count; i++)
+        for (int i = 0; i < satirListesi.Count; i++)
         {
             var renk = satirRengi?.Invoke(i);
-            Satir(i + 1, rows[i], false, renk != null ? Renk.Acik(renk) : cizgili && i % 2 == 1 ? Renk.Zemin : null);
+            Satir(i + 1, satirListesi[i], false, renk != null ? Renk.Acik(renk) : cizgili && i % 2 == 1 ? Renk.Zemin : null);
         }
-        if (toplam != null) Satir(rows.Count + 1, toplam.ToList(), true, Renk.Zemin);
+        if (toplam != null) Satir(satirListesi.Count + 1, toplam.ToList(), true, Renk.Zemin);
         if (acEylem != null)
         {
             // A click anywhere in a row opens it, except on a control inside a cell (button, check box, combo box, text box).
@@ -303,13 +303,13 @@ public static class Ui
                     if (d is Control || d == g) return;
                     if (d is UIElement u && VisualTreeHelper.GetParent(u) == g)
                     {
-                        if (Grid.GetRow(u) is var r && r >= 1 && r <= rows.Count) acEylem(r - 1);
+                        if (Grid.GetRow(u) is var r && r >= 1 && r <= satirListesi.Count) acEylem(r - 1);
                         return;
                     }
                 }
             };
         }
-        return sayac ? Dikey(4, g, Yazi(rows.Count + " satır", true, 11)) : g;
+        return sayac ? Dikey(4, g, Yazi(satirListesi.Count + " satır", true, 11)) : g;
     }
 
     public static UIElement CubukGrafik(IEnumerable<(string Etiket, double Deger)> seri, string bicim, double yukseklik, string renk) =>

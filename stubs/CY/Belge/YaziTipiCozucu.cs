@@ -37,7 +37,7 @@ internal sealed class YaziTipiCozucu : IFontResolver
                 Yollar("/usr/share/fonts/truetype/dejavu", "DejaVuSans.ttf", "DejaVuSans-Bold.ttf", "DejaVuSans-Oblique.ttf", "DejaVuSans-BoldOblique.ttf"),
             ];
             var dosyalar = adaylar.FirstOrDefault(a => Path.IsPathRooted(a[0]) && File.Exists(a[0]))
-                ?? throw new InvalidOperationException("No TrueType font for documents: install Arial or DejaVu Sans (fonts-dejavu-core).");
+                ?? throw new InvalidOperationException("Belgeler için TrueType yazı tipi yok: Arial ya da DejaVu Sans (fonts-dejavu-core) kurun.");
             GlobalFontSettings.FontResolver = new YaziTipiCozucu(dosyalar.Select(d => File.Exists(d) ? d : null).ToArray());
             ImageSource.ImageSourceImpl ??= new ImageSharpImageSource<Rgba32>();
             _kuruldu = true;

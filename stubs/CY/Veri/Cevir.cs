@@ -1,5 +1,6 @@
 // Stand-in for the framework's value conversions (CY.Veri.Cevir).
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace CY.Veri;
 
@@ -42,15 +43,29 @@ public static class Cevir
         _ => v.ToString() ?? "",
     };
 
+    private static readonly string[] Gunler = ["yyyy-MM-dd", "d.M.yyyy", "d/M/yyyy"];
+    private static readonly string[] Anlar =
+        ["yyyy-MM-dd H:mm:ss", "yyyy-MM-dd H:mm", "yyyy-MM-ddTH:mm:ss", "yyyy-MM-ddTH:mm", "d.M.yyyy H:mm:ss", "d.M.yyyy H:mm", "d/M/yyyy H:mm:ss", "d/M/yyyy H:mm"];
+
     /// <summary>A stored date (<c>yyyy-MM-dd</c>), date-time (<c>yyyy-MM-dd HH:mm[:ss]</c>) or typed date; null when none.</summary>
-    public static DateTime? Tarih(object? v)
+    public static DateTime? Tarih(object? v) => v is DateTime t ? t : TarihCoz(Metin(v), out var d, out _) ? d : null;
+
+    /// <summary>
+    /// The one reader of typed and stored dates: ISO, or <c>d.M.yyyy</c> / <c>d/M/yyyy</c>, each with an optional
+    /// <c>H:mm[:ss]</c>; <paramref name="saatli"/> tells whether a time was given.
+    /// </summary>
+    internal static bool TarihCoz(string metin, out DateTime tarih, out bool saatli)
     {
-        if (v is DateTime t) return t;
-        var s = Metin(v).Trim();
-        if (s.Length == 0) return null;
-        string[] bicimler = ["yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss", "dd.MM.yyyy HH:mm:ss", "dd.MM.yyyy HH:mm", "dd.MM.yyyy"];
-        return DateTime.TryParseExact(s, bicimler, Inv, DateTimeStyles.None, out var d) ? d : null;
+        var s = Regex.Replace(metin.Trim(), @"\s+", " ");
+        saatli = false;
+        if (DateTime.TryParseExact(s, Gunler, Inv, DateTimeStyles.None, out tarih)) return true;
+        saatli = true;
+        return DateTime.TryParseExact(s, Anlar, Inv, DateTimeStyles.None, out tarih);
     }
+
+    /// <summary>A typed date as the stored text (<c>yyyy-MM-dd</c>, with a time <c>yyyy-MM-dd HH:mm:ss</c>); null when it is not one.</summary>
+    internal static string? TarihMetni(string metin) =>
+        TarihCoz(metin, out var t, out var saatli) ? t.ToString(saatli ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-dd", Inv) : null;
 
     /// <summary>True only for null or blank text; zero is a value.</summary>
     public static bool NullVeyaBos(object? v) => v is null or DBNull || (v is string s && s.Trim().Length == 0);

@@ -138,19 +138,10 @@ public sealed class ExcelServisi
                 s = s.Trim();
                 if (sayisal)
                     return Tr.SayiCoz(s) ?? throw new Hata($"{kolon}: \"{s}\" bir sayı değil.");
-                return TarihMetni(s) ?? s;
+                return Cevir.TarihMetni(s) ?? s;
             default:
                 return v;
         }
-    }
-
-    /// <summary>Typed "05.03.2026" → "2026-03-05" (with a time, the date-time form); null when the text is not a date.</summary>
-    private static string? TarihMetni(string s)
-    {
-        if (DateTime.TryParseExact(s, ["d.M.yyyy", "d/M/yyyy"], Inv, DateTimeStyles.None, out var g))
-            return g.ToString("yyyy-MM-dd", Inv);
-        return DateTime.TryParseExact(s, ["d.M.yyyy H:mm", "d.M.yyyy H:mm:ss", "d/M/yyyy H:mm", "d/M/yyyy H:mm:ss"], Inv, DateTimeStyles.None, out var t)
-            ? t.ToString("yyyy-MM-dd HH:mm:ss", Inv) : null;
     }
 }
 

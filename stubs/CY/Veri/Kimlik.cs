@@ -1,6 +1,4 @@
 // Stand-in for the framework's users, session and role permissions.
-using System.Security.Cryptography;
-
 namespace CY.Veri;
 
 /// <summary>A user of the company.</summary>
@@ -47,15 +45,6 @@ public sealed class KimlikServisi
         return islem == "oku" ? Var(r.Oku) || Var(r.Yaz) : Var(r.Yaz);
     }
 
-    internal long Olustur(string adSoyad, string eposta, string parola, string rol)
-    {
-        if (KullaniciBul(eposta) is not null) throw new Hata("Bu e-posta adresiyle bir kullanıcı zaten var: " + eposta);
-        var tuz = RandomNumberGenerator.GetBytes(16);
-        var ozet = Rfc2898DeriveBytes.Pbkdf2(parola, tuz, 100_000, HashAlgorithmName.SHA256, 32);
-        return _app.Db.Ekle("kullanici", new Kayit
-        {
-            ["ad_soyad"] = adSoyad, ["eposta"] = eposta, ["rol"] = rol, ["olusturma"] = Tr.Simdi(),
-            ["parola"] = Convert.ToBase64String(tuz) + ":" + Convert.ToBase64String(ozet),
-        });
-    }
+    internal long Olustur(string adSoyad, string eposta, string rol) =>
+        _app.Db.Ekle("kullanici", new Kayit { ["ad_soyad"] = adSoyad, ["eposta"] = eposta, ["rol"] = rol, ["olusturma"] = Tr.Simdi() });
 }

@@ -6,14 +6,17 @@ namespace CY.Veri;
 
 /// <summary>
 /// The definitions that stand beside a product's schema (<c>tanim.json</c>): per table its title,
-/// display name, auto-number, detail-line table, derived values, choice labels and colours,
-/// documents and actions; and the roles with their table permissions. SQL expressions in it read
+/// display name, auto-number, detail-line table, derived values, links, administrator-only columns,
+/// choice labels and colours, documents and actions; the roles with their table permissions; and
+/// the labels of the settings. SQL expressions in it read
 /// the record's fields as <c>$alan</c> parameters.
 /// </summary>
 public sealed class Tanimlar
 {
     [JsonPropertyName("tablolar")] public Dictionary<string, TabloTanimi> Tablolar { get; init; } = new();
     [JsonPropertyName("roller")] public Dictionary<string, RolTanimi> Roller { get; init; } = new();
+    /// <summary>The settings the program reads (key → label), in the order the settings view shows them.</summary>
+    [JsonPropertyName("ayarlar")] public Dictionary<string, string> Ayarlar { get; init; } = new();
 
     public TabloTanimi Tablo(string tablo) => Tablolar.TryGetValue(tablo, out var t) ? t : new TabloTanimi();
 
@@ -34,6 +37,10 @@ public sealed class TabloTanimi
     [JsonPropertyName("turetilen")] public Dictionary<string, string> Turetilen { get; init; } = new();
     /// <summary>Column → the detail-line column whose sum it holds.</summary>
     [JsonPropertyName("kalem_toplami")] public Dictionary<string, string> KalemToplami { get; init; } = new();
+    /// <summary>Link columns not named <c>&lt;table&gt;_id</c>: column → the table it points at (<c>kullanici</c>: the company's users).</summary>
+    [JsonPropertyName("baglar")] public Dictionary<string, string> Baglar { get; init; } = new();
+    /// <summary>Columns shown to administrators only.</summary>
+    [JsonPropertyName("yonetici_alanlari")] public List<string> YoneticiAlanlari { get; init; } = new();
     /// <summary>Column → (value → label), in display order.</summary>
     [JsonPropertyName("secenekler")] public Dictionary<string, Dictionary<string, string>> Secenekler { get; init; } = new();
     /// <summary>Column → (value → colour name) for badges.</summary>

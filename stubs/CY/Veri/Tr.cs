@@ -162,7 +162,7 @@ public static class Tr
     private static bool SaatliMi(string tarih) => (tarih ?? "").Trim().Length > 10;
 
     private static DateTime Coz(string tarih) =>
-        Cevir.Tarih(tarih) ?? throw new FormatException("Geçersiz tarih: '" + tarih + "'");
+        Cevir.Tarih(tarih) ?? throw new Hata("Geçersiz tarih: '" + tarih + "'");
 }
 
 /// <summary>Field helpers of the forms.</summary>
@@ -176,11 +176,6 @@ public static class Alan
     }
 
     /// <summary>Typed "05.03.2026 14:30" (or with seconds, or ISO) → "2026-03-05 14:30:00"; null when it is not a date and time.</summary>
-    public static string? TarihSaatCoz(string metin)
-    {
-        string[] bicimler = ["d.M.yyyy H:mm", "d.M.yyyy H:mm:ss", "d/M/yyyy H:mm", "d/M/yyyy H:mm:ss", "yyyy-MM-dd H:mm", "yyyy-MM-dd H:mm:ss"];
-        var s = Regex.Replace((metin ?? "").Trim(), @"\s+", " ");
-        return DateTime.TryParseExact(s, bicimler, CultureInfo.InvariantCulture, DateTimeStyles.None, out var t)
-            ? t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : null;
-    }
+    public static string? TarihSaatCoz(string metin) =>
+        Cevir.TarihCoz(metin ?? "", out var t, out var saatli) && saatli ? t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : null;
 }

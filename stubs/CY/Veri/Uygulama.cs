@@ -1,6 +1,5 @@
 // Stand-in for the framework's application object (CY.Veri.Uygulama): the open company over SQLite.
 using System.Globalization;
-using System.Text.RegularExpressions;
 
 namespace CY.Veri;
 
@@ -18,7 +17,7 @@ public sealed partial class Uygulama : IDisposable
         CREATE TABLE IF NOT EXISTS `sistem_kayit` (`id` INTEGER PRIMARY KEY AUTOINCREMENT, `islem` TEXT, `tablo` TEXT,
             `kayit_id` INTEGER, `aciklama` TEXT, `olusturma` TEXT, `olusturan_id` INTEGER);
         CREATE TABLE IF NOT EXISTS `kullanici` (`id` INTEGER PRIMARY KEY AUTOINCREMENT, `ad_soyad` TEXT, `eposta` TEXT UNIQUE,
-            `parola` TEXT, `rol` TEXT, `olusturma` TEXT);
+            `rol` TEXT, `olusturma` TEXT);
         CREATE TABLE IF NOT EXISTS `ayar` (`anahtar` TEXT PRIMARY KEY, `deger` TEXT);
         """;
 
@@ -238,22 +237,13 @@ public sealed partial class Uygulama : IDisposable
         return n.Onek + (son + 1).ToString(new string('0', Math.Max(1, n.Hane)), CultureInfo.InvariantCulture);
     }
 
-    private static readonly Regex TrTarih = new(@"^(\d{2})\.(\d{2})\.(\d{4})(?: (\d{2}):(\d{2})(?::(\d{2}))?)?$");
-    private static readonly Regex IsoSaat = new(@"^(\d{4}-\d{2}-\d{2})[T ](\d{2}:\d{2})(:\d{2})?$");
-
-    /// <summary>Date texts typed as dd.MM.yyyy [HH:mm[:ss]] or ISO without seconds become the stored form.</summary>
-    private static object? TarihDuzelt(object? v)
+    /// <summary>Typed date texts (see <see cref="Cevir.TarihCoz"/>) and DateTime values become the stored form.</summary>
+    private static object? TarihDuzelt(object? v) => v switch
     {
-        if (v is DateTime t) return t.TimeOfDay == TimeSpan.Zero ? t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
-            : t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-        if (v is not string s) return v;
-        var m = TrTarih.Match(s.Trim());
-        if (m.Success)
-            return $"{m.Groups[3].Value}-{m.Groups[2].Value}-{m.Groups[1].Value}"
-                   + (m.Groups[4].Success ? $" {m.Groups[4].Value}:{m.Groups[5].Value}:{(m.Groups[6].Success ? m.Groups[6].Value : "00")}" : "");
-        m = IsoSaat.Match(s.Trim());
-        return m.Success ? m.Groups[1].Value + " " + m.Groups[2].Value + (m.Groups[3].Success ? m.Groups[3].Value : ":00") : v;
-    }
+        DateTime t => t.ToString(t.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+        string s => Cevir.TarihMetni(s) ?? v,
+        _ => v,
+    };
 
     #endregion
 
@@ -268,8 +258,10 @@ public sealed partial class Uygulama : IDisposable
         return Tanim.Tablo(tablo).Secenekler.TryGetValue(alan, out var s) && s.TryGetValue(d, out var ad) ? ad : d;
     }
 
+    /// <summary>A record's display name by the definitions; a user (the framework's own table) by name.</summary>
     public string GorunumAdi(string tablo, Kayit kayit) =>
-        Tanim.Tablo(tablo).Gorunum is { } ifade ? Cevir.Metin(Db.Ifade(ifade, kayit)) : Cevir.Metin(kayit["id"]);
+        Tanim.Tablo(tablo).Gorunum is { } ifade ? Cevir.Metin(Db.Ifade(ifade, kayit))
+        : tablo == "kullanici" ? kayit.Metin("ad_soyad") : Cevir.Metin(kayit["id"]);
 
     public string GorunumAdi(string tablo, long id)
     {
@@ -301,7 +293,7 @@ public sealed partial class Uygulama : IDisposable
         return decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out var d) ? d : Tr.SayiCoz(s) ?? varsayilan;
     }
 
-    public long KullaniciOlustur(string adSoyad, string eposta, string parola, string rol) => Kimlik.Olustur(adSoyad, eposta, parola, rol);
+    public long KullaniciOlustur(string adSoyad, string eposta, string parola, string rol) => Kimlik.Olustur(adSoyad, eposta, rol);
 
     public string KullaniciAdi(long kullaniciId) =>
         Db.DegerMetin("SELECT `ad_soyad` FROM `kullanici` WHERE `id` = ?", kullaniciId) ?? "";
@@ -319,10 +311,8 @@ public sealed partial class Uygulama : IDisposable
         var t = Tanim.Tablo(tablo);
         return new VarlikTanimi
         {
-            Tablo = tablo,
             Alanlar = Db.Kolonlar(tablo).ToDictionary(a => a, a => new AlanTanimi
             {
-                Ad = a,
                 Secenekler = t.Secenekler.TryGetValue(a, out var s) ? s.ToList() : [],
             }),
         };
@@ -361,13 +351,11 @@ public sealed class FirmaBilgisi
 /// <summary>A table's definition as the window and exports see it.</summary>
 public sealed class VarlikTanimi
 {
-    public required string Tablo { get; init; }
     public required IReadOnlyDictionary<string, AlanTanimi> Alanlar { get; init; }
 }
 
 public sealed class AlanTanimi
 {
-    public required string Ad { get; init; }
     /// <summary>Choice value → label, in the definitions' order; empty for a free field.</summary>
     public required IReadOnlyList<KeyValuePair<string, string>> Secenekler { get; init; }
 }

@@ -1,5 +1,4 @@
 // Stand-in for the framework's database access, on SQLite (Microsoft.Data.Sqlite).
-using System.Collections;
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -166,8 +165,6 @@ public sealed class Veritabani : IDisposable
 
     private SqliteCommand Komut(string sql, object?[] p)
     {
-        // A single IEnumerable argument (a List<object?>) is the parameter list itself.
-        if (p.Length == 1 && p[0] is IEnumerable liste and not string and not byte[]) p = liste.Cast<object?>().ToArray();
         var komut = _baglanti.CreateCommand();
         komut.Transaction = _islem;
         komut.CommandText = Numarala(sql);
