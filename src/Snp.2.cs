@@ -176,6 +176,8 @@ namespace SuNobetiPro
                         throw new Hata(app.GorunumAdi("taksit", t) + " için mahsup tutarı kalan borcu (" + Tr.ParaBicim(t.Ondalik("kalan"), "₺") + ") aşıyor.");
                 }
             }
+            if (eski is null && k.Bos("tahsil_eden") && app.Kimlik.KullaniciId is { } uid)
+                k["tahsil_eden"] = uid;
             if (k.Bool("iptal"))
             {
                 if (k.Bos("iptal_nedeni")) throw new DogrulamaHatasi("iptal_nedeni", "Tahsilat iptalinde gerekçe zorunludur.");

@@ -341,9 +341,9 @@ public static partial class Snp
 
     public static Kayit BankaOnce(Kayit k, Kayit? eski, Uygulama app)
     {
-        // A suggestion is made only when none is set; a member chosen or changed by hand is marked
-        // "elle".
-        if (k.Bos("onerilen_ortak_id"))
+        // A suggestion is made only for a new movement that names no member; a member chosen, changed
+        // or cleared by hand is marked "elle".
+        if (eski is null && k.Bos("onerilen_ortak_id"))
         {
             var (oid, yontem) = BankaEslestir(app, k.Metin("aciklama"));
             k["onerilen_ortak_id"] = oid > 0 ? oid : null;

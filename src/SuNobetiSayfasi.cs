@@ -78,6 +78,8 @@ public static class SuNobetiSayfasi
             if (oneri) b.Parametreler["oneri"] = "1";
             b.Yenile();
         }
+        kaynakSecim.Degisti += (_, _) => Al(false);
+        sezonSecim.Degisti += (_, _) => Al(false);
 
         var satir = SnpArayuz.Satir(Ui.Yazi("Kaynak", false, 13, true), kaynakSecim, sezonSecim, Ui.Yazi("Başlangıç", false, 13, true),
             basGirdi, gunGirdi, Ui.Buton("Öneri oluştur", "ana", "takvim", () => Al(true)));

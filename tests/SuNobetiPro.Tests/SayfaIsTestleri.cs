@@ -223,6 +223,21 @@ public sealed class SayfaIsTestleri(DemoFirma firma)
     }
 
     [Fact]
+    public void MakbuzuOturumdakiKullaniciTahsilEderVerilenTahsilEdenKalir()
+    {
+        var app = Kur.Yonetici(firma);
+        var o = Kur.Ortak(app);
+        // The accountant's "Tahsil et" names no collector; a receipt that names one keeps it.
+        Kur.Rol(app, "muhasip");
+        var muhasip = app.Kimlik.KullaniciBul("muhasip")!.Id;
+        var masa = Kur.Tahsilat(app, o, 10m);
+        var verilen = app.Kaydet("tahsilat", new Kayit { ["tarih"] = Tr.Bugun(), ["ortak_id"] = o, ["tutar"] = 20, ["odeme_sekli"] = "nakit",
+            ["tahsil_eden"] = firma.Yonetici.Id });
+        Kur.Yonetici(firma);
+        Assert.Equal((muhasip, firma.Yonetici.Id), (app.Bul("tahsilat", masa)!.Tam("tahsil_eden"), app.Bul("tahsilat", verilen)!.Tam("tahsil_eden")));
+    }
+
+    [Fact]
     public void BankaDosyasiIceAktarilirEslesirTahsilataDonusurMakbuzIptalindeGeriGelir()
     {
         var app = Kur.Yonetici(firma);
@@ -251,6 +266,20 @@ public sealed class SayfaIsTestleri(DemoFirma firma)
         // Cancelling the receipt puts the movement back in the waiting list and the debt back on the member.
         app.Kaydet("tahsilat", new Kayit { ["iptal"] = 1, ["iptal_nedeni"] = "Yanlış ortağa işlendi" }, makbuz);
         Assert.Equal(("bekliyor", true, 300m), (H(dk1).Metin("durum"), H(dk1).Bos("tahsilat_id"), Snp.AcikBorc(app, o)));
+    }
+
+    [Fact]
+    public void BankaEslesmesiKaldirilincaOrtakGeriGelmezEslesmedenDonusmez()
+    {
+        var app = Kur.Yonetici(firma);
+        var o = Kur.Ortak(app);
+        var h = app.Kaydet("banka_hareket", new Kayit { ["tarih"] = Tr.Bugun(), ["aciklama"] = "EFT " + app.Bul("ortak", o)!.Metin("ortak_no"),
+            ["tutar"] = 120, ["dekont_no"] = Kur.Kod("DK") });
+        Assert.Equal(o, app.Bul("banka_hareket", h)!.Tam("onerilen_ortak_id"));
+        // The desk's picker set to "Eşleşmedi": the rejected member is not matched again, and the movement waits for one.
+        app.Kaydet("banka_hareket", new Kayit { ["onerilen_ortak_id"] = null }, h);
+        Assert.True(app.Bul("banka_hareket", h)!.Bos("onerilen_ortak_id"));
+        Assert.Equal("Önce hareketi bir ortakla eşleştirin.", Assert.Throws<Hata>(() => Snp.BankaTahsilataDonustur(app, h)).Message);
     }
 
     [Fact]
