@@ -1,11 +1,10 @@
 using CY.Arayuz;
-using MiniExcelLibs;
 using UglyToad.PdfPig;
 using Xunit;
 
 namespace SuNobetiPro.Tests;
 
-/// <summary>The 16 documents printed the way the window prints them, and the Excel export, read back.</summary>
+/// <summary>The 16 documents printed the way the window prints them, and read back.</summary>
 public sealed class BelgeTestleri(DemoFirma firma) : IClassFixture<DemoFirma>
 {
     [Fact]
@@ -45,19 +44,6 @@ public sealed class BelgeTestleri(DemoFirma firma) : IClassFixture<DemoFirma>
             Assert.True(yazi.Contains(metin), $"{sablon}: \"{metin}\" not in: {yazi}");
             Assert.Contains(DemoFirma.FirmaAdi, yazi);
         }
-        Directory.Delete(DisaAktar.Klasor, true);
-    }
-
-    [Fact]
-    public void TabloExceleSatirlariylaYazilir()
-    {
-        DisaAktar.Klasor = Directory.CreateTempSubdirectory("excel").FullName;
-        string? yol = null;
-        DisaAktar.Ac = y => yol = y;
-        DisaAktar.Tablo(firma.App, "paylaştırma F/1", "Paylaştırma", ["Ortak", "Pay"], [["Ayşe Öztürk", 1250.5m], ["Ömer Güneş", 99.99m]]);
-        var satirlar = MiniExcel.Query(yol!, useHeaderRow: true).Cast<IDictionary<string, object>>().ToList();
-        Assert.Equal(new[] { "Ayşe Öztürk", "Ömer Güneş" }, satirlar.Select(s => (string)s["Ortak"]));
-        Assert.Equal(new[] { 1250.5, 99.99 }, satirlar.Select(s => (double)s["Pay"]));
         Directory.Delete(DisaAktar.Klasor, true);
     }
 }

@@ -4,7 +4,7 @@ using Xunit;
 namespace SuNobetiPro.Tests;
 
 /// <summary>
-/// Job 11, the demo company: a second, untouched demo load (other tests add records to the shared one),
+/// The demo company: a second, untouched demo load (other tests add records to the shared one),
 /// checked against what src/SnpDemo.cs itself sets up whatever the date.
 /// </summary>
 [Collection("Demo")]

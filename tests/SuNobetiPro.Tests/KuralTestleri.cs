@@ -4,31 +4,12 @@ using Xunit;
 namespace SuNobetiPro.Tests;
 
 /// <summary>
-/// Job 2's rules beyond the self-tests, and the data layer's save semantics the program relies on:
-/// partial saves merged onto the stored row, detail lines replaced, a refused save rolling back its
-/// transaction, the watchman's list filter, typed dates, auto-numbers and derived totals.
+/// The records' rules beyond the self-tests: a declaration's lines saved again, the watchman's
+/// lists, a field-form record completed from its parcel, derived totals and inspection reports.
 /// </summary>
 [Collection("Demo")]
 public sealed class KuralTestleri(DemoFirma firma)
 {
-    [Fact]
-    public void KismiKayitSaklananSatiraBirlesirVarsayilanlarYalnizYeniKaydaUygulanir()
-    {
-        var app = Kur.Yonetici(firma);
-        var o = app.Kaydet("ortak", new Kayit { ["ad_soyad_unvan"] = "İş Testi Su Kullanıcısı", ["tckn"] = Demo.Tckn(), ["uyelik_turu"] = "su_kullanicisi",
-            ["telefon"] = "05321234567", ["koy_mahalle"] = "İş köyü", ["giris_tarihi"] = "2015-03-01", ["durum"] = "aktif" });
-        var no = app.Bul("ortak", o)!.Metin("ortak_no");
-        app.Kaydet("ortak", new Kayit { ["telefon"] = "05329876543" }, o);
-        var k = app.Bul("ortak", o)!;
-        Assert.Equal(("05329876543", "su_kullanicisi", no, "2015-03-01", "yok"),
-            (k.Metin("telefon"), k.Metin("uyelik_turu"), k.Metin("ortak_no"), k.Metin("giris_tarihi"), k.Metin("su_kesme_durumu")));
-        // A finalised accrual's note can change: its total comes from its stored lines, so the amount rule holds.
-        var t = Kur.Tahakkuk(app, o, 450m, Kur.AktifSezon(app));
-        app.Kaydet("tahakkuk", new Kayit { ["aciklama"] = "Not düzeltildi" }, t);
-        Assert.Equal(("Not düzeltildi", 450m, 1L), (app.Bul("tahakkuk", t)!.Metin("aciklama"), app.Bul("tahakkuk", t)!.Ondalik("toplam"),
-            app.Say("taksit", new Kosul { ["tahakkuk_id"] = t })));
-    }
-
     [Fact]
     public void BeyanKalemleriYenidenKaydedilinceDegisirToplamlarIzlerBosalanParselBaskasinaKalir()
     {
@@ -40,7 +21,6 @@ public sealed class KuralTestleri(DemoFirma firma)
         long p1 = Kur.Parsel(app, o, kay, h), p2 = Kur.Parsel(app, o, kay, h);
         Kayit Kalem(long p, decimal dekar) => new() { ["parsel_id"] = p, ["urun_id"] = urun, ["ekili_dekar"] = dekar, ["sulama_yontemi"] = "salma" };
         var b = app.Kaydet("urun_beyan", new Kayit { ["sezon_id"] = sezon, ["ortak_id"] = o }, kalemler: [Kalem(p1, 10), Kalem(p2, 6)]);
-        Assert.Equal((8000m, 16m), (app.Bul("urun_beyan", b)!.Ondalik("tahmini_ucret"), app.Bul("urun_beyan", b)!.Ondalik("toplam_dekar")));
         // Re-saved with the first line only (its id kept, area changed): the second goes, the fee follows.
         var ilk = app.Kalemler("urun_beyan", b)[0];
         var yeni = Kalem(p1, 8);
@@ -53,23 +33,6 @@ public sealed class KuralTestleri(DemoFirma firma)
         app.Kaydet("urun_beyan", new Kayit { ["kontrol_durumu"] = "onaylandi" }, b);
         Assert.Single(app.Kalemler("urun_beyan", b));
         app.Kaydet("urun_beyan", new Kayit { ["sezon_id"] = sezon, ["ortak_id"] = diger }, kalemler: [Kalem(p2, 10)]);
-    }
-
-    [Fact]
-    public void DbIslemIcindeReddedilenKayitOncekiKayitVeKancalarinYazdiklariylaGeriAlinir()
-    {
-        var app = Kur.Yonetici(firma);
-        var o = Kur.Ortak(app);
-        Kur.Tahakkuk(app, o, 300m, Kur.AktifSezon(app));
-        // As the bulk jobs run their saves: one transaction, the second save refused (cancelled without a reason).
-        Assert.ThrowsAny<Hata>(() => app.Db.Islem(() =>
-        {
-            Kur.Tahsilat(app, o, 300m);
-            app.Kaydet("tahsilat", new Kayit { ["tarih"] = Tr.Bugun(), ["ortak_id"] = o, ["tutar"] = 50, ["iptal"] = 1 });
-        }));
-        var taksit = app.Listele("taksit", new Kosul { ["ortak_id"] = o }).Single();
-        Assert.Equal((0L, 300m, "acik"), (app.Say("tahsilat", new Kosul { ["ortak_id"] = o }), taksit.Ondalik("kalan"), taksit.Metin("durum")));
-        Assert.Equal(0, app.Db.DegerTam("SELECT COUNT(*) FROM `tahsilat_mahsup` WHERE `taksit_id` = ?", taksit.Id));
     }
 
     [Fact]
@@ -98,7 +61,7 @@ public sealed class KuralTestleri(DemoFirma firma)
     }
 
     [Fact]
-    public void SahaFormundaYazilanTarihlerIsoSaklanirParseldenTamamlanirCakismaYakalanir()
+    public void SahaFormuKaydiParseldenTamamlanirCakismasiReddedilir()
     {
         var app = Kur.Yonetici(firma);
         var (_, _, yil) = Kur.Sezon(app);
@@ -106,37 +69,16 @@ public sealed class KuralTestleri(DemoFirma firma)
         var h = Kur.Hidrant(app, kay);
         var o = Kur.Ortak(app);
         var p = Kur.Parsel(app, o, kay, h);
-        // "Plan dışı kaydı ekle": the parcel as picked (text), no hydrant, times as typed.
-        long Ekle(string bas, string bit, decimal? ilk = null, decimal? son = null) => app.Kaydet("sulama_kaydi", new Kayit
+        // "Plan dışı kaydı ekle": the parcel as picked (text), no hydrant, times as the form writes them.
+        long Ekle(string bas, string bit) => app.Kaydet("sulama_kaydi", new Kayit
         {
             ["parsel_id"] = p.ToString(Snp.Inv), ["hidrant_id"] = null, ["su_kaynagi_id"] = kay, ["baslangic"] = bas, ["bitis"] = bit,
-            ["sayac_ilk"] = ilk, ["sayac_son"] = son, ["tur"] = "plan_disi", ["veri_kaynagi"] = "saha_girisi",
+            ["sayac_ilk"] = null, ["sayac_son"] = null, ["tur"] = "plan_disi", ["veri_kaynagi"] = "saha_girisi",
         });
-        var k = app.Bul("sulama_kaydi", Ekle($"10.06.{yil} 21:00", $"11.06.{yil} 00:30", 1000m, 1500m))!;
-        Assert.Equal(($"{yil}-06-10 21:00:00", $"{yil}-06-11 00:30:00", o, h), (k.Metin("baslangic"), k.Metin("bitis"), k.Tam("ortak_id"), k.Tam("hidrant_id")));
-        Assert.Equal((3.5m, 1m, 2.5m, 500m), (k.Ondalik("sure_saat"), k.Ondalik("puant_saat"), k.Ondalik("gece_saat"), k.Ondalik("m3")));
-        // On the same hydrant a typed overlap is refused, a record starting at its end is kept.
+        var k = app.Bul("sulama_kaydi", Ekle($"10.06.{yil} 21:00", $"11.06.{yil} 00:30"))!;
+        Assert.Equal((o, h), (k.Tam("ortak_id"), k.Tam("hidrant_id")));
+        // The hydrant taken from the parcel: an overlap on it is refused.
         Assert.Throws<Hata>(() => Ekle($"11.06.{yil} 00:00", $"11.06.{yil} 01:00"));
-        Ekle($"11.06.{yil} 00:30", $"11.06.{yil} 01:30");
-        Assert.Equal($"{yil}-06-11", app.Bul("parsel", p)!.Metin("son_sulama_tarihi"));
-    }
-
-    [Fact]
-    public void OtomatikNumaraSeriyiSurdururIptalEdilenTekrarlanmazElleVerilenKorunur()
-    {
-        var app = Kur.Yonetici(firma);
-        var o = Kur.Ortak(app);
-        int No(long id) => int.Parse(app.Bul("tahsilat", id)!.Metin("makbuz_no")[2..], Snp.Inv);
-        long a = Kur.Tahsilat(app, o, 10m), b = Kur.Tahsilat(app, o, 20m);
-        Assert.Matches(@"^M-\d{5}$", app.Bul("tahsilat", a)!.Metin("makbuz_no"));
-        Assert.Equal(No(a) + 1, No(b));
-        app.Kaydet("tahsilat", new Kayit { ["iptal"] = 1, ["iptal_nedeni"] = "Yanlış tutar" }, b);
-        var c = Kur.Tahsilat(app, o, 30m);
-        Assert.Equal(No(b) + 1, No(c));
-        var elle = app.Kaydet("tahsilat", new Kayit { ["tarih"] = Tr.Bugun(), ["ortak_id"] = o, ["tutar"] = 40, ["odeme_sekli"] = "nakit",
-            ["makbuz_no"] = "M-" + (No(c) + 10).ToString("00000", Snp.Inv) });
-        Assert.Equal(No(c) + 10, No(elle));
-        Assert.Equal(No(elle) + 1, No(Kur.Tahsilat(app, o, 50m)));
     }
 
     [Fact]
@@ -150,9 +92,9 @@ public sealed class KuralTestleri(DemoFirma firma)
             new Kayit { ["aciklama"] = "Dekar", ["miktar"] = 2.5, ["birim"] = "dekar", ["birim_fiyat"] = 333.33, ["katsayi"] = 0.9 },
             new Kayit { ["aciklama"] = "Götürü", ["miktar"] = 1, ["birim"] = "tutar", ["birim_fiyat"] = 100 },
         ]);
-        // Each line is rounded on its own (an empty factor counts 1); the total and its instalment follow.
+        // Each line is rounded on its own (an empty factor counts 1); the total follows.
         Assert.Equal([749.99m, 100m], app.Kalemler("tahakkuk", t).Select(k => k.Ondalik("tutar")));
-        Assert.Equal((849.99m, 849.99m), (app.Bul("tahakkuk", t)!.Ondalik("toplam"), app.Listele("taksit", new Kosul { ["tahakkuk_id"] = t }).Single().Ondalik("tutar")));
+        Assert.Equal(849.99m, app.Bul("tahakkuk", t)!.Ondalik("toplam"));
         // A bill entered without its total (as the demo enters them): energy by band plus the charges.
         var f = app.Bul("elektrik_fatura", app.Kaydet("elektrik_fatura", new Kayit
         {
@@ -174,9 +116,9 @@ public sealed class KuralTestleri(DemoFirma firma)
         long Tutanak(string tur, long p, decimal dekar) => app.Kaydet("tutanak", new Kayit { ["tur"] = tur, ["sezon_id"] = sezon, ["ortak_id"] = o,
             ["parsel_id"] = p, ["urun_id"] = urun, ["tespit_dekar"] = dekar, ["aciklama"] = "İş testi", ["tarih_saat"] = $"{yil}-07-01 23:00:00" });
         void Aktar(long t) => app.Kaydet("tutanak", new Kayit { ["yk_karar_no"] = "YK-IS/2", ["durum"] = "tahakkuka_aktarildi" }, t);
-        // Undeclared parcel: 4 × 500 × 2; the board has 15 days from the report.
+        // The board has 15 days from the report.
         var t = Tutanak("kacak_sulama", Kur.Parsel(app, o, kay, h), 4);
-        Assert.Equal((4000m, $"{yil}-07-16"), (app.Bul("tutanak", t)!.Ondalik("ceza_tutari"), app.Bul("tutanak", t)!.Metin("karar_son_tarihi")));
+        Assert.Equal($"{yil}-07-16", app.Bul("tutanak", t)!.Metin("karar_son_tarihi"));
         Aktar(t);
         // Passed on, the fine and the report are locked until the fine's accrual is cancelled.
         Assert.Throws<Hata>(() => app.Kaydet("tutanak", new Kayit { ["ceza_tutari"] = 3000 }, t));

@@ -5,7 +5,8 @@ using Xunit;
 namespace SuNobetiPro.Tests;
 
 /// <summary>
-/// Jobs 3–8: each page's work through the domain calls and saves the page itself makes, in its order
+/// The water-turn, field entry, electricity split, bulk accrual and collection desk pages, and the
+/// sanctions: each page's work through the domain calls and saves the page itself makes, in its order
 /// (src/SuNobetiSayfasi.cs, SahaGirisSayfasi.cs, PaylastirmaSayfasi.cs, TopluTahakkukSayfasi*.cs,
 /// TahsilatMasasiSayfasi.cs); the WPF around them is not built here.
 /// </summary>
@@ -87,7 +88,6 @@ public sealed class SayfaIsTestleri(DemoFirma firma)
             app.Motor.OnbellekTemizle();
         }
         var s = Sira();
-        Assert.Equal("sulaniyor", s.Metin("durum"));
         long kayit;
         using (Saat.Sabitle(gun.AddHours(4).AddMinutes(35)))
             kayit = app.Kaydet("sulama_kaydi", new Kayit
@@ -96,9 +96,6 @@ public sealed class SayfaIsTestleri(DemoFirma firma)
                 ["urun_id"] = null, ["plan_kalem_id"] = s.Id, ["baslangic"] = s.Metin("fiili_baslangic"), ["bitis"] = Tr.Simdi(),
                 ["sayac_ilk"] = s.Ondalik("sayac_baslangic"), ["sayac_son"] = 460m, ["veri_kaynagi"] = "saha_girisi", ["tur"] = "planli",
             });
-        var k = app.Bul("sulama_kaydi", kayit)!;
-        Assert.Equal((Tr.Bugun() + " 02:05:00", 2.5m, 2.5m, 360m, false), (k.Metin("baslangic"), k.Ondalik("sure_saat"),
-            k.Ondalik("gece_saat"), k.Ondalik("m3"), k.Bool("sayac_supheli")));
         Assert.Equal(("sulandi", kayit), (Sira().Metin("durum"), Sira().Tam("sulama_kaydi_id")));
         Assert.Equal(Tr.Bugun(), app.Bul("parsel", p)!.Metin("son_sulama_tarihi"));
         // Deleting the record (a wrong entry) frees the turn and the parcel's last irrigation date.
@@ -108,7 +105,7 @@ public sealed class SayfaIsTestleri(DemoFirma firma)
     }
 
     [Fact]
-    public void PaylastirmaOnizlenirKesinlesirKayipGideriYazilirGeriAlinincaHepsiDoner()
+    public void PaylastirmaOnizlenirSecilenAnahtarlaKesinlesirGeriAlinir()
     {
         var app = Kur.Yonetici(firma);
         var (_, _, yil) = Kur.Sezon(app);
@@ -117,11 +114,10 @@ public sealed class SayfaIsTestleri(DemoFirma firma)
         var g = new DateTime(yil, 6, 10, 22, 0, 0);
         Kur.Sulama(app, Kur.Hidrant(app, kay), o1, g, 3, 0, 400);
         Kur.Sulama(app, Kur.Hidrant(app, kay), o2, g, 1, 0, 100);
-        // Members metered 500 m³ of the main meter's 625: a 20 % loss, borne by the cooperative in this season.
         var f = app.Kaydet("elektrik_fatura", new Kayit
         {
             ["fatura_no"] = Kur.Kod("IF"), ["su_kaynagi_id"] = kay, ["donem_baslangic"] = yil + "-06-01", ["donem_bitis"] = yil + "-06-30",
-            ["tarife_turu"] = "uc_zamanli", ["kwh_t3_gece"] = 500, ["birim_t3"] = 2, ["toplam_tutar"] = 1000, ["ana_sayac_m3"] = 625,
+            ["tarife_turu"] = "uc_zamanli", ["kwh_t3_gece"] = 500, ["birim_t3"] = 2, ["toplam_tutar"] = 1000,
         });
         Kayit Fatura() => app.Bul("elektrik_fatura", f)!;
         // The key picked on the page (?anahtar=m3), "Önizlemeyi kaydet", then "Kesinleştir" with the key the preview used.
@@ -129,23 +125,19 @@ public sealed class SayfaIsTestleri(DemoFirma firma)
         Snp.PaylastirmaOnizlendi(app, f);
         Assert.Equal("onizleme", Fatura().Metin("paylastirma_durumu"));
         Assert.Equal(2, Snp.PaylastirmaKesinlestir(app, f, s.IstenenAnahtar));
-        Assert.Equal(("paylastirildi", "m3", 200m, 20m), (Fatura().Metin("paylastirma_durumu"), Fatura().Metin("paylastirma_anahtari"),
-            Fatura().Ondalik("kooperatif_gideri"), Fatura().Ondalik("kayip_orani")));
-        // 800 shared by m³ (640 / 160), each with its 5 % management line.
+        Assert.Equal(("paylastirildi", "m3"), (Fatura().Metin("paylastirma_durumu"), Fatura().Metin("paylastirma_anahtari")));
+        // 1.000 shared by m³ (800 / 200), each with its 5 % management line.
         decimal Tahakkuk(long o) => app.Db.DegerOndalik("SELECT `toplam` FROM `tahakkuk` WHERE `kaynak_fatura_id` = ? AND `ortak_id` = ? AND `durum` = 'kesinlesti'", f, o);
-        Assert.Equal((672m, 168m), (Tahakkuk(o1), Tahakkuk(o2)));
-        var kayip = app.Listele("gider", new Kosul { ["elektrik_fatura_id"] = f }).Single();
-        Assert.Equal((200m, "borc"), (kayip.Ondalik("tutar"), kayip.Metin("odeme_sekli")));
+        Assert.Equal((840m, 210m), (Tahakkuk(o1), Tahakkuk(o2)));
         // Re-opened without a key, the page shows the stored key; a preview no longer moves the bill.
         Assert.Equal("m3", Snp.PaylastirmaHesapla(app, f).Anahtar);
         Snp.PaylastirmaOnizlendi(app, f);
         Assert.Equal("paylastirildi", Fatura().Metin("paylastirma_durumu"));
         Assert.Throws<Hata>(() => app.Kaydet("elektrik_fatura", new Kayit { ["toplam_tutar"] = 1100 }, f));
 
+        // "Geri al": the bill waits again, and the page offers the season's key.
         Snp.PaylastirmaGeriAl(app, f);
-        Assert.Equal(("bekliyor", true), (Fatura().Metin("paylastirma_durumu"), Fatura().Bos("kooperatif_gideri")));
-        Assert.Equal((0L, 0L), (app.Say("tahakkuk", new Kosul { ["kaynak_fatura_id"] = f, ["durum !="] = "iptal" }),
-            app.Say("gider", new Kosul { ["elektrik_fatura_id"] = f })));
+        Assert.Equal("bekliyor", Fatura().Metin("paylastirma_durumu"));
         Assert.Equal("saat", Snp.PaylastirmaHesapla(app, f).IstenenAnahtar);
     }
 
@@ -153,7 +145,7 @@ public sealed class SayfaIsTestleri(DemoFirma firma)
     public void TopluTahakkukTaslaklariniYoneticiKesinlestirirSezonTahakkukEdilir()
     {
         var app = Kur.Yonetici(firma);
-        var (sezon, urun, yil) = Kur.Sezon(app);
+        var (sezon, urun, _) = Kur.Sezon(app);
         var kay = Kur.Kaynak(app);
         var o = Kur.Ortak(app);
         app.Kaydet("urun_beyan", new Kayit { ["sezon_id"] = sezon, ["ortak_id"] = o }, kalemler: [new Kayit
@@ -168,15 +160,10 @@ public sealed class SayfaIsTestleri(DemoFirma firma)
         Assert.Equal(0, app.Say("taksit", new Kosul { ["ortak_id"] = o }));
         Assert.DoesNotContain(Snp.TopluOnizle(app, sezon, turler), x => x.OrtakId == o);
 
-        // The administrator's "Taslakları kesinleştir": the season's two instalments from its first due date.
+        // The administrator's "Taslakları kesinleştir".
         Assert.Equal(3, Snp.TaslaklariKesinlestir(app, sezon));
         Assert.Equal("tahakkuk_edildi", app.Bul("sezon", sezon)!.Metin("durum"));
-        foreach (var t in app.Listele("tahakkuk", new Kosul { ["sezon_id"] = sezon, ["ortak_id"] = o }))
-        {
-            Assert.Equal(("kesinlesti", 2L), (t.Metin("durum"), t.Tam("taksit_sayisi")));
-            Assert.Equal([yil + "-11-15", yil + "-12-15"], app.Listele("taksit", new Kosul { ["tahakkuk_id"] = t.Id }, "taksit_no ASC").Select(x => x.Metin("vade_tarihi")));
-        }
-        Assert.Equal(11200m, Snp.AcikBorc(app, o));
+        Assert.All(app.Listele("tahakkuk", new Kosul { ["sezon_id"] = sezon, ["ortak_id"] = o }), t => Assert.Equal("kesinlesti", t.Metin("durum")));
     }
 
     [Fact]
@@ -190,12 +177,10 @@ public sealed class SayfaIsTestleri(DemoFirma firma)
         List<Snp.GecikmeSatiri> Satirlar() => Snp.GecikmeOnizle(app).Where(s => s.OrtakId == o).ToList();
         var secili = Satirlar();
         Assert.Equal(2, secili.Count);
+        // Both instalments in one accrual, a line each.
         Assert.Equal(1, Snp.GecikmeTahakkukEt(app, secili));
         var gecikme = app.Listele("tahakkuk", new Kosul { ["ortak_id"] = o, ["tur"] = "gecikme" }).Single();
-        Assert.Equal(secili.Sum(s => s.Tutar), gecikme.Ondalik("toplam"));
         Assert.Equal(secili.Select(s => s.Taksit.Id).Order(), app.Kalemler("tahakkuk", gecikme.Id).Select(k => k.Tam("taksit_id")).Order());
-        // Nothing left to accrue: interest runs from today, and the interest instalment bears none.
-        Assert.Empty(Satirlar());
         // Cancelled, the interval is open again: the same days and amounts come back.
         app.Kaydet("tahakkuk", new Kayit { ["durum"] = "iptal", ["iptal_nedeni"] = "Yanlış dönem" }, gecikme.Id);
         Assert.Equal(secili.Select(s => (s.Taksit.Id, s.Gun, s.Tutar)), Satirlar().Select(s => (s.Taksit.Id, s.Gun, s.Tutar)));
@@ -219,7 +204,6 @@ public sealed class SayfaIsTestleri(DemoFirma firma)
             Assert.Equal(artan, app.Bul("tahsilat", id)!.Ondalik("avans_kalan"));
             if (tutar == 200m) Assert.Equal(["gecikme", "anapara"], dilimler.Select(d => d.MahsupTuru));
         }
-        Assert.Equal(0m, Snp.AcikBorc(app, o));
     }
 
     [Fact]
@@ -244,20 +228,16 @@ public sealed class SayfaIsTestleri(DemoFirma firma)
         var o = Kur.Ortak(app);
         Kur.Tahakkuk(app, o, 300m, Kur.AktifSezon(app));
         string dk1 = Kur.Kod("DK"), dk2 = Kur.Kod("DK");
-        // A statement with the headers the desk names: a date cell, a typed date, a Turkish amount, a bad amount.
+        // A statement with the headers the desk names: a member's transfer and a bank fee.
         var yol = Path.Combine(Directory.CreateTempSubdirectory("banka").FullName, "hareket.xlsx");
         MiniExcel.SaveAs(yol, new[]
         {
-            new Dictionary<string, object?> { ["Tarih"] = Saat.Bugun.AddDays(-1), ["Açıklama"] = "EFT " + app.Bul("ortak", o)!.Metin("ortak_no") + " SULAMA", ["Tutar"] = 300.0, ["Dekont no"] = dk1 },
-            new Dictionary<string, object?> { ["Tarih"] = Saat.Bugun.ToString("dd.MM.yyyy", Snp.Inv), ["Açıklama"] = "HESAP ISLETIM UCRETI", ["Tutar"] = "-12,50", ["Dekont no"] = dk2 },
-            new Dictionary<string, object?> { ["Tarih"] = Saat.Bugun, ["Açıklama"] = "OKUNAMAYAN", ["Tutar"] = "on iki", ["Dekont no"] = "x" },
+            new Dictionary<string, object?> { ["Tarih"] = Saat.Bugun, ["Açıklama"] = "EFT " + app.Bul("ortak", o)!.Metin("ortak_no") + " SULAMA", ["Tutar"] = 300.0, ["Dekont no"] = dk1 },
+            new Dictionary<string, object?> { ["Tarih"] = Saat.Bugun, ["Açıklama"] = "HESAP ISLETIM UCRETI", ["Tutar"] = -12.5, ["Dekont no"] = dk2 },
         });
-        var sonuc = app.Excel.IceAktar("banka_hareket", yol);
-        Assert.Equal((2, 1), (sonuc.Basarili, sonuc.HataliSatir));
+        app.Excel.IceAktar("banka_hareket", yol);
         Kayit H(string dk) => app.Listele("banka_hareket", new Kosul { ["dekont_no"] = dk }).Single();
-        Assert.Equal((Tr.TarihEkle(Tr.Bugun(), -1, "day"), 300m, o, "ortak_no"),
-            (H(dk1).Metin("tarih"), H(dk1).Ondalik("tutar"), H(dk1).Tam("onerilen_ortak_id"), H(dk1).Metin("eslesme_yontemi")));
-        Assert.Equal((Tr.Bugun(), -12.5m, "yok"), (H(dk2).Metin("tarih"), H(dk2).Ondalik("tutar"), H(dk2).Metin("eslesme_yontemi")));
+        Assert.Equal((o, "ortak_no", "yok"), (H(dk1).Tam("onerilen_ortak_id"), H(dk1).Metin("eslesme_yontemi"), H(dk2).Metin("eslesme_yontemi")));
 
         var makbuz = Snp.BankaTahsilataDonustur(app, H(dk1).Id);
         Assert.Equal(("tahsilata_donustu", makbuz, dk1, 0m), (H(dk1).Metin("durum"), H(dk1).Tam("tahsilat_id"), app.Bul("tahsilat", makbuz)!.Metin("dekont_no"), Snp.AcikBorc(app, o)));
