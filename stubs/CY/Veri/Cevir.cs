@@ -67,6 +67,9 @@ public static class Cevir
     internal static string? TarihMetni(string metin) =>
         TarihCoz(metin, out var t, out var saatli) ? t.ToString(saatli ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-dd", Inv) : null;
 
+    /// <summary>A date value as stored: <c>yyyy-MM-dd</c> at midnight, else <c>yyyy-MM-dd HH:mm:ss</c>.</summary>
+    internal static string TarihMetni(DateTime t) => t.ToString(t.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", Inv);
+
     /// <summary>True only for null or blank text; zero is a value.</summary>
     public static bool NullVeyaBos(object? v) => v is null or DBNull || (v is string s && s.Trim().Length == 0);
 

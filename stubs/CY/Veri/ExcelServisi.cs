@@ -130,7 +130,7 @@ public sealed class ExcelServisi
         switch (v)
         {
             case DateTime t:
-                return t.ToString(t.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", Inv);
+                return Cevir.TarihMetni(t);
             case double or float:
                 var sayi = Convert.ToDecimal(v, Inv);
                 return sayisal ? sayi : sayi.ToString(Inv);

@@ -240,7 +240,7 @@ public sealed partial class Uygulama : IDisposable
     /// <summary>Typed date texts (see <see cref="Cevir.TarihCoz"/>) and DateTime values become the stored form.</summary>
     private static object? TarihDuzelt(object? v) => v switch
     {
-        DateTime t => t.ToString(t.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+        DateTime t => Cevir.TarihMetni(t),
         string s => Cevir.TarihMetni(s) ?? v,
         _ => v,
     };

@@ -206,8 +206,7 @@ public sealed class Veritabani : IDisposable
         null => DBNull.Value,
         decimal d => (double)d,
         bool b => b ? 1L : 0L,
-        DateTime t => t.TimeOfDay == TimeSpan.Zero ? t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
-            : t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+        DateTime t => Cevir.TarihMetni(t),
         Enum e => e.ToString(),
         _ => v,
     };
