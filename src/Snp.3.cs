@@ -88,9 +88,11 @@ public static partial class Snp
                 "WHERE b.`sezon_id` = ? AND p.`su_kaynagi_id` = ? GROUP BY b.`ortak_id`",
                 [sezon.Id, fatura.Tam("su_kaynagi_id")]);
             // For other keys, factors are attached only to members who already have records. The
-            // acreage key also brings in declared members who have no irrigation records.
+            // acreage key, and the kWh key that falls back to it below when no kWh was measured,
+            // also bring in declared members who have no irrigation records.
+            var dekaraDuser = s.Anahtar == "kwh" && paylar.Values.Sum(p => p.Kwh) <= 0;
             foreach (var k in satirlar)
-                if (s.Anahtar == "dekar_katsayi" || paylar.ContainsKey(k.Tam("ortak_id")))
+                if (s.Anahtar == "dekar_katsayi" || dekaraDuser || paylar.ContainsKey(k.Tam("ortak_id")))
                     Pay(k.Tam("ortak_id")).DekarKatsayi = Yuvarla(k.Ondalik("dk"), 2);
         }
 

@@ -133,12 +133,12 @@ public static partial class Snp
         // Aynı anda açık hidrantların toplam debisi, kaynak debisini aşarsa uyarı
         if (hidrant != null && kaynak.Ondalik("debi_lt_sn") > 0)
         {
-            // Sums the flow of other hydrants on the same source whose records overlap this one.
-            // The current hydrant's own rows are left out, and its flow is added once below. This
-            // only warns and still saves.
+            // Sums the flow of other hydrants on the same source whose records overlap this one,
+            // each hydrant once. The current hydrant's own rows are left out, and its flow is added
+            // once below. This only warns and still saves.
             decimal acikToplam = app.Db.DegerOndalik(
-                "SELECT COALESCE(SUM(h.`debi_lt_sn`),0) FROM `sulama_kaydi` s JOIN `hidrant` h ON h.`id` = s.`hidrant_id` " +
-                "WHERE s.`su_kaynagi_id` = ? AND s.`id` <> ? AND s.`hidrant_id` <> ? AND s.`baslangic` < ? AND s.`bitis` > ?",
+                "SELECT COALESCE(SUM(h.`debi_lt_sn`),0) FROM `hidrant` h WHERE h.`id` IN (SELECT s.`hidrant_id` FROM `sulama_kaydi` s " +
+                "WHERE s.`su_kaynagi_id` = ? AND s.`id` <> ? AND s.`hidrant_id` <> ? AND s.`baslangic` < ? AND s.`bitis` > ?)",
                 k.Tam("su_kaynagi_id"), id, hidrant.Id, TarihSaatMetni(bit), TarihSaatMetni(bas));
             if (acikToplam + hidrant.Ondalik("debi_lt_sn") > kaynak.Ondalik("debi_lt_sn"))
                 app.Bildir("uyari", "Aynı anda açık hidrantların toplam debisi (" + Tr.SayiKisa(acikToplam + hidrant.Ondalik("debi_lt_sn"), 1) + " lt/sn) kaynak debisini (" + Tr.SayiKisa(kaynak.Ondalik("debi_lt_sn"), 1) + " lt/sn) aşıyor.");
@@ -279,7 +279,7 @@ public static partial class Snp
         decimal sezonOrt = 0;
         if (sezon != null && OncekiSezon(app, sezon) is { } onceki)
         {
-            var degerler = app.Listele("elektrik_fatura", new Kosul { ["su_kaynagi_id"] = kaynak.Id, ["donem_bitis >="] = onceki.Metin("baslangic"), ["donem_bitis <="] = onceki.Metin("bitis") })
+            var degerler = app.Listele("elektrik_fatura", new Kosul { ["su_kaynagi_id"] = kaynak.Id, ["paylastirma_durumu !="] = "iptal", ["donem_bitis >="] = onceki.Metin("baslangic"), ["donem_bitis <="] = onceki.Metin("bitis") })
                 .Select(fat => FaturaKwhM3(app, fat)).Where(x => x > 0).ToList();
             if (degerler.Count > 0) sezonOrt = Yuvarla(degerler.Average(), 4);
         }

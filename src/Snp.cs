@@ -186,9 +186,8 @@ public static partial class Snp
             throw new Hata("Tarife dilim saatleri gündüz < puant < gece sırasında olmalı (ör. 06:00, 17:00, 22:00).");
         if (!Cevir.NullVeyaBos(k["beyan_son_tarihi"]) && string.CompareOrdinal(k.Metin("beyan_son_tarihi"), k.Metin("bitis")) > 0)
             throw new DogrulamaHatasi("beyan_son_tarihi", "Beyan son tarihi sezon bitişinden sonra olamaz.");
-        // Only a change that keeps a closed season closed needs an administrator; reopening it
-        // does not hit this rule.
-        if (eski is not null && eski.Metin("durum") == "kapandi" && k.Metin("durum") == "kapandi" && !Yonetici(app))
+        // Any change to a closed season, reopening it included, needs an administrator.
+        if (eski is not null && eski.Metin("durum") == "kapandi" && !Yonetici(app))
             throw new Hata("Kapanmış sezonu yalnızca yönetici değiştirebilir.");
         return k;
     }

@@ -261,6 +261,7 @@ namespace SuNobetiPro
         /// <summary>Elektrik faturaları ve paylaştırma dökümü.</summary>
         public static object ElektrikDokumu(Uygulama app, SayfaBaglami b)
         {
+            if (!Snp.ParaGorur(app)) return Yetkisiz();
             var govde = Dikey(16);
             var faturalar = app.Listele("elektrik_fatura", new Kosul { ["paylastirma_durumu !="] = "iptal" }, "donem_bitis DESC", 40);
             if (faturalar.Count == 0)

@@ -91,7 +91,7 @@ public static partial class Snp
             // The stored status is read before the recalculation so the count includes only
             // members whose status actually changed.
             var mevcut = app.Db.DegerMetin("SELECT `su_kesme_durumu` FROM `ortak` WHERE `id` = ?", id);
-            if (YaptirimGuncelle(app, id, sezon) != mevcut) n++;
+            if (YaptirimGuncelle(app, id, sezon) != (string.IsNullOrEmpty(mevcut) ? "yok" : mevcut)) n++;
         }
         return n;
     }

@@ -45,7 +45,7 @@ public static class TahsilatMasasiSayfasi
         var q = (b.Al("q") ?? "").Trim();
         var arama = Ui.Metin(null, q, "Ad, ortak no, TCKN ya da telefon");
         arama.Width = 320;
-        void Ara() { b.Parametreler.Clear(); ArayuzUzantilari.Parametre(b, "q", arama.Deger).Yenile(); }
+        void Ara() { b.Parametreler.Clear(); ArayuzUzantilari.Parametre(b, "ortak", "0").Parametre("q", arama.Deger).Yenile(); }
         arama.Kutu.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) Ara(); };
         govde.Children.Add(Ui.Kart(SnpArayuz.Satir(arama, Ui.Buton("Ara", "ikincil", "ara", Ara))));
 
@@ -94,8 +94,9 @@ public static class TahsilatMasasiSayfasi
                 Ui.Istatistik("Birikmiş gecikme", Tr.ParaBicim(gecikmeBirikmis), "yuzde", gecikmeBirikmis > 0 ? "sari" : "gri", "Henüz tahakkuk edilmedi"),
                 Ui.Istatistik("Avans", Tr.ParaBicim(avans), "artis", avans > 0 ? "mavi" : "gri")
             ]))));
-        // Clearing all parameters drops the member and the search and returns to the search view.
-        sayfa.Aksiyonlar.Add(Ui.Buton("Başka ortak", "hayalet", "ara", () => { b.Parametreler.Clear(); b.Yenile(); }));
+        // Clearing all parameters drops the member and the search and returns to the search view;
+        // "ortak" = 0 keeps the record the page was opened from from coming back as the member.
+        sayfa.Aksiyonlar.Add(Ui.Buton("Başka ortak", "hayalet", "ara", () => { b.Parametreler.Clear(); b.Parametreler["ortak"] = "0"; b.Yenile(); }));
 
         govde.Children.Add(Ui.Kart(
             Ui.Tablo(["Vade", "Tahakkuk", "Tür", "Tutar:sag", "Ödenen:sag", "Kalan:sag", "Gecikme:sag"],

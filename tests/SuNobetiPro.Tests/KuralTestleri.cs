@@ -82,6 +82,18 @@ public sealed class KuralTestleri(DemoFirma firma)
     }
 
     [Fact]
+    public void KapanmisSezonuYoneticiDisindakiYenidenAcamaz()
+    {
+        var app = Kur.Yonetici(firma);
+        var kapali = app.Db.DegerTam("SELECT `id` FROM `sezon` WHERE `durum` = 'kapandi'");
+        Kur.Rol(app, "muhasip");
+        var hata = Assert.Throws<Hata>(() => app.Kaydet("sezon", new Kayit { ["durum"] = "beyan_acik" }, kapali));
+        Kur.Yonetici(firma);
+        Assert.Contains("yalnızca yönetici", hata.Message);
+        Assert.Equal("kapandi", app.Bul("sezon", kapali)!.Metin("durum"));
+    }
+
+    [Fact]
     public void TuretilenTutarlarKalemlerdenVeFaturaParcalarindanHesaplanir()
     {
         var app = Kur.Yonetici(firma);

@@ -108,7 +108,7 @@ public sealed class SayfaIsTestleri(DemoFirma firma)
     public void PaylastirmaOnizlenirSecilenAnahtarlaKesinlesirGeriAlinir()
     {
         var app = Kur.Yonetici(firma);
-        var (_, _, yil) = Kur.Sezon(app);
+        var (sezon, urun, yil) = Kur.Sezon(app);
         var kay = Kur.Kaynak(app, 120m, puantYok: false);
         long o1 = Kur.Ortak(app), o2 = Kur.Ortak(app);
         var g = new DateTime(yil, 6, 10, 22, 0, 0);
@@ -139,6 +139,12 @@ public sealed class SayfaIsTestleri(DemoFirma firma)
         Snp.PaylastirmaGeriAl(app, f);
         Assert.Equal("bekliyor", Fatura().Metin("paylastirma_durumu"));
         Assert.Equal("saat", Snp.PaylastirmaHesapla(app, f).IstenenAnahtar);
+        // No kWh measured: the kWh key falls back to acreage, which a declared member without records takes too.
+        var o3 = Kur.Ortak(app);
+        app.Kaydet("urun_beyan", new Kayit { ["sezon_id"] = sezon, ["ortak_id"] = o3 }, kalemler: [new Kayit
+            { ["parsel_id"] = Kur.Parsel(app, o3, kay, Kur.Hidrant(app, kay)), ["urun_id"] = urun, ["ekili_dekar"] = 5, ["sulama_yontemi"] = "salma" }]);
+        var kwh = Snp.PaylastirmaHesapla(app, f, "kwh");
+        Assert.Equal(("dekar_katsayi", o3), (kwh.Anahtar, kwh.Paylar.Single().OrtakId));
     }
 
     [Fact]
