@@ -96,7 +96,7 @@ public static class TahsilatMasasiSayfasi
             ]))));
         // Clearing all parameters drops the member and the search and returns to the search view;
         // "ortak" = 0 keeps the record the page was opened from from coming back as the member.
-        sayfa.Aksiyonlar.Add(Ui.Buton("Başka ortak", "hayalet", "ara", () => { b.Parametreler.Clear(); b.Parametreler["ortak"] = "0"; b.Yenile(); }));
+        sayfa.Aksiyonlar.Add(Ui.Buton("Başka ortak", "hayalet", "ara", () => { b.Parametreler.Clear(); ArayuzUzantilari.Parametre(b, "ortak", "0").Yenile(); }));
 
         govde.Children.Add(Ui.Kart(
             Ui.Tablo(["Vade", "Tahakkuk", "Tür", "Tutar:sag", "Ödenen:sag", "Kalan:sag", "Gecikme:sag"],
