@@ -56,7 +56,7 @@ public static partial class Snp
         // deadline never marks a declaration late.
         k["gec_beyan"] = son.Length > 0 && string.CompareOrdinal(k.Metin("beyan_tarihi"), son) > 0 ? 1L : 0L;
 
-        long gunceleId = eski?.Id ?? 0;
+        long guncellenenId = eski?.Id ?? 0;
         // Lines passed in by the caller take precedence; otherwise the stored lines of the
         // existing declaration are checked, and a new declaration with no lines checks nothing.
         List<Kayit> liste = kalemler ?? (eski is not null ? app.Kalemler("urun_beyan", eski.Id) : []);
@@ -92,12 +92,12 @@ public static partial class Snp
             string ad = app.GorunumAdi("parsel", par);
             // The current declaration and the same member's other declarations are excluded; only
             // another member claiming the parcel this season blocks the save.
-            string? anahtar = app.Db.DegerMetin(
+            string? digerOrtak = app.Db.DegerMetin(
                 "SELECT o.`ad_soyad_unvan` FROM `urun_beyan_kalem` bk JOIN `urun_beyan` b ON b.`id` = bk.`urun_beyan_id` " +
                 "JOIN `ortak` o ON o.`id` = b.`ortak_id` WHERE bk.`parsel_id` = ? AND b.`sezon_id` = ? AND b.`id` <> ? AND b.`ortak_id` <> ? LIMIT 1",
-                g.Key, sezon.Id, gunceleId, ortak.Id);
-            if (anahtar is not null)
-                throw new Hata(ad + " bu sezon " + anahtar + " adına beyan edilmiş; bir parsel yalnızca bir ortağın beyanında yer alabilir.");
+                g.Key, sezon.Id, guncellenenId, ortak.Id);
+            if (digerOrtak is not null)
+                throw new Hata(ad + " bu sezon " + digerOrtak + " adına beyan edilmiş; bir parsel yalnızca bir ortağın beyanında yer alabilir.");
             // Ana ürün alanı ile ikinci ürün alanı ayrı ayrı izlenir; toplamı değil, her birinin
             // beyan edilebilir alanı aşılmaz.
             foreach (bool ikinci in new[] { false, true })
@@ -113,7 +113,7 @@ public static partial class Snp
                 decimal onceki = app.Db.DegerOndalik(
                     "SELECT COALESCE(SUM(bk.`ekili_dekar`),0) FROM `urun_beyan_kalem` bk JOIN `urun_beyan` b ON b.`id` = bk.`urun_beyan_id` " +
                     "JOIN `urun_tarife` u ON u.`id` = bk.`urun_id` WHERE bk.`parsel_id` = ? AND b.`sezon_id` = ? AND b.`id` <> ? AND u.`ikinci_urun_mu` = ?",
-                    g.Key, sezon.Id, gunceleId, ikinci ? 1 : 0);
+                    g.Key, sezon.Id, guncellenenId, ikinci ? 1 : 0);
                 decimal alan = par.Ondalik("sulanabilir_alan_dekar");
                 // The 0.005 tolerance absorbs decimal rounding, so an area over by less than half
                 // a hundredth of a decare still passes.
@@ -380,19 +380,19 @@ public static partial class Snp
         // Ürün kaydedilmiş tutanağın değeri; boşsa parselin mevcut beyanındaki kalemden türetilir.
         long urunId = t.Tam("urun_id");
         decimal beyan = 0;
-        bool selfSayar = false;
+        bool beyanVar = false;
         if (!t.Bos("parsel_id"))
         {
             // One aggregate row: n counts the parcel's declaration lines this season, d sums their
             // planted decares leaving out second crops (they stand on the same land), u is the
             // lowest product id, used only when the report names no product.
-            Kayit? bb = app.Db.Satir(
+            Kayit? ozet = app.Db.Satir(
                 "SELECT COUNT(*) AS n, COALESCE(SUM(CASE WHEN ut.`ikinci_urun_mu` = 1 THEN 0 ELSE bk.`ekili_dekar` END),0) AS d, MIN(bk.`urun_id`) AS u FROM `urun_beyan_kalem` bk JOIN `urun_beyan` b ON b.`id` = bk.`urun_beyan_id` " +
                 "LEFT JOIN `urun_tarife` ut ON ut.`id` = bk.`urun_id` " +
                 "WHERE bk.`parsel_id` = ? AND b.`sezon_id` = ?", t.Tam("parsel_id"), t.Tam("sezon_id"));
-            selfSayar = bb is not null && bb.Tam("n") > 0;
-            beyan = bb == null ? 0m : Cevir.Ondalik(bb["d"]);
-            if (urunId == 0 && bb is not null) urunId = Cevir.Tam(bb["u"]);
+            beyanVar = ozet is not null && ozet.Tam("n") > 0;
+            beyan = ozet == null ? 0m : Cevir.Ondalik(ozet["d"]);
+            if (urunId == 0 && ozet is not null) urunId = Cevir.Tam(ozet["u"]);
         }
         Kayit? urun = urunId > 0 ? app.Bul("urun_tarife", urunId) : null;
         if (urun is null)
@@ -402,7 +402,7 @@ public static partial class Snp
         {
             // Parselin bu sezon beyanı varsa: (katsayı−1) × kaçak dekar × ücret —
             // kaçak dekar = tespit − aynı parselin beyan edilmiş alanı.
-            return selfSayar
+            return beyanVar
                 ? Yuvarla(Math.Max(0m, tespit - beyan) * urun.Ondalik("dekar_ucreti") * (katsayi - 1), 2)
                 : Yuvarla(tespit * urun.Ondalik("dekar_ucreti") * katsayi, 2);
         }

@@ -8,7 +8,7 @@ namespace SuNobetiPro;
 
 public static partial class Snp
 {
-    // ===================== Elektrik paylaştırması (§9.3) =====================
+    // ===================== Elektrik paylaştırması =====================
 
     public static PaylastirmaSonucu PaylastirmaHesapla(Uygulama app, long faturaId, string? anahtar = null)
     {
@@ -48,7 +48,7 @@ public static partial class Snp
             "SELECT * FROM `sulama_kaydi` WHERE `su_kaynagi_id` = ? AND `baslangic` >= ? AND `baslangic` < ? " +
             "AND (`elektrik_fatura_id` IS NULL OR `elektrik_fatura_id` = ?) ORDER BY `baslangic`",
             [fatura.Tam("su_kaynagi_id"), bas, son, fatura.Id]);
-        var paylar = new System.Collections.Generic.Dictionary<long, OrtakPayi>();
+        var paylar = new Dictionary<long, OrtakPayi>();
         OrtakPayi Pay(long oid)
         {
             if (!paylar.TryGetValue(oid, out var pay))
@@ -135,7 +135,7 @@ public static partial class Snp
         if (kayitlar.Count == 0 && s.Anahtar != "dekar_katsayi")
             s.Uyarilar.Add("Fatura döneminde bu kaynağa ait sulama kaydı yok.");
 
-        var listele = paylar.Values.OrderBy(p => p.Ad, System.StringComparer.CurrentCulture).ToList();
+        var listele = paylar.Values.OrderBy(p => p.Ad, StringComparer.CurrentCulture).ToList();
         s.Paylar.AddRange(listele);
         if (s.Anahtar == "dilimli_saat")
         {
@@ -154,9 +154,9 @@ public static partial class Snp
                     bosBedel += dt[d];
                     dt[d] = 0;
                 }
-            var sululu = System.Linq.Enumerable.Sum(System.Linq.Enumerable.Where(s.DilimSaat, h => h > 0));
+            var doluDilimSaati = s.DilimSaat.Where(h => h > 0).Sum();
             for (var d = 0; d < 3; d++)
-                if (s.DilimSaat[d] > 0) dt[d] += bosBedel * s.DilimSaat[d] / sululu;
+                if (s.DilimSaat[d] > 0) dt[d] += bosBedel * s.DilimSaat[d] / doluDilimSaati;
             // The band costs still sum to the energy cost. This factor scales them up to the
             // target, so the additional charges and the loss treatment spread in the same
             // proportion.
@@ -225,16 +225,16 @@ public static partial class Snp
             // posted.
             foreach (var pay in s.Paylar.Where(p => p.Pay > 0))
             {
-                var tamisAdi = s.Anahtar == "dilimli_saat"
+                var kalemAciklamasi = s.Anahtar == "dilimli_saat"
                     ? "Elektrik payı " + fatura.Metin("fatura_no") + " (" + Saatlik(pay.Gunduz) + " gündüz, " + Saatlik(pay.Puant) + " puant, " + Saatlik(pay.Gece) + " gece)"
                     : "Elektrik payı " + fatura.Metin("fatura_no") + " (" + Etiket(AnahtarAdlari, s.Anahtar) + ": " + Tr.SayiKisa(pay.Olcu, 2) + ")";
-                var kalemler = new System.Collections.Generic.List<Kayit>
+                var kalemler = new List<Kayit>
                 {
-                    new() { ["aciklama"] = Tr.Kisalt(tamisAdi, 120), ["miktar"] = 1, ["birim"] = "tutar", ["birim_fiyat"] = pay.Pay, ["katsayi"] = 1 },
+                    new() { ["aciklama"] = Tr.Kisalt(kalemAciklamasi, 120), ["miktar"] = 1, ["birim"] = "tutar", ["birim_fiyat"] = pay.Pay, ["katsayi"] = 1 },
                 };
                 if (pay.YonetimPayi > 0)
                     kalemler.Add(new() { ["aciklama"] = "Yönetim gideri (%" + Tr.SayiKisa(s.YonetimOrani, 2) + ")", ["miktar"] = 1, ["birim"] = "tutar", ["birim_fiyat"] = pay.YonetimPayi, ["katsayi"] = 1 });
-                // Paylaştırma ayrı bir süreçtir: tahakkuk doğrudan kesinleştirilir (§9.3 / §6.1).
+                // Paylaştırma ayrı bir süreçtir: tahakkuk doğrudan kesinleştirilir.
                 app.Kaydet("tahakkuk", new Kayit
                 {
                     ["sezon_id"] = sezon.Id, ["ortak_id"] = pay.OrtakId, ["tur"] = "elektrik_payi",
@@ -247,7 +247,7 @@ public static partial class Snp
             // records that are unbound or bound to themselves.
             if (s.KayitIdleri.Count > 0)
                 app.Db.Sorgu("UPDATE `sulama_kaydi` SET `elektrik_fatura_id` = ? WHERE `id` IN (" + Idler(s.KayitIdleri) + ")", [fatura.Id]);
-            // Kayıp payı kooperatif gideri olarak kaydedilir (§9.3).
+            // Kayıp payı kooperatif gideri olarak kaydedilir.
             if (s.KooperatifGideri > 0)
                 app.Kaydet("gider", new Kayit
                 {
@@ -316,7 +316,7 @@ public static partial class Snp
             foreach (var a in new[] { "toplam_tutar", "kwh_t1_gunduz", "kwh_t2_puant", "kwh_t3_gece", "birim_t1", "birim_t2", "birim_t3", "ana_sayac_m3", "su_kaynagi_id", "donem_baslangic", "donem_bitis" })
                 if (!Cevir.AyniMi(k[a], eski[a]))
                     throw new Hata("Paylaştırılmış faturanın tutar, tüketim ve dönem bilgileri değiştirilemez; önce paylaştırmayı geri alın.");
-        // Türetilen alanlar — EK-5.
+        // Türetilen alanlar.
         var enerji = k.Ondalik("enerji_bedeli");
         // This is stored as a percentage. For example, total 1200 and energy 1000 gives 20.
         k["ek_bedel_orani"] = enerji > 0 ? Yuvarla((k.Ondalik("toplam_tutar") - enerji) / enerji * 100, 2) : 0m;
@@ -344,8 +344,8 @@ public static partial class Snp
     public static double SureDakika(decimal sureSaat) => (double)Math.Ceiling(sureSaat * 60m); // dakika yukarı yuvarlanır
 
     // Saniyesi olan zamanı bir sonraki tam dakikaya yuvarlar.
-    public static System.DateTime DakikayaYuvarla(System.DateTime t) =>
-        t.Ticks % System.TimeSpan.TicksPerMinute == 0 ? t : new System.DateTime(t.Ticks - t.Ticks % System.TimeSpan.TicksPerMinute).AddMinutes(1);
+    public static DateTime DakikayaYuvarla(DateTime t) =>
+        t.Ticks % TimeSpan.TicksPerMinute == 0 ? t : new DateTime(t.Ticks - t.Ticks % TimeSpan.TicksPerMinute).AddMinutes(1);
 
     public static PlanSatiri PlanSatiriOlustur(Uygulama app, Kayit kaynak, Kayit s, Dilimler dilim)
     {

@@ -67,7 +67,7 @@ public static partial class Snp
     public static Kayit PlanOnce(Kayit k, Kayit? eski, Uygulama app, List<Kayit>? kalemler)
     {
         Kayit kaynak = app.Bul("su_kaynagi", k.Tam("su_kaynagi_id")) ?? throw new Hata("Su kaynağı bulunamadı.");
-        DateTime? donemBas = CY.Veri.Cevir.Tarih(k["donem_baslangic"]), donemBit = CY.Veri.Cevir.Tarih(k["donem_bitis"]);
+        DateTime? donemBas = Cevir.Tarih(k["donem_baslangic"]), donemBit = Cevir.Tarih(k["donem_bitis"]);
         if (donemBas.HasValue && donemBit.HasValue && donemBit.Value <= donemBas.Value)
             throw new Hata("Dönem sonu, dönem başından sonra olmalı.");
 
@@ -153,7 +153,7 @@ public static partial class Snp
         bool puantYok = kaynak.Bool("puantta_sulama_yok");
         decimal kaynakDebi = kaynak.Ondalik("debi_lt_sn");
         // When randiman is empty, 0.85 is used. An explicit 0 is kept as it is.
-        decimal randiman = CY.Veri.Cevir.NullVeyaBos(kaynak["randiman"]) ? 0.85m : kaynak.Ondalik("randiman");
+        decimal randiman = Cevir.NullVeyaBos(kaynak["randiman"]) ? 0.85m : kaynak.Ondalik("randiman");
 
         if (kaynak.Metin("durum") is "arizali" or "kapali")
             oneri.Uyarilar.Add($"Kaynak {(kaynak.Metin("durum") == "arizali" ? "arızalı" : "kapalı")}; plan uygulanamayabilir.");
@@ -165,9 +165,8 @@ public static partial class Snp
             "WHERE p.`su_kaynagi_id` = ? AND p.`id` <> ? AND p.`durum` <> 'kapandi' AND k.`durum` IN ('planlandi','sulaniyor','sulandi') " +
             "AND k.`plan_baslangic` < ? AND k.`plan_bitis` > ?",
             kaynakId, haricPlanId, TarihSaatMetni(donemBit), TarihSaatMetni(donemBas)).Select(s => PlanSatiriOlustur(app, kaynak, s, dilim)).ToList();
-        // Although named as hidrant, this set holds parsel ids from the other plans, so a parcel
-        // already planned elsewhere in the window is skipped at line 173.
-        var ocupeHidrant = diger.Select(s => s.ParselId).ToHashSet();
+        // Parcels of the other plans: a parcel already planned elsewhere in the window is skipped.
+        var planliParseller = diger.Select(s => s.ParselId).ToHashSet();
 
         // Ekili ürün beyanları; parselin son sulama tarihine göre öncelik (uzun aralık/bekleyen parsel önce).
         var beyanlar = app.Db.Satirlar("SELECT bk.`parsel_id`, bk.`urun_id`, bk.`ekili_dekar`, b.`ortak_id`, p.`hidrant_id`, p.`son_sulama_tarihi` " +
@@ -178,27 +177,27 @@ public static partial class Snp
         foreach (Kayit b in beyanlar)
         {
             long parselId = b.Tam("parsel_id");
-            if (ocupeHidrant.Contains(parselId))
+            if (planliParseller.Contains(parselId))
                 continue; // Parsel bu dönemde başka bir planda zaten yer alıyor.
 
             Kayit? u = app.Bul("urun_tarife", b.Tam("urun_id"));
             if (u == null)
                 continue;
-            DateTime? uSon = CY.Veri.Cevir.Tarih(u["sulama_donemi_baslangic"]), uBit = CY.Veri.Cevir.Tarih(u["sulama_donemi_bitis"]);
+            DateTime? uBas = Cevir.Tarih(u["sulama_donemi_baslangic"]), uBit = Cevir.Tarih(u["sulama_donemi_bitis"]);
             if (uBit.HasValue && uBit.Value.Date < donemBas.Date)
                 continue; // ürünün sulama dönemi bu dönemden önce bitmiş
-            if (uSon.HasValue && uSon.Value.Date > donemBit.Date)
+            if (uBas.HasValue && uBas.Value.Date > donemBit.Date)
                 continue;
 
             // An interval of 0 or less is raised to 1 day, so enErken always moves at least one
             // day past the last watering.
-            int araliq = Math.Max(1, (int)u.Tam("sulama_araligi_gun"));
-            DateTime? son = CY.Veri.Cevir.Tarih(b["son_sulama_tarihi"]);
+            int aralik = Math.Max(1, (int)u.Tam("sulama_araligi_gun"));
+            DateTime? son = Cevir.Tarih(b["son_sulama_tarihi"]);
             // With no last watering on record, the start defaults to the period start. The
             // product's own season start and the period start then act as lower bounds.
-            DateTime enErken = (son?.Date.AddDays(araliq)) ?? donemBas;
-            if (uSon.HasValue && enErken < uSon.Value)
-                enErken = uSon.Value;
+            DateTime enErken = (son?.Date.AddDays(aralik)) ?? donemBas;
+            if (uBas.HasValue && enErken < uBas.Value)
+                enErken = uBas.Value;
             if (enErken < donemBas)
                 enErken = donemBas;
             if (enErken >= donemBit)
@@ -207,7 +206,7 @@ public static partial class Snp
             // For example, with an interval of 7 days, a last watering 10 days before the period
             // start gives Oncelik 3, and a last watering 5 days before gives -2. A parcel never
             // watered gets the interval itself, here 7.
-            int oncelik = son == null ? araliq : (donemBas.Date - son.Value.Date).Days - araliq;
+            int oncelik = son == null ? aralik : (donemBas.Date - son.Value.Date).Days - aralik;
 
             Kayit? h = b.Bos("hidrant_id") ? null : app.Bul("hidrant", b.Tam("hidrant_id"));
             long ortakId = b.Tam("ortak_id");
@@ -272,7 +271,7 @@ public static partial class Snp
         Dilimler d, bool puantYok, decimal kaynakDebi)
     {
         double dk = SureDakika(s.Sure);
-        var pencereler = new List<(DateTime P, DateTime Q)>();
+        var pencereler = new List<(DateTime Bas, DateTime Bit)>();
         // Windows are listed in order night, day, peak, each across every date, so every night
         // slot in the period is tried before any daytime slot. With puantYok set, the peak windows
         // are never generated.
@@ -287,24 +286,24 @@ public static partial class Snp
                 });
             }
 
-        foreach (var (pp, pq) in pencereler)
+        foreach (var (pencereBas, pencereBit) in pencereler)
         {
-            if (pq <= enErken || pp >= donemBit)
+            if (pencereBit <= enErken || pencereBas >= donemBit)
                 continue;
             // Candidate starts are the window opening plus every placed end that falls inside the
             // window. A free slot that fits can only open at one of these points, so no other
             // moment needs checking.
-            var adaylar = new SortedSet<DateTime> { pp };
+            var adaylar = new SortedSet<DateTime> { pencereBas };
             foreach (PlanSatiri o in yerlesik)
-                if (o.Bitis >= pp && o.Bitis < pq)
+                if (o.Bitis >= pencereBas && o.Bitis < pencereBit)
                     adaylar.Add(o.Bitis);
 
             foreach (var raw in adaylar)
             {
-                // Rounding to the minute can push bas past the window's end, and line 278 catches
+                // Rounding to the minute can push bas past the window's end, and the check below catches
                 // that. Starts earlier than enErken are pulled forward to it.
                 DateTime bas = DakikayaYuvarla(raw < enErken ? enErken : raw);
-                if (bas >= pq)
+                if (bas >= pencereBit)
                     continue;
                 DateTime bit = bas.AddMinutes(dk);
                 if (bit > donemBit)
@@ -351,7 +350,7 @@ public static partial class Snp
 
     private static TimeSpan SaatCoz(object? s, TimeSpan varsayilan)
     {
-        string m = CY.Veri.Cevir.Metin(s);
+        string m = Cevir.Metin(s);
         // A four-character value such as "6:00" gets a leading zero so it parses as 06:00. Text
         // shorter than 4 characters, or text that will not parse, falls back to the default.
         if (m.Length >= 4 && TimeSpan.TryParse(m.Length == 4 ? "0" + m : m, Inv, out TimeSpan t))
@@ -376,27 +375,26 @@ public static partial class Snp
     {
         if (bit <= bas)
             return new DilimSaati(0, 0, 0);
-        double puant = 0, gunduz = 0, gece = 0;
-        // Starting a day early catches the night slice that began the previous evening. Puant runs
-        // from Gunduz to Puant and the day tariff from Puant to Gece, following the field order of
-        // Dilimler.
+        double gunduz = 0, puant = 0, gece = 0;
+        // Starting a day early catches the night slice that began the previous evening. Gündüz runs
+        // from Gunduz to Puant and puant from Puant to Gece, following the field order of Dilimler.
         for (DateTime gun = bas.Date.AddDays(-1); gun <= bit.Date; gun = gun.AddDays(1))
         {
-            puant += Kesisim(bas, bit, gun + d.Gunduz, gun + d.Puant);
-            gunduz += Kesisim(bas, bit, gun + d.Puant, gun + d.Gece);
+            gunduz += Kesisim(bas, bit, gun + d.Gunduz, gun + d.Puant);
+            puant += Kesisim(bas, bit, gun + d.Puant, gun + d.Gece);
             gece += Kesisim(bas, bit, gun + d.Gece, gun.AddDays(1) + d.Gunduz);
         }
         decimal toplam = Yuvarla((decimal)(bit - bas).TotalHours, 2);
-        decimal p = Yuvarla((decimal)puant, 2), g = Yuvarla((decimal)gunduz, 2), e = Yuvarla((decimal)gece, 2);
+        decimal g = Yuvarla((decimal)gunduz, 2), p = Yuvarla((decimal)puant, 2), e = Yuvarla((decimal)gece, 2);
         // Yuvarlama farkı en büyük dilime eklenir; dilimlerin toplamı süreye eşit kalır.
-        decimal fark = toplam - (p + g + e);
+        decimal fark = toplam - (g + p + e);
         if (fark != 0)
         {
-            // The rounding remainder goes to the largest slice, and puant wins ties. For example,
-            // three slices of 0.33 against a total of 1.00 gives puant 0.34.
-            if (p >= g && p >= e) p += fark; else if (e >= g) e += fark; else g += fark;
+            // The rounding remainder goes to the largest slice, and gündüz wins ties. For example,
+            // three slices of 0.33 against a total of 1.00 gives gündüz 0.34.
+            if (g >= p && g >= e) g += fark; else if (e >= p) e += fark; else p += fark;
         }
-        return new DilimSaati(p, g, e);
+        return new DilimSaati(g, p, e);
     }
 
     private static double Kesisim(DateTime a1, DateTime a2, DateTime b1, DateTime b2)

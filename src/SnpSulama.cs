@@ -218,7 +218,7 @@ public static partial class Snp
         decimal oran = TahsisOrani(yilUretim, tahsis);
         string eskiTarih = k.Metin("tahsis_uyari_tarihi");
         // An empty stored text is saved back as null, not as an empty string.
-        object? tarih = eskiTarih.Length > 0 ? (object)eskiTarih : null;
+        object? tarih = eskiTarih.Length > 0 ? eskiTarih : null;
         // The warning date is written when the rate first reaches 80% in a year. It is also
         // rewritten when the stored date comes from an earlier year. A date already set in this
         // year is kept, so the warning fires once per year.
@@ -289,9 +289,9 @@ public static partial class Snp
         bool sezonSapma = sezonOrt > 0 && gercek > sezonOrt * 1.15m;   // önceki sezon ortalamasının %15 üstü
         // The theoretical deviation is checked first. When both apply, only the theoretical
         // message is shown.
-        string durum = teorikSapma ? "Gerçek tüketim teorik değerin " + Yuzde((gercek / teorik - 1) * 100, 0) + " üstünde: pompa bakımı gerekli."
+        string mesaj = teorikSapma ? "Gerçek tüketim teorik değerin " + Yuzde((gercek / teorik - 1) * 100, 0) + " üstünde: pompa bakımı gerekli."
             : sezonSapma ? "Gerçek tüketim önceki sezon ortalamasından " + Yuzde((gercek / sezonOrt - 1) * 100, 0) + " fazla: pompa bakımı gerekli." : "Verim normal.";
-        return new VerimBilgisi(gercek, teorik, sezonOrt, teorikSapma || sezonSapma, durum, f.Metin("fatura_no"));
+        return new VerimBilgisi(gercek, teorik, sezonOrt, teorikSapma || sezonSapma, mesaj, f.Metin("fatura_no"));
     }
 
     // ============================================================

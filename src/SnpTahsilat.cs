@@ -124,8 +124,8 @@ namespace SuNobetiPro
             // rows just added, so calling this again gives the same result.
             var t = app.Db.Satir("SELECT `tutar`, `iptal` FROM `tahsilat` WHERE `id` = ?", tahsilatId); if (t is null) return;
             var edilen = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `tahsilat_mahsup` WHERE `tahsilat_id` = ?", tahsilatId);
-            // A cancelled receipt keeps no advance, even though its allocation rows have already
-            // been deleted.
+            // A cancelled receipt keeps no advance: its allocation rows are already deleted, so
+            // otherwise its whole amount would count as advance.
             app.Db.Guncelle("tahsilat", new Kayit { ["mahsup_edilen"] = Yuvarla(edilen, 2), ["avans_kalan"] = t.Bool("iptal") ? 0 : Yuvarla(Math.Max(0, t.Ondalik("tutar") - edilen), 2) }, tahsilatId);
             app.Motor.OnbellekTemizle();
         }

@@ -135,10 +135,10 @@ public static partial class Snp
                      + "FROM `urun_beyan_kalem` bk JOIN `urun_beyan` b ON b.`id` = bk.`urun_beyan_id` JOIN `urun_tarife` u ON u.`id` = bk.`urun_id` "
                      + "WHERE b.`sezon_id` = ? AND u.`ikinci_urun_mu` = 0 GROUP BY bk.`parsel_id`", sezonId))
         {
-            var djital = app.Db.DegerOndalik("SELECT `sulanabilir_alan_dekar` FROM `parsel` WHERE `id` = ?", a.Tam("parsel_id"));
+            var sulanabilirAlan = app.Db.DegerOndalik("SELECT `sulanabilir_alan_dekar` FROM `parsel` WHERE `id` = ?", a.Tam("parsel_id"));
             // The 0.005 tolerance allows rounding noise. Only first-crop lines are counted, so a
             // second crop on the same decares does not count as exceeding the parcel area.
-            if (Cevir.Ondalik(a["d"]) > djital + 0.005m) k.AlanAsimi.Add(app.GorunumAdi("parsel", a.Tam("parsel_id")) + ": " + Da(Cevir.Ondalik(a["d"])) + " / " + Da(djital));
+            if (Cevir.Ondalik(a["d"]) > sulanabilirAlan + 0.005m) k.AlanAsimi.Add(app.GorunumAdi("parsel", a.Tam("parsel_id")) + ": " + Da(Cevir.Ondalik(a["d"])) + " / " + Da(sulanabilirAlan));
         }
         foreach (var b in app.Listele("urun_beyan", new Kosul { ["sezon_id"] = sezonId, ["kontrol_durumu"] = new[] { "beyan", "uyumsuz" } }, "beyan_no ASC"))
             k.KontrolEdilmemis.Add(b.Metin("beyan_no") + " · " + app.GorunumAdi("ortak", b.Tam("ortak_id")) + (b.Metin("kontrol_durumu") == "uyumsuz" ? " (uyumsuz)" : ""));
@@ -170,42 +170,42 @@ public static partial class Snp
             if (turler.Contains("su_ucreti") && !Var("su_ucreti"))
             {
                 var t = Yeni("su_ucreti");
-                foreach (var sul in app.Db.Satirlar("SELECT bk.*, b.`id` AS beyan, u.`urun_adi`, p.`su_kaynagi_id` FROM `urun_beyan_kalem` bk JOIN `urun_beyan` b ON b.`id` = bk.`urun_beyan_id` JOIN `urun_tarife` u ON u.`id` = bk.`urun_id` JOIN `parsel` p ON p.`id` = bk.`parsel_id` WHERE b.`sezon_id` = ? AND b.`ortak_id` = ? ORDER BY bk.`id`", sezonId, o.Id))
+                foreach (var kalem in app.Db.Satirlar("SELECT bk.*, b.`id` AS beyan, u.`urun_adi`, p.`su_kaynagi_id` FROM `urun_beyan_kalem` bk JOIN `urun_beyan` b ON b.`id` = bk.`urun_beyan_id` JOIN `urun_tarife` u ON u.`id` = bk.`urun_id` JOIN `parsel` p ON p.`id` = bk.`parsel_id` WHERE b.`sezon_id` = ? AND b.`ortak_id` = ? ORDER BY bk.`id`", sezonId, o.Id))
                 {
                     // The charge is linked to the first declaration that appears, in line id
                     // order.
-                    if (t.KaynakBeyanId == 0) t.KaynakBeyanId = sul.Tam("beyan");
+                    if (t.KaynakBeyanId == 0) t.KaynakBeyanId = kalem.Tam("beyan");
                     // A missing method coefficient or late multiplier counts as 1. A product that
                     // rounds to 0 is forced back to 1 so a line is never priced at zero.
-                    var katsayi = Yuvarla(Cevir.Ondalik(sul["yontem_katsayisi"] ?? 1m) * Cevir.Ondalik(sul["gec_carpan"] ?? 1m), 4);
+                    var katsayi = Yuvarla(Cevir.Ondalik(kalem["yontem_katsayisi"] ?? 1m) * Cevir.Ondalik(kalem["gec_carpan"] ?? 1m), 4);
                     if (katsayi == 0) katsayi = 1;
                     t.Kalemler.Add(new()
                     {
-                        ["aciklama"] = Tr.Kisalt("Su ücreti – " + sul.Metin("urun_adi") + " – " + app.GorunumAdi("parsel", sul.Tam("parsel_id")), 120),
-                        ["parsel_id"] = sul.Tam("parsel_id"),
-                        ["urun_id"] = sul.Tam("urun_id"),
-                        ["miktar"] = Cevir.Ondalik(sul["ucretlenen_dekar"]),
+                        ["aciklama"] = Tr.Kisalt("Su ücreti – " + kalem.Metin("urun_adi") + " – " + app.GorunumAdi("parsel", kalem.Tam("parsel_id")), 120),
+                        ["parsel_id"] = kalem.Tam("parsel_id"),
+                        ["urun_id"] = kalem.Tam("urun_id"),
+                        ["miktar"] = Cevir.Ondalik(kalem["ucretlenen_dekar"]),
                         ["birim"] = "dekar",
-                        ["birim_fiyat"] = Cevir.Ondalik(sul["birim_ucret"]),
+                        ["birim_fiyat"] = Cevir.Ondalik(kalem["birim_ucret"]),
                         ["katsayi"] = katsayi,
                     });
-                    t.Kaynaklar.Add(app.GorunumAdi("su_kaynagi", sul.Tam("su_kaynagi_id")));
+                    t.Kaynaklar.Add(app.GorunumAdi("su_kaynagi", kalem.Tam("su_kaynagi_id")));
                 }
                 if (t.Kalemler.Count > 0) sonuc.Add(t);
             }
             // The annual fee and the infrastructure share go only to members who currently operate
             // irrigable land.
-            var ici = IsletilenDekar(app, (long)o.Id, 0);
-            if (turler.Contains("aidat") && sz.Ondalik("sabit_aidat") > 0 && !Var("aidat") && ici > 0)
+            var isletilen = IsletilenDekar(app, o.Id, 0);
+            if (turler.Contains("aidat") && sz.Ondalik("sabit_aidat") > 0 && !Var("aidat") && isletilen > 0)
             {
                 var t = Yeni("aidat");
                 t.Kalemler.Add(new() { ["aciklama"] = sz.Metin("sezon_kodu") + " sezonu sabit aidat", ["miktar"] = 1, ["birim"] = "adet", ["birim_fiyat"] = sz.Ondalik("sabit_aidat"), ["katsayi"] = 1 });
                 sonuc.Add(t);
             }
-            if (turler.Contains("altyapi") && sz.Ondalik("dekar_basi_altyapi") > 0 && ici > 0 && !Var("altyapi"))
+            if (turler.Contains("altyapi") && sz.Ondalik("dekar_basi_altyapi") > 0 && isletilen > 0 && !Var("altyapi"))
             {
                 var t = Yeni("altyapi");
-                t.Kalemler.Add(new() { ["aciklama"] = "Altyapı payı (işletilen sulanabilir alan)", ["miktar"] = ici, ["birim"] = "dekar", ["birim_fiyat"] = sz.Ondalik("dekar_basi_altyapi"), ["katsayi"] = 1 });
+                t.Kalemler.Add(new() { ["aciklama"] = "Altyapı payı (işletilen sulanabilir alan)", ["miktar"] = isletilen, ["birim"] = "dekar", ["birim_fiyat"] = sz.Ondalik("dekar_basi_altyapi"), ["katsayi"] = 1 });
                 sonuc.Add(t);
             }
             foreach (var (tur, kolonOlcu, kolonUcret, birim, baslik) in new[]
@@ -217,8 +217,8 @@ public static partial class Snp
                 if (!turler.Contains(tur)) continue;
                 if (Var(tur)) continue;
                 var t = Yeni(tur);
-                var urunler = app.Db.Satirlar("SELECT `id`, `urun_id`, `" + kolonOlcu + "` AS o FROM `sulama_kaydi` WHERE `ortak_id` = ? AND `baslangic` >= ? AND `baslangic` < ? AND `tahakkuk_edildi` = 0", o.Id, ilk, son);
-                foreach (var grup in urunler.GroupBy(x => x.Tam("urun_id")))
+                var kayitlar = app.Db.Satirlar("SELECT `id`, `urun_id`, `" + kolonOlcu + "` AS o FROM `sulama_kaydi` WHERE `ortak_id` = ? AND `baslangic` >= ? AND `baslangic` < ? AND `tahakkuk_edildi` = 0", o.Id, ilk, son);
+                foreach (var grup in kayitlar.GroupBy(x => x.Tam("urun_id")))
                 {
                     var urun = grup.Key > 0 ? app.Bul("urun_tarife", grup.Key) : null;
                     var ucret = urun?.Ondalik(kolonUcret) ?? 0;
@@ -304,18 +304,18 @@ public static partial class Snp
         {
             // With no water source on the expense (kaynak 0), the member's operated area across
             // all sources is used. With a source, only that source's parcels count.
-            var djital = IsletilenDekar(app, o.Id, kaynak);
+            var isletilen = IsletilenDekar(app, o.Id, kaynak);
             // With "esit", every member counts as 1 when no source is set, but only members
             // operating land on that source when one is set. With "kullanim_saati", hours come
             // from irrigation records in the season that contains the expense date, and the
             // measure is 0 if no such season is found. Any other key falls back to area.
             var olcu = anahtar switch
             {
-                "esit" => (djital > 0 || kaynak == 0) ? 1m : 0,
+                "esit" => (isletilen > 0 || kaynak == 0) ? 1m : 0,
                 "kullanim_saati" => sezon is null ? 0 : app.Db.DegerOndalik(
                     "SELECT COALESCE(SUM(`sure_saat`),0) FROM `sulama_kaydi` WHERE `ortak_id` = ? AND `baslangic` >= ? AND `baslangic` < ?" + (kaynak > 0 ? " AND `su_kaynagi_id` = " + kaynak.ToString(Inv) : ""),
                     o.Id, sezon.Metin("baslangic"), Tr.TarihEkle(sezon.Metin("bitis"), 1, "day")),
-                _ => djital,
+                _ => isletilen,
             };
             if (olcu > 0) olculer.Add((o.Id, (o.Metin("ortak_no") + " " + o.Metin("ad_soyad_unvan")).Trim(), olcu));
         }
