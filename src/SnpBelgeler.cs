@@ -238,17 +238,17 @@ public static class SnpBelgeler
         var tahakkuklar = app.Listele("tahakkuk", new Kosul { ["ortak_id"] = ortakId, ["sezon_id"] = sezonId,
                                                               ["durum"] = "kesinlesti" }, "tarih ASC");
         b.Paragraf("Sezon tahakkukunuz aşağıda dökümüyle bildirilmiştir. Ödemelerinizi taksit vadelerinde yapmanızı, vadesi geçen tutarlara genel kurul kararıyla belirlenen gecikme bedeli uygulanacağını hatırlatırız.");
-        var kalemMalik = new List<IReadOnlyList<string>>();
+        var kalemSatirlari = new List<IReadOnlyList<string>>();
         // This starts empty and gets at most the owner note; it is printed as notes after the
         // accrual table.
         List<string> uyari = [];
         foreach (var th in tahakkuklar)
             foreach (var k in app.Kalemler("tahakkuk", th.Id))
-                kalemMalik.Add(new[] { th.Metin("tahakkuk_no"), K(k.Metin("aciklama")),
+                kalemSatirlari.Add(new[] { th.Metin("tahakkuk_no"), K(k.Metin("aciklama")),
                     Tr.SayiKisa(k.Ondalik("miktar"), 2) + " " + app.Goster("tahakkuk_kalem", "birim", k["birim"]),
                     P(k.Ondalik("birim_fiyat")), Tr.SayiKisa(Cevir.NullVeyaBos(k["katsayi"]) ? 1m : k.Ondalik("katsayi"), 4), P(k.Ondalik("tutar")) });
         b.Bolum("Tahakkuk dökümü");
-        BelgeServisi.TabloYaz(b, ["Tahakkuk", "Açıklama", "Miktar", "Birim fiyat", "Katsayı", "Tutar"], kalemMalik,
+        BelgeServisi.TabloYaz(b, ["Tahakkuk", "Açıklama", "Miktar", "Birim fiyat", "Katsayı", "Tutar"], kalemSatirlari,
             [2, 3, 4, 5], ["", "Toplam", "", "", "", P(tahakkuklar.Sum(t => t.Ondalik("toplam")))]);
         // Owner notes that repeat across several accruals are listed once.
         var malikler = tahakkuklar.Where(t => !t.Bos("malik_bilgisi")).Select(t => t.Metin("malik_bilgisi")).Distinct().ToList();
@@ -263,7 +263,7 @@ public static class SnpBelgeler
         {
             b.Bolum("Taksit planı");
             // Vade tarihi başına tek satır; kapsam o vadedeki türleri listeler
-            var satirlar = taksitler.GroupBy(t => t.Metin("vade_tarihi")).Select(g => (IReadOnlyList<string>)new[] {
+            var satirlar = taksitler.GroupBy(t => t.Metin("vade_tarihi")).Select(g => new[] {
                 Tr.TarihBicim(g.Key), string.Join(", ", g.Select(t => Snp.TurAdi(t["tur"])).Distinct()),
                 P(g.Sum(t => Cevir.Ondalik(t["tutar"]))), P(g.Sum(t => Cevir.Ondalik(t["kalan"]))) }).ToList();
             b.Tablo(["Vade", "Kapsam", "Tutar", "Kalan"], satirlar, [2, 3],
@@ -282,8 +282,8 @@ public static class SnpBelgeler
             $"Beyan no: **{k.Metin("beyan_no")}**", $"Sezon: {app.GorunumAdi("sezon", k.Tam("sezon_id"))}",
             $"Tarih: {Tr.TarihBicim(k.Metin("beyan_tarihi"))} · {app.Goster("urun_beyan", "beyan_sekli", k["beyan_sekli"])}",
             k.Bool("gec_beyan") ? "**Geç beyan**" : null));
-        var parseller = app.Kalemler("urun_beyan", k.Id);
-        var rows = parseller.Select(s => { var p = app.Bul("parsel", s.Tam("parsel_id"));
+        var kalemler = app.Kalemler("urun_beyan", k.Id);
+        var rows = kalemler.Select(s => { var p = app.Bul("parsel", s.Tam("parsel_id"));
             return new List<string> { p?.Metin("parsel_kodu") ?? "", p == null ? "" : K(p.Metin("mahalle_koy")) + " " + p.Metin("ada") + "/" + p.Metin("parsel_no"),
                 K(app.GorunumAdi("urun_tarife", s.Tam("urun_id"))), Snp.Da(s.Ondalik("ekili_dekar")),
                 app.Goster("urun_beyan_kalem", "sulama_yontemi", s["sulama_yontemi"]), Cevir.NullVeyaBos(s["tespit_dekar"]) ? "" : Snp.Da(s.Ondalik("tespit_dekar")),
@@ -320,8 +320,8 @@ public static class SnpBelgeler
                 K(app.GorunumAdi("parsel", s.Tam("parsel_id"))), Snp.Saatlik(s.Ondalik("sure_saat")), app.Goster("sulama_plani_kalem", "durum", s["durum"])
             }), [4]);
         }
-        var atlanan = app.Db.DegerTam("SELECT COUNT(*) FROM `sulama_plani_kalem` WHERE `sulama_plani_id` = ? AND `durum` = 'borc_nedeniyle_bekletildi'", plan.Id);
-        if (atlanan > 0) b.Not($"{atlanan} ortak borç nedeniyle sıraya alınmamıştır (yönetim kurulu kararı).");
+        var bekletilen = app.Db.DegerTam("SELECT COUNT(*) FROM `sulama_plani_kalem` WHERE `sulama_plani_id` = ? AND `durum` = 'borc_nedeniyle_bekletildi'", plan.Id);
+        if (bekletilen > 0) b.Not($"{bekletilen} ortak borç nedeniyle sıraya alınmamıştır (yönetim kurulu kararı).");
         b.Not("Sıra saatinde hidranta gelmeyen ortağın sırası atlanır. Sorular için su bekçisine başvurun.");
     }
 

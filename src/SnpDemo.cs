@@ -98,7 +98,7 @@ public static class SnpDemo
             ["tesisat_no"] = "4007712093", ["dagitim_sirketi"] = "MEDAŞ", ["tarife_turu"] = "uc_zamanli",
             ["puantta_sulama_yok"] = 1, ["ana_sayac_no"] = "AS-1187", ["sayac_tipi"] = "kartli_on_odemeli",
             ["sayac_carpani"] = 1, ["sayac_muayene_tarihi"] = T(Saat.Bugun.AddDays(24)),
-            ["son_bakim_tarihi"] = G(y, 3, 18).ToString("yyyy-MM-dd", Snp.Inv),
+            ["son_bakim_tarihi"] = T(G(y, 3, 18)),
             ["sonraki_bakim_tarihi"] = T(Saat.Bugun.AddDays(40)), ["sigorta_bitis"] = T(Saat.Bugun.AddDays(95)),
             ["randiman"] = 0.85, ["sorumlu_bekci"] = d.Bekci1,
         });
@@ -112,7 +112,7 @@ public static class SnpDemo
             ["tesisat_no"] = "4007719951", ["dagitim_sirketi"] = "MEDAŞ", ["tarife_turu"] = "uc_zamanli",
             ["puantta_sulama_yok"] = 1, ["ana_sayac_no"] = "AS-1342", ["sayac_tipi"] = "mekanik",
             ["sayac_carpani"] = 1, ["sayac_muayene_tarihi"] = T(Saat.Bugun.AddDays(160)),
-            ["son_bakim_tarihi"] = G(y - 1, 11, 5).ToString("yyyy-MM-dd", Snp.Inv),
+            ["son_bakim_tarihi"] = T(G(y - 1, 11, 5)),
             ["sonraki_bakim_tarihi"] = T(Saat.Bugun.AddDays(9)), ["sigorta_bitis"] = T(Saat.Bugun.AddDays(21)),
             ["randiman"] = 0.85, ["sorumlu_bekci"] = d.Bekci2,
         });
@@ -126,7 +126,7 @@ public static class SnpDemo
             ["tesisat_no"] = "4007730402", ["dagitim_sirketi"] = "MEDAŞ", ["tarife_turu"] = "uc_zamanli",
             ["puantta_sulama_yok"] = 0, ["ana_sayac_no"] = "AS-0927", ["sayac_tipi"] = "akilli_gsm",
             ["sayac_carpani"] = 1, ["sayac_muayene_tarihi"] = T(Saat.Bugun.AddDays(210)),
-            ["son_bakim_tarihi"] = G(y, 2, 25).ToString("yyyy-MM-dd", Snp.Inv),
+            ["son_bakim_tarihi"] = T(G(y, 2, 25)),
             ["sonraki_bakim_tarihi"] = T(Saat.Bugun.AddDays(130)), ["sigorta_bitis"] = T(Saat.Bugun.AddDays(200)),
             ["randiman"] = 0.8, ["sorumlu_bekci"] = d.Bekci1,
         });
@@ -293,7 +293,7 @@ public static class SnpDemo
             for (var p = 0; p < adet; p++)
             {
                 var kid = d.Kaynak[KaynakKodu(koy)];
-                var soc = d.Hidrantlar[kid];
+                var hidrantlar = d.Hidrantlar[kid];
                 // Area ranges from 9,000 to 58,900 m² in steps of 100.
                 var alan = Demo.Sayi(9, 58) * 1000 + Demo.Sayi(0, 9) * 100;       // 9.000–58.900 m²
                 var hissePay = Demo.Olasilik(15) ? 50m : 100m;
@@ -322,7 +322,7 @@ public static class SnpDemo
                     ["ada"] = ada[koy].ToString(Snp.Inv), ["parsel_no"] = Demo.Sayi(1, 48).ToString(Snp.Inv),
                     ["mevkii"] = Demo.Sec("Göl yanı", "Kırkpınar", "Değirmenaltı", "Karadere", "Hüyük önü", "Ova"),
                     ["tapu_alani_m2"] = alan, ["hisse_orani"] = hissePay, ["sulanabilir_alan_dekar"] = net,
-                    ["su_kaynagi_id"] = kid, ["hidrant_id"] = soc[(int)Demo.Sayi(0, soc.Count - 1)],
+                    ["su_kaynagi_id"] = kid, ["hidrant_id"] = hidrantlar[(int)Demo.Sayi(0, hidrantlar.Count - 1)],
                     ["kanal_kolu"] = koy + " " + (p + 1) + ". kol",
                     ["sulama_yontemi"] = Demo.Sec("yagmurlama", "yagmurlama", "damla", "salma", "pivot"),
                     ["koordinat"] = "37." + Demo.Sayi(6800, 7600) + ", 33." + Demo.Sayi(4200, 6100),
@@ -331,15 +331,15 @@ public static class SnpDemo
             }
         }
         // İstifa eden ortağın parselleri başka bir ortağa kiracı olarak devredilir
-        var iki = d.Ortaklar[20]; var yeni = d.Ortaklar[21];
+        var istifaEden = d.Ortaklar[20]; var yeni = d.Ortaklar[21];
         // The query matches on isleten_id, so only parcels operated by member 20 move to member
         // 21. They keep their original source and hydrant.
-        foreach (var pid in app.Db.KolonTam("SELECT `id` FROM `parsel` WHERE `isleten_id` = ?", iki))
+        foreach (var pid in app.Db.KolonTam("SELECT `id` FROM `parsel` WHERE `isleten_id` = ?", istifaEden))
             app.Kaydet("parsel", new Kayit { ["isleten_id"] = yeni, ["mulkiyet"] = "kiraci" }, pid);
         app.Kaydet("ortak", new Kayit
         {
             ["durum"] = "istifa", ["cikis_tarihi"] = T(G(y, 2, 10)), ["cikis_karar_no"] = $"YK-{y}/4",
-        }, iki);
+        }, istifaEden);
         // Vefat eden ortak — hak sahibi mirasçı
         app.Kaydet("ortak", new Kayit
         {
@@ -381,15 +381,15 @@ public static class SnpDemo
                 if (parseller.Count == 0) continue;
                 // Member 6 declares on 12 May, after the 30 April deadline, so the season's
                 // late-declaration surcharge applies.
-                var gecKich = sezon == d.Sezon && i == 6;
+                var gecBeyan = sezon == d.Sezon && i == 6;
                 var satirlar = new List<Kayit>();
                 foreach (var p in parseller)
                 {
                     var urun = ekilebilir[Demo.Sayi(0, ekilebilir.Length - 1)];
-                    var tapu = p.Ondalik("sulanabilir_alan_dekar");
+                    var sulanabilir = p.Ondalik("sulanabilir_alan_dekar");
                     // In three cases out of four the full irrigable area is sown. Otherwise it is
                     // 60–95% of that area, floored to one decimal.
-                    var ekili = Demo.Olasilik(75) ? tapu : Math.Floor(tapu * Demo.Ondalik(0.6m, 0.95m) * 10) / 10;
+                    var ekili = Demo.Olasilik(75) ? sulanabilir : Math.Floor(sulanabilir * Demo.Ondalik(0.6m, 0.95m) * 10) / 10;
                     var kalem = new Kayit
                     {
                         ["parsel_id"] = p.Id, ["urun_id"] = harita[urun], ["ekili_dekar"] = ekili,
@@ -399,8 +399,8 @@ public static class SnpDemo
                     // the parcel's area. Diger's fazla_alan query finds such a line through
                     // tespit_dekar > ekili_dekar. When the whole area was sown, no excess line is
                     // created.
-                    if (sezon == d.Sezon && i == 2 && satirlar.Count == 0 && ekili < tapu)
-                        kalem["tespit_dekar"] = Math.Min(tapu, ekili + 4);     // sulama sırasında fazla alan çıktı
+                    if (sezon == d.Sezon && i == 2 && satirlar.Count == 0 && ekili < sulanabilir)
+                        kalem["tespit_dekar"] = Math.Min(sulanabilir, ekili + 4);     // sulama sırasında fazla alan çıktı
                     else if (sezon == d.Sezon && Demo.Olasilik(20))
                         kalem["tespit_dekar"] = ekili;
                     satirlar.Add(kalem);
@@ -412,9 +412,9 @@ public static class SnpDemo
                             ["ekili_dekar"] = ekili, ["sulama_yontemi"] = p.Metin("sulama_yontemi") == "lineer" ? "pivot" : p.Metin("sulama_yontemi"), ["birim_ucret"] = 0,
                         });
                 }
-                var tarih = gecKich ? G(yil, 5, 12) : G(yil, 4, (int)Demo.Sayi(2, 28));
+                var tarih = gecBeyan ? G(yil, 5, 12) : G(yil, 4, (int)Demo.Sayi(2, 28));
                 // The clock is pinned to the declaration day so that the record's own timestamps
-                // match beyond_tarihi.
+                // match beyan_tarihi.
                 using (Saat.Sabitle(tarih.AddHours(10)))
                     app.Kaydet("urun_beyan", new Kayit
                     {
@@ -435,26 +435,26 @@ public static class SnpDemo
 
         // Bazı eski ortakların tahakkuku tamamen, bazılarının kısmen ödenmiş — kalanlar devir olarak taşındı.
         // İlk kümedeki dört ortak hiç ödeme yapmadı; ikinci kümedekiler borcun yalnızca bir kısmını ödedi.
-        var borcsuz = new HashSet<long> { d.Ortaklar[1], d.Ortaklar[8], d.Ortaklar[13], d.Ortaklar[22] };
-        var istisna = new HashSet<long> { d.Ortaklar[4], d.Ortaklar[15], d.Ortaklar[25] };
+        var odemeyenler = new HashSet<long> { d.Ortaklar[1], d.Ortaklar[8], d.Ortaklar[13], d.Ortaklar[22] };
+        var kismiOdeyenler = new HashSet<long> { d.Ortaklar[4], d.Ortaklar[15], d.Ortaklar[25] };
         foreach (var o in d.Ortaklar)
         {
             // Sums only finalized previous-season accruals. A member with zero or negative debt
             // gets no payment.
             var borc = app.Db.DegerOndalik("SELECT COALESCE(SUM(`toplam`),0) FROM `tahakkuk` WHERE `ortak_id` = ? AND `sezon_id` = ? AND `durum` = 'kesinlesti'", o, d.OncekiSezon);
-            if (borc <= 0 || borcsuz.Contains(o)) continue;
+            if (borc <= 0 || odemeyenler.Contains(o)) continue;
             // Each branch sums to the debt or, for the partial case, to 35% of it. For a debt of
             // 3,000: the partial payment is 1,050, or the full 3,000 at once, or 1,500 + 1,500.
-            var oran = istisna.Contains(o) ? new[] { Snp.Yuvarla(borc * 0.35m, 0) }       // kısmi ödeme
+            var odemeler = kismiOdeyenler.Contains(o) ? new[] { Snp.Yuvarla(borc * 0.35m, 0) }       // kısmi ödeme
                 : Demo.Olasilik(50) ? new[] { borc }                                       // tamamı ödenmiş
                 : new[] { Snp.Yuvarla(borc / 2, 2), borc - Snp.Yuvarla(borc / 2, 2) };     // iki taksitte
             var t = G(y - 1, 11, (int)Demo.Sayi(5, 28));
-            foreach (var o2 in oran)
+            foreach (var tutar in odemeler)
             {
                 using (Saat.Sabitle(t.AddHours(Demo.Sayi(9, 16))))
                     app.Kaydet("tahsilat", new Kayit
                     {
-                        ["tarih"] = T(t), ["ortak_id"] = o, ["tutar"] = o2,
+                        ["tarih"] = T(t), ["ortak_id"] = o, ["tutar"] = tutar,
                         ["odeme_sekli"] = Demo.Sec("nakit", "havale_eft", "havale_eft", "pos"), ["tahsil_eden"] = d.Muhasip,
                         ["dekont_no"] = Demo.Olasilik(50) ? "EFT" + Demo.Sayi(100000, 999999) : null,
                     }, null, null, KaydetSecenek.SessizSecenek);
@@ -496,7 +496,7 @@ public static class SnpDemo
         var simdi = Saat.Simdi;
         var reddedilenGonderildi = false;
         var atlanan = 0;
-        var hid = new Dictionary<long, DateTime>();
+        var hidrantSonBitis = new Dictionary<long, DateTime>();
         for (var hafta = e; hafta <= Saat.Bugun && hafta <= bit; hafta = hafta.AddDays(7))
         {
             // The week that contains today is handled differently. Its plan stays open, and for
@@ -528,14 +528,14 @@ public static class SnpDemo
                 {
                     var baslangic = Cevir.Tarih(k["plan_baslangic"]).Value;
                     var sure = k.Ondalik("sure_saat");
-                    var b0 = baslangic.AddMinutes(Demo.Sayi(0, 35));
+                    var gercekBas = baslangic.AddMinutes(Demo.Sayi(0, 35));
                     // Keeps at least 5 minutes after the previous watering on the same hydrant.
                     // The dictionary lives across weeks and sources.
-                    if (hid.TryGetValue(k.Tam("hidrant_id"), out var son) && b0 < son.AddMinutes(5))
-                        b0 = son.AddMinutes(5);
+                    if (hidrantSonBitis.TryGetValue(k.Tam("hidrant_id"), out var son) && gercekBas < son.AddMinutes(5))
+                        gercekBas = son.AddMinutes(5);
                     // Actual duration is 95–103% of the planned hours.
-                    var b1 = b0.AddMinutes((double)(sure * 60 * Demo.Ondalik(0.95m, 1.03m)));
-                    if (b1 >= simdi) continue;                       // henüz bitmeyen sulamalar kaydedilmez
+                    var gercekBit = gercekBas.AddMinutes((double)(sure * 60 * Demo.Ondalik(0.95m, 1.03m)));
+                    if (gercekBit >= simdi) continue;                       // henüz bitmeyen sulamalar kaydedilmez
                     // At most six items across the whole run are marked skipped or postponed.
                     if (Demo.Olasilik(4) && atlanan < 6)
                     {
@@ -545,10 +545,10 @@ public static class SnpDemo
                     }
                     // Flow (l/s) × 3.6 gives m³ per hour. A 4-hour watering on a 30 l/s hydrant is
                     // 432 m³ before the 0.90–1.04 factor.
-                    var km = (decimal)(b1 - b0).TotalHours;
+                    var sureSaat = (decimal)(gercekBit - gercekBas).TotalHours;
                     var id = k.Tam("hidrant_id");
                     var kapasite = app.Db.DegerOndalik("SELECT `debi_lt_sn` FROM `hidrant` WHERE `id` = ?", id);
-                    var m3 = Snp.Yuvarla(km * kapasite * 3.6m * Demo.Ondalik(0.90m, 1.04m), 1);
+                    var m3 = Snp.Yuvarla(sureSaat * kapasite * 3.6m * Demo.Ondalik(0.90m, 1.04m), 1);
                     // Only one K-02 reading in the whole run is inflated by 32%. The save is
                     // expected to reject it, which the catch below handles.
                     if (!reddedilenGonderildi && kod == "K-02" && Demo.Olasilik(20))
@@ -560,15 +560,15 @@ public static class SnpDemo
                     // from this one. On failure it is restored, and the item is marked postponed.
                     var onceki = d.Sayac[id];
                     d.Sayac[id] = onceki + m3;
-                    hid[id] = b1;
-                    using (Saat.Sabitle(b1.AddMinutes(20)))
+                    hidrantSonBitis[id] = gercekBit;
+                    using (Saat.Sabitle(gercekBit.AddMinutes(20)))
                         try
                         {
                             app.Kaydet("sulama_kaydi", new Kayit
                             {
                                 ["hidrant_id"] = id, ["ortak_id"] = k.Tam("ortak_id"), ["parsel_id"] = k.Tam("parsel_id"),
                                 ["urun_id"] = k["urun_id"], ["plan_kalem_id"] = k.Id,
-                                ["baslangic"] = TS(b0), ["bitis"] = TS(b1),
+                                ["baslangic"] = TS(gercekBas), ["bitis"] = TS(gercekBit),
                                 ["sayac_ilk"] = onceki, ["sayac_son"] = onceki + m3,
                                 ["veri_kaynagi"] = kaynak.Metin("sayac_tipi") == "akilli_gsm" ? "akilli_sayac_aktarim" : "saha_girisi",
                                 ["tur"] = "planli", ["giren"] = kaynak.Tam("sorumlu_bekci"),
@@ -610,16 +610,16 @@ public static class SnpDemo
         // Refreshes yearly usage for every source before allocations are derived from it.
         foreach (var kid2 in d.Kaynak.Values) Snp.KaynakKullanimGuncelle(app, kid2);
         // Tahsis, yıllık kullanımın %86 / %58 / %103'üne denk gelecek biçimde ayarlanır
-        foreach (var (alt, pay) in new[] { ("K-01", 0.86m), ("K-02", 0.58m), ("K-03", 1.03m) })
+        foreach (var (kod, pay) in new[] { ("K-01", 0.86m), ("K-02", 0.58m), ("K-03", 1.03m) })
         {
-            var kid = d.Kaynak[alt];
-            var kul = app.Db.DegerOndalik("SELECT COALESCE(`yil_kullanim_m3`,0) FROM `su_kaynagi` WHERE `id` = ?", kid);
+            var kid = d.Kaynak[kod];
+            var kullanim = app.Db.DegerOndalik("SELECT COALESCE(`yil_kullanim_m3`,0) FROM `su_kaynagi` WHERE `id` = ?", kid);
             // A source with no recorded usage keeps its original allocation.
-            if (kul <= 0) continue;
+            if (kullanim <= 0) continue;
             // The allocation is set so usage equals the given share of it, rounded to the nearest
             // 1,000. For 200,000 m³ at 0.86: 232,558, which becomes 233,000. Usage is then
             // recomputed against the new allocation.
-            app.Kaydet("su_kaynagi", new Kayit { ["tahsis_m3_yil"] = Math.Round(kul / pay / 1000) * 1000 }, kid);
+            app.Kaydet("su_kaynagi", new Kayit { ["tahsis_m3_yil"] = Math.Round(kullanim / pay / 1000) * 1000 }, kid);
             Snp.KaynakKullanimGuncelle(app, kid);
         }
     }
@@ -629,14 +629,14 @@ public static class SnpDemo
     {
         // The first day of the current month.
         var buAy = Saat.Bugun.AddDays(1 - Saat.Bugun.Day);
-        var payOranlari = new Dictionary<string, (decimal OrtakPay, decimal KayipPay)> { ["K-01"] = (1.07m, 0.06m), ["K-02"] = (1.45m, 0.18m), ["K-03"] = (1.12m, 0.09m) };
+        var payOranlari = new Dictionary<string, (decimal KwhCarpani, decimal KayipPay)> { ["K-01"] = (1.07m, 0.06m), ["K-02"] = (1.45m, 0.18m), ["K-03"] = (1.12m, 0.09m) };
         var fatNo = 4810020;
         foreach (var donem in new[] { buAy.AddMonths(-2), buAy.AddMonths(-1) })
         {
             var bit = donem.AddMonths(1).AddDays(-1);
             // true for the most recent of the two months. These bills are entered recently and are
             // not all finalized.
-            var eskimis = donem == buAy.AddMonths(-1);
+            var sonAy = donem == buAy.AddMonths(-1);
             foreach (var kod in new[] { "K-01", "K-02", "K-03" })
             {
                 var kaynak = app.Bul("su_kaynagi", d.Kaynak[kod])!;
@@ -648,50 +648,50 @@ public static class SnpDemo
                 var pay = payOranlari[kod];
                 // Grosses member volume up for losses. For 9,400 m³ with a 6% loss: 9,400 / 0.94 =
                 // 10,000.
-                var netM3 = Math.Round(ortakM3 / (1 - pay.KayipPay));
+                var brutM3 = Math.Round(ortakM3 / (1 - pay.KayipPay));
                 var teorik = Snp.TeorikKwhM3(kaynak.Ondalik("dinamik_seviye_m"), kaynak.Ondalik("ek_basinc_m"), kaynak.Ondalik("pompa_verimi"));
                 // kWh = gross m³ × theoretical kWh per m³ × the source's overhead factor.
-                var kwh = Math.Round(netM3 * teorik * pay.OrtakPay);
+                var kwh = Math.Round(brutM3 * teorik * pay.KwhCarpani);
                 var gunduz = Cevir.Ondalik(ozet?["g"]); var puant = Cevir.Ondalik(ozet?["p"]); var gece = Cevir.Ondalik(ozet?["n"]);
                 // The floor of 0.01 avoids dividing by zero when no hours were split into tariff
                 // bands.
                 var toplamSaat = Math.Max(0.01m, gunduz + puant + gece);
-                var hesaplanan = Math.Round(kwh * gunduz / toplamSaat);
-                var hesaplanan2 = Math.Round(kwh * puant / toplamSaat);
+                var gunduzKwh = Math.Round(kwh * gunduz / toplamSaat);
+                var puantKwh = Math.Round(kwh * puant / toplamSaat);
                 // The night band takes the remainder, so the three bands always sum exactly to
                 // kwh.
-                var hesaplanan3 = kwh - hesaplanan - hesaplanan2;
+                var geceKwh = kwh - gunduzKwh - puantKwh;
                 // Üç zamanlı tarife birim fiyatları
-                var t1 = Snp.Yuvarla(hesaplanan * 0.31520m + hesaplanan2 * 0.47340m + hesaplanan3 * 0.19610m, 2);
+                var enerjiBedeli = Snp.Yuvarla(gunduzKwh * 0.31520m + puantKwh * 0.47340m + geceKwh * 0.19610m, 2);
                 var dagitim = Snp.Yuvarla(kwh * 0.09140m, 2);
-                var vergi = Snp.Yuvarla(t1 * 0.02m, 2);
-                var reaktif = kod == "K-02" ? Snp.Yuvarla(t1 * 0.015m, 2) : 0m;
+                var vergi = Snp.Yuvarla(enerjiBedeli * 0.02m, 2);
+                var reaktif = kod == "K-02" ? Snp.Yuvarla(enerjiBedeli * 0.015m, 2) : 0m;
                 // VAT is 20% of energy, distribution, tax and reactive charges together.
-                var kdv = Snp.Yuvarla((t1 + dagitim + vergi + reaktif) * 0.20m, 2);
+                var kdv = Snp.Yuvarla((enerjiBedeli + dagitim + vergi + reaktif) * 0.20m, 2);
                 // Recent bills are entered 12 days ago for K-02 and 6 days ago for the others.
                 // Older bills are entered 6 days after the month ends.
-                var giris = eskimis ? (kod == "K-02" ? Saat.Bugun.AddDays(-12) : Saat.Bugun.AddDays(-6)) : bit.AddDays(6);
+                var giris = sonAy ? (kod == "K-02" ? Saat.Bugun.AddDays(-12) : Saat.Bugun.AddDays(-6)) : bit.AddDays(6);
                 long fid;
                 using (Saat.Sabitle(giris.AddHours(10)))
                     fid = app.Kaydet("elektrik_fatura", new Kayit
                     {
-                        ["fatura_no"] = "MDS" + ((fatNo++)).ToString(Snp.Inv), ["su_kaynagi_id"] = kaynak.Id, ["abone_no"] = kaynak.Metin("elektrik_abone_no"),
+                        ["fatura_no"] = "MDS" + (fatNo++).ToString(Snp.Inv), ["su_kaynagi_id"] = kaynak.Id, ["abone_no"] = kaynak.Metin("elektrik_abone_no"),
                         ["giris_tarihi"] = T(giris), ["donem_baslangic"] = T(donem), ["donem_bitis"] = T(bit),
                         ["tarife_turu"] = "uc_zamanli",
-                        ["kwh_t1_gunduz"] = hesaplanan, ["kwh_t2_puant"] = hesaplanan2, ["kwh_t3_gece"] = hesaplanan3,
+                        ["kwh_t1_gunduz"] = gunduzKwh, ["kwh_t2_puant"] = puantKwh, ["kwh_t3_gece"] = geceKwh,
                         ["birim_t1"] = 0.31520m, ["birim_t2"] = 0.47340m, ["birim_t3"] = 0.19610m,
                         ["dagitim_bedeli"] = dagitim, ["vergi_fon"] = vergi, ["reaktif_bedel"] = reaktif, ["kdv"] = kdv,
-                        ["son_odeme_tarihi"] = T(eskimis ? (kod == "K-01" ? Saat.Bugun.AddDays(2) : kod == "K-02" ? Saat.Bugun.AddDays(6) : Saat.Bugun.AddDays(-1)) : bit.AddDays(25)),
-                        ["ana_sayac_m3"] = netM3,
+                        ["son_odeme_tarihi"] = T(sonAy ? (kod == "K-01" ? Saat.Bugun.AddDays(2) : kod == "K-02" ? Saat.Bugun.AddDays(6) : Saat.Bugun.AddDays(-1)) : bit.AddDays(25)),
+                        ["ana_sayac_m3"] = brutM3,
                     }, null, null, KaydetSecenek.SessizSecenek);
                 // Paylaştırma: önceki ayın tümü ve son ayda K-01 kesinleşir; son ayın K-03 faturası yalnızca önizlenir
-                if (!eskimis || kod == "K-01")
-                    using (Saat.Sabitle((eskimis ? Saat.Bugun.AddDays(-4) : bit.AddDays(9)).AddHours(14)))
+                if (!sonAy || kod == "K-01")
+                    using (Saat.Sabitle((sonAy ? Saat.Bugun.AddDays(-4) : bit.AddDays(9)).AddHours(14)))
                         Snp.PaylastirmaKesinlestir(app, fid);
                 else if (kod == "K-03")
                     Snp.PaylastirmaOnizlendi(app, fid);
                 // Only older-month bills get a paid expense row, 20 days after the month ends.
-                if (!eskimis)
+                if (!sonAy)
                     using (Saat.Sabitle(bit.AddDays(20).AddHours(11)))
                         app.Kaydet("gider", new Kayit
                         {
@@ -714,12 +714,12 @@ public static class SnpDemo
         var n = 0;
         foreach (var o in d.Ortaklar)
         {
-            var toplam = app.Db.Satirlar("SELECT `id`, `tarih`, `toplam` FROM `tahakkuk` WHERE `ortak_id` = ? AND `tur` = 'elektrik_payi' AND `durum` = 'kesinlesti' ORDER BY `tarih`", o);
+            var elektrikPaylari = app.Db.Satirlar("SELECT `id`, `tarih`, `toplam` FROM `tahakkuk` WHERE `ortak_id` = ? AND `tur` = 'elektrik_payi' AND `durum` = 'kesinlesti' ORDER BY `tarih`", o);
             // Members 1, 8 and 22 never pay electricity shares here and get no advance.
-            var ciddi = o == d.Ortaklar[1] || o == d.Ortaklar[8] || o == d.Ortaklar[22];
-            foreach (var t in toplam)
+            var hicOdemeyen = o == d.Ortaklar[1] || o == d.Ortaklar[8] || o == d.Ortaklar[22];
+            foreach (var t in elektrikPaylari)
             {
-                if (ciddi || Demo.Olasilik(30)) continue;
+                if (hicOdemeyen || Demo.Olasilik(30)) continue;
                 var gun = Cevir.Tarih(t["tarih"]).Value.AddDays(Demo.Sayi(3, 20));
                 // Payment dates that would fall today or later are moved to yesterday.
                 if (gun >= bugun) gun = bugun.AddDays(-1);
@@ -731,7 +731,7 @@ public static class SnpDemo
                     }, null, null, KaydetSecenek.SessizSecenek);
             }
             // en çok altı ortaktan ön ödeme; üçüncüsü borcunun üstünde avans öder
-            if (!ciddi && n < 6 && Demo.Olasilik(35))
+            if (!hicOdemeyen && n < 6 && Demo.Olasilik(35))
             {
                 n++;
                 using (Saat.Sabitle(bugun.AddDays(-2).AddHours(11)))
@@ -781,8 +781,8 @@ public static class SnpDemo
                 ["banka_hesabi"] = "Ziraat · Karapınar şubesi",
             }, null, null, KaydetSecenek.SessizSecenek);
         // Ortak numarasıyla eşleşen ilk banka hareketi tahsilata dönüştürülür
-        var ipucuSatiri = app.Listele("banka_hareket", new Kosul { ["eslesme_yontemi"] = "ortak_no" }, "id ASC", 1).FirstOrDefault();
-        if (ipucuSatiri is not null) using (Saat.Sabitle(bugun.AddHours(9))) Snp.BankaTahsilataDonustur(app, ipucuSatiri.Id);
+        var ortakNoHareketi = app.Listele("banka_hareket", new Kosul { ["eslesme_yontemi"] = "ortak_no" }, "id ASC", 1).FirstOrDefault();
+        if (ortakNoHareketi is not null) using (Saat.Sabitle(bugun.AddHours(9))) Snp.BankaTahsilataDonustur(app, ortakNoHareketi.Id);
         Snp.YaptirimTara(app);
     }
 
@@ -819,18 +819,17 @@ public static class SnpDemo
         var bugun = Saat.Bugun;
         var y = d.Yil;
         var k01 = d.Kaynak["K-01"]; var k02 = d.Kaynak["K-02"]; var k03 = d.Kaynak["K-03"];
-        var pompa = new List<Kayit>();
+        var giderler = new List<Kayit>();
         // One wage row per month from June to the current month, with September as the cap. Before
         // June there are none.
         for (var ay = 6; ay <= Math.Min(9, bugun.Month); ay++)
-            pompa.Add(new Kayit { ["tarih"] = T(G(y, ay, 28)), ["kategori"] = "personel_bekci", ["tedarikci"] = "Ali Kurt, Veli Şahin (su bekçileri)", ["tutar"] = 46000, ["odeme_sekli"] = "banka", ["aciklama"] = $"{Snp.Aylar[ay - 1]} ayı su bekçisi ücretleri" });
-        pompa.Add(new Kayit { ["tarih"] = T(G(y, 3, 30)), ["kategori"] = "dsi_ucret", ["tedarikci"] = "DSİ 4. Bölge Müdürlüğü", ["tutar"] = 18500, ["odeme_sekli"] = "banka", ["belge_no"] = "DSİ-T-" + y, ["aciklama"] = "Yeraltı suyu kullanma belgesi yıllık ücreti" });
-        pompa.Add(new Kayit { ["tarih"] = T(G(y, 4, 5)), ["su_kaynagi_id"] = k01, ["kategori"] = "sigorta", ["tedarikci"] = "Tarsim / Anadolu Sigorta", ["tutar"] = 12800, ["kdv"] = 0, ["odeme_sekli"] = "banka", ["aciklama"] = "K-01 kuyu, pompa ve pano sigortası" });
-        pompa.Add(new Kayit { ["tarih"] = T(G(y, 3, 18)), ["su_kaynagi_id"] = k01, ["kategori"] = "periyodik_bakim", ["tedarikci"] = "Karapınar Pompa Servis", ["tutar"] = 24500, ["kdv"] = 4900, ["odeme_sekli"] = "banka", ["aciklama"] = "Sezon öncesi dalgıç pompa ve motor bakımı" });
-        var h0 = Saat.Bugun.AddDays(-23);
-        var h1 = h0.AddHours(4);
-        pompa.Add(new Kayit { ["tarih"] = T(Saat.Bugun.AddDays(-22)), ["su_kaynagi_id"] = k02, ["kategori"] = "ariza_onarim", ["tedarikci"] = "Konya Sondaj ve Pompa", ["tutar"] = 38700, ["kdv"] = 7740, ["odeme_sekli"] = "borc", ["ariza_baslangic"] = TS(h1), ["ariza_bitis"] = TS(h1.AddHours(26)), ["aciklama"] = "Motor sargısı yandı; sargı yenilendi, kablo eki değişti." });
-        pompa.Add(new Kayit
+            giderler.Add(new Kayit { ["tarih"] = T(G(y, ay, 28)), ["kategori"] = "personel_bekci", ["tedarikci"] = "Ali Kurt, Veli Şahin (su bekçileri)", ["tutar"] = 46000, ["odeme_sekli"] = "banka", ["aciklama"] = $"{Snp.Aylar[ay - 1]} ayı su bekçisi ücretleri" });
+        giderler.Add(new Kayit { ["tarih"] = T(G(y, 3, 30)), ["kategori"] = "dsi_ucret", ["tedarikci"] = "DSİ 4. Bölge Müdürlüğü", ["tutar"] = 18500, ["odeme_sekli"] = "banka", ["belge_no"] = "DSİ-T-" + y, ["aciklama"] = "Yeraltı suyu kullanma belgesi yıllık ücreti" });
+        giderler.Add(new Kayit { ["tarih"] = T(G(y, 4, 5)), ["su_kaynagi_id"] = k01, ["kategori"] = "sigorta", ["tedarikci"] = "Tarsim / Anadolu Sigorta", ["tutar"] = 12800, ["kdv"] = 0, ["odeme_sekli"] = "banka", ["aciklama"] = "K-01 kuyu, pompa ve pano sigortası" });
+        giderler.Add(new Kayit { ["tarih"] = T(G(y, 3, 18)), ["su_kaynagi_id"] = k01, ["kategori"] = "periyodik_bakim", ["tedarikci"] = "Karapınar Pompa Servis", ["tutar"] = 24500, ["kdv"] = 4900, ["odeme_sekli"] = "banka", ["aciklama"] = "Sezon öncesi dalgıç pompa ve motor bakımı" });
+        var arizaBaslangic = Saat.Bugun.AddDays(-23).AddHours(4);
+        giderler.Add(new Kayit { ["tarih"] = T(Saat.Bugun.AddDays(-22)), ["su_kaynagi_id"] = k02, ["kategori"] = "ariza_onarim", ["tedarikci"] = "Konya Sondaj ve Pompa", ["tutar"] = 38700, ["kdv"] = 7740, ["odeme_sekli"] = "borc", ["ariza_baslangic"] = TS(arizaBaslangic), ["ariza_bitis"] = TS(arizaBaslangic.AddHours(26)), ["aciklama"] = "Motor sargısı yandı; sargı yenilendi, kablo eki değişti." });
+        giderler.Add(new Kayit
         {
             ["tarih"] = T(Saat.Bugun.AddDays(-8)), ["su_kaynagi_id"] = k03, ["kategori"] = "boru_hidrant",
             ["tedarikci"] = "Akçasu Hidrolik", ["tutar"] = 21400, ["kdv"] = 4280, ["odeme_sekli"] = "borc",
@@ -838,12 +837,12 @@ public static class SnpDemo
             ["ortaklara_dagitilacak"] = 1, ["dagitim_anahtari"] = "dekar", ["dagitim_karar_no"] = $"YK-{y}/14",
             ["aciklama"] = "2. kol ana hat patlağı ve H-304 vana gövdesi; YK kararıyla K-03 ortaklarına dekar oranında dağıtılacak.",
         });
-        pompa.Add(new Kayit { ["tarih"] = T(G(y, 4, 3)), ["kategori"] = "yonetim_buro", ["tedarikci"] = "Genel kurul giderleri", ["tutar"] = 7800, ["kdv"] = 1560, ["odeme_sekli"] = "nakit", ["ortaklara_dagitilacak"] = 1, ["dagitim_anahtari"] = "esit", ["dagitim_karar_no"] = $"GK-{y}/6", ["aciklama"] = "Genel kurul salon, ilan ve Bakanlık temsilcisi giderleri" });
-        pompa.Add(new Kayit { ["tarih"] = T(G(y, 5, 12)), ["su_kaynagi_id"] = k01, ["kategori"] = "sayac", ["tedarikci"] = "Ayarlar Müdürlüğü", ["tutar"] = 3200, ["kdv"] = 640, ["odeme_sekli"] = "banka", ["aciklama"] = "Ana sayaç muayene ve damga" });
+        giderler.Add(new Kayit { ["tarih"] = T(G(y, 4, 3)), ["kategori"] = "yonetim_buro", ["tedarikci"] = "Genel kurul giderleri", ["tutar"] = 7800, ["kdv"] = 1560, ["odeme_sekli"] = "nakit", ["ortaklara_dagitilacak"] = 1, ["dagitim_anahtari"] = "esit", ["dagitim_karar_no"] = $"GK-{y}/6", ["aciklama"] = "Genel kurul salon, ilan ve Bakanlık temsilcisi giderleri" });
+        giderler.Add(new Kayit { ["tarih"] = T(G(y, 5, 12)), ["su_kaynagi_id"] = k01, ["kategori"] = "sayac", ["tedarikci"] = "Ayarlar Müdürlüğü", ["tutar"] = 3200, ["kdv"] = 640, ["odeme_sekli"] = "banka", ["aciklama"] = "Ana sayaç muayene ve damga" });
         // Only the expense with the equal key is distributed here. The dekar-keyed K-03 repair is
         // recorded without being distributed.
         long esitDagitimId = 0;
-        foreach (var g in pompa)
+        foreach (var g in giderler)
         {
             var tarih = Cevir.Tarih(g["tarih"]).Value;
             using (Saat.Sabitle(tarih.AddHours(14)))
@@ -861,8 +860,8 @@ public static class SnpDemo
             GiderPayiTahsilat(app, d);
         }
         // Beyansız parselde kaçak sulama ve tutanağı
-        var aidatsiz = AktifParseller(app, d.Ortaklar[11]).FirstOrDefault();
-        if (aidatsiz is not null)
+        var beyansizParsel = AktifParseller(app, d.Ortaklar[11]).FirstOrDefault();
+        if (beyansizParsel is not null)
         {
             var zaman = bugun.AddDays(-6).AddHours(23);
             using (Saat.Sabitle(zaman.AddHours(3)))
@@ -871,7 +870,7 @@ public static class SnpDemo
                 {
                     app.Kaydet("sulama_kaydi", new Kayit
                     {
-                        ["parsel_id"] = aidatsiz.Id, ["ortak_id"] = d.Ortaklar[11], ["urun_id"] = d.Urun["Silajlık mısır"],
+                        ["parsel_id"] = beyansizParsel.Id, ["ortak_id"] = d.Ortaklar[11], ["urun_id"] = d.Urun["Silajlık mısır"],
                         ["baslangic"] = TS(zaman), ["bitis"] = TS(zaman.AddHours(2.5)),
                         ["tur"] = "kacak", ["veri_kaynagi"] = "saha_girisi", ["giren"] = d.Bekci1,
                         ["not"] = "Gece kontrolünde hidrant mühürsüz açık bulundu.",
@@ -881,20 +880,20 @@ public static class SnpDemo
                 app.Kaydet("tutanak", new Kayit
                 {
                     ["tur"] = "kacak_sulama", ["tarih_saat"] = TS(zaman.AddHours(1)), ["sezon_id"] = d.Sezon, ["ortak_id"] = d.Ortaklar[11],
-                    ["parsel_id"] = aidatsiz.Id, ["urun_id"] = d.Urun["Silajlık mısır"],
+                    ["parsel_id"] = beyansizParsel.Id, ["urun_id"] = d.Urun["Silajlık mısır"],
                     ["tespit_eden"] = d.Bekci1, ["tanik"] = "Muhtar " + Demo.AdSoyad(),
-                    ["tespit_dekar"] = Math.Min(12m, aidatsiz.Ondalik("sulanabilir_alan_dekar")), ["tespit_sure_saat"] = 2.5,
+                    ["tespit_dekar"] = Math.Min(12m, beyansizParsel.Ondalik("sulanabilir_alan_dekar")), ["tespit_sure_saat"] = 2.5,
                     ["aciklama"] = "Ürün beyanı verilmemiş parselde gece saatlerinde mühür koparılarak sulama yapıldığı tespit edilmiştir. Hidrant kapatılmış, mühürlenmiştir.",
                     ["durum"] = "acik",
                 }, null, null, KaydetSecenek.SessizSecenek);
             }
         }
         // Beyandan fazla alanda ekili bulunan parsel için tutanak
-        var aidatsizBeyan = app.Db.Satir("""
+        var fazlaAlanKalemi = app.Db.Satir("""
             SELECT b.`ortak_id`, bk.`parsel_id`, bk.`urun_id`, bk.`tespit_dekar` FROM `urun_beyan_kalem` bk
             JOIN `urun_beyan` b ON b.`id` = bk.`urun_beyan_id` WHERE b.`sezon_id` = ? AND bk.`tespit_dekar` > bk.`ekili_dekar` LIMIT 1
             """, d.Sezon);
-        if (aidatsizBeyan is not null)
+        if (fazlaAlanKalemi is not null)
         {
             var tarih = G(y, 7, 14);
             using (Saat.Sabitle(tarih.AddHours(11)))
@@ -902,8 +901,8 @@ public static class SnpDemo
                 var tid = app.Kaydet("tutanak", new Kayit
                 {
                     ["tur"] = "fazla_alan", ["tarih_saat"] = TS(tarih.AddHours(10)), ["sezon_id"] = d.Sezon,
-                    ["ortak_id"] = aidatsizBeyan.Tam("ortak_id"), ["parsel_id"] = aidatsizBeyan.Tam("parsel_id"), ["urun_id"] = aidatsizBeyan.Tam("urun_id"),
-                    ["tespit_eden"] = d.Teknik, ["tanik"] = "Su bekçisi Ali Kurt", ["tespit_dekar"] = Cevir.Ondalik(aidatsizBeyan["tespit_dekar"]),
+                    ["ortak_id"] = fazlaAlanKalemi.Tam("ortak_id"), ["parsel_id"] = fazlaAlanKalemi.Tam("parsel_id"), ["urun_id"] = fazlaAlanKalemi.Tam("urun_id"),
+                    ["tespit_eden"] = d.Teknik, ["tanik"] = "Su bekçisi Ali Kurt", ["tespit_dekar"] = Cevir.Ondalik(fazlaAlanKalemi["tespit_dekar"]),
                     ["aciklama"] = "Saha kontrolünde parselin beyandan fazla alanda ekili olduğu ölçülmüştür (GPS ölçümü ekte).", ["durum"] = "yk_gundeminde",
                 }, null, null, KaydetSecenek.SessizSecenek);
                 // The report moves from the board agenda to accrued, with its decision and
@@ -938,7 +937,7 @@ public static class SnpDemo
         {
             // Counts the members eligible on the meeting day. Attendance and vote counts below are
             // fractions of that, rounded up.
-            var katilimci = Snp.ToplantiOrtaklari(app, T(G(y, 3, 14))).Count;
+            var ortakSayisi = Snp.ToplantiOrtaklari(app, T(G(y, 3, 14))).Count;
             app.Kaydet("toplanti", new Kayit
             {
                 ["tur"] = "olagan_genel_kurul", ["toplanti_tarihi"] = TS(G(y, 3, 14).AddHours(10)), ["ikinci_toplanti_tarihi"] = TS(G(y, 3, 21).AddHours(10)),
@@ -946,13 +945,13 @@ public static class SnpDemo
                 ["bakanlik_temsilci_basvuru"] = T(G(y, 2, 22)), ["bakanlik_temsilcisi"] = "Konya Ticaret İl Müdürlüğü · " + Demo.AdSoyad(),
                 ["gundem"] = "Açılış ve divan seçimi\nYönetim ve denetim kurulu raporlarının okunması\n" + (y - 1) + " hesaplarının görüşülmesi ve ibra\n" + y + " sezonu su ücreti tarifesi ve taksitler\nGecikme oranı ve su kesme eşiği\nDilek ve temenniler",
                 // ortakların %42'si asaleten katıldı
-                ["asaleten_katilan"] = (long)Math.Ceiling(katilimci * 0.42m), ["vekaleten_katilan"] = 3,
+                ["asaleten_katilan"] = (long)Math.Ceiling(ortakSayisi * 0.42m), ["vekaleten_katilan"] = 3,
                 ["durum"] = "yapildi",
             }, null,
             [
-                new Kayit { ["gundem_maddesi"] = 3, ["karar_no"] = $"GK-{y}/2", ["konu"] = (y - 1) + " hesaplarının ibrası", ["karar_metni"] = "Yönetim kurulu oy birliğiyle ibra edildi.", ["kabul"] = (long)Math.Ceiling(katilimci * 0.42m), ["ret"] = 0, ["cekimser"] = 3, ["sonuc"] = "kabul" },
-                new Kayit { ["gundem_maddesi"] = 4, ["karar_no"] = $"GK-{y}/3", ["konu"] = y + " sezonu tarifesi", ["karar_metni"] = "Karma model; ürün bazında dekar ücretleri, 750 TL sabit aidat ve dekar başı 35 TL altyapı payı kabul edildi. Kuyu elektriği dilimli saatle paylaştırılacak.", ["kabul"] = (long)Math.Ceiling(katilimci * 0.40m), ["ret"] = 2, ["cekimser"] = 1, ["sonuc"] = "kabul", ["sezon_id"] = d.Sezon },
-                new Kayit { ["gundem_maddesi"] = 5, ["karar_no"] = $"GK-{y}/5", ["konu"] = "Gecikme ve su kesme", ["karar_metni"] = "Aylık %3 gecikme; 2.500 TL ve 60 günü aşan vadesi geçmiş borçta su verilmemesi kabul edildi.", ["kabul"] = (long)Math.Ceiling(katilimci * 0.38m), ["ret"] = 4, ["cekimser"] = 2, ["sonuc"] = "kabul", ["sezon_id"] = d.Sezon },
+                new Kayit { ["gundem_maddesi"] = 3, ["karar_no"] = $"GK-{y}/2", ["konu"] = (y - 1) + " hesaplarının ibrası", ["karar_metni"] = "Yönetim kurulu oy birliğiyle ibra edildi.", ["kabul"] = (long)Math.Ceiling(ortakSayisi * 0.42m), ["ret"] = 0, ["cekimser"] = 3, ["sonuc"] = "kabul" },
+                new Kayit { ["gundem_maddesi"] = 4, ["karar_no"] = $"GK-{y}/3", ["konu"] = y + " sezonu tarifesi", ["karar_metni"] = "Karma model; ürün bazında dekar ücretleri, 750 TL sabit aidat ve dekar başı 35 TL altyapı payı kabul edildi. Kuyu elektriği dilimli saatle paylaştırılacak.", ["kabul"] = (long)Math.Ceiling(ortakSayisi * 0.40m), ["ret"] = 2, ["cekimser"] = 1, ["sonuc"] = "kabul", ["sezon_id"] = d.Sezon },
+                new Kayit { ["gundem_maddesi"] = 5, ["karar_no"] = $"GK-{y}/5", ["konu"] = "Gecikme ve su kesme", ["karar_metni"] = "Aylık %3 gecikme; 2.500 TL ve 60 günü aşan vadesi geçmiş borçta su verilmemesi kabul edildi.", ["kabul"] = (long)Math.Ceiling(ortakSayisi * 0.38m), ["ret"] = 4, ["cekimser"] = 2, ["sonuc"] = "kabul", ["sezon_id"] = d.Sezon },
             ], KaydetSecenek.SessizSecenek);
         }
         using (Saat.Sabitle(bugun.AddDays(-10).AddHours(19)))
@@ -977,21 +976,21 @@ public static class SnpDemo
             }, null, null, KaydetSecenek.SessizSecenek);
 
         // Vadesi geçmiş taksitler için SMS kayıtları; ilk dördü dosyaya aktarılmış
-        var gecikentaksit = app.Listele("taksit", new Kosul { ["durum"] = Snp.AcikTaksit, ["vade_tarihi <"] = ":bugun" }, "vade_tarihi ASC", 6);
+        var gecikenTaksitler = app.Listele("taksit", new Kosul { ["durum"] = Snp.AcikTaksit, ["vade_tarihi <"] = ":bugun" }, "vade_tarihi ASC", 6);
         // The first four are marked as exported to file. The rest keep their saved status, and any
         // failed save is ignored.
-        foreach (var t in gecikentaksit.Take(4))
+        foreach (var t in gecikenTaksitler.Take(4))
         {
             var o = app.Bul("ortak", t.Tam("ortak_id"))!;
             using (Saat.Sabitle(bugun.AddDays(-9).AddHours(10)))
                 try
                 {
-                    var kid = app.Kaydet("bildirim_kaydi", new Kayit { ["kanal"] = "sms", ["tur"] = "borc", ["ortak_id"] = o.Id, ["taksit_id"] = t.Id, ["mesaj"] = Snp.BorcMesaji(app, o, t) }, null, null, KaydetSecenek.SessizSecenek);
-                    app.Db.Guncelle("bildirim_kaydi", new Kayit { ["durum"] = "dosyaya_aktarildi" }, kid);
+                    var bildirimId = app.Kaydet("bildirim_kaydi", new Kayit { ["kanal"] = "sms", ["tur"] = "borc", ["ortak_id"] = o.Id, ["taksit_id"] = t.Id, ["mesaj"] = Snp.BorcMesaji(app, o, t) }, null, null, KaydetSecenek.SessizSecenek);
+                    app.Db.Guncelle("bildirim_kaydi", new Kayit { ["durum"] = "dosyaya_aktarildi" }, bildirimId);
                 }
                 catch (Hata) { }
         }
-        foreach (var t in gecikentaksit.Skip(4))
+        foreach (var t in gecikenTaksitler.Skip(4))
         {
             var o = app.Bul("ortak", t.Tam("ortak_id"))!;
             try { app.Kaydet("bildirim_kaydi", new Kayit { ["kanal"] = "sms", ["tur"] = "borc", ["ortak_id"] = o.Id, ["taksit_id"] = t.Id, ["mesaj"] = Snp.BorcMesaji(app, o, t) }, null, null, KaydetSecenek.SessizSecenek); }
@@ -1016,13 +1015,13 @@ public static class SnpDemo
                 }, null, null, KaydetSecenek.SessizSecenek);
         }
         // CKS kayıtları — beyanlardan aktarılır; kimi satırlar eksik, kiminin alanı ya da ürünü farklı
-        var acak = app.Db.Satirlar("""
+        var beyanKalemleri = app.Db.Satirlar("""
             SELECT bk.`parsel_id`, bk.`ekili_dekar`, u.`urun_adi`, b.`ortak_id` FROM `urun_beyan_kalem` bk
             JOIN `urun_beyan` b ON b.`id` = bk.`urun_beyan_id` JOIN `urun_tarife` u ON u.`id` = bk.`urun_id`
             WHERE b.`sezon_id` = ? AND u.`ikinci_urun_mu` = 0 ORDER BY bk.`id` LIMIT 22
             """, d.Sezon);
         var n = 0;
-        foreach (var k in acak)
+        foreach (var k in beyanKalemleri)
         {
             n++;
             // Every seventh row has no registry entry, which gives missing rows for comparison.
@@ -1044,14 +1043,14 @@ public static class SnpDemo
         }
         // The undeclared parcel still appears in the registry, so the registry and declarations
         // disagree for member 11.
-        if (aidatsiz is not null)
+        if (beyansizParsel is not null)
         {
             var o = app.Bul("ortak", d.Ortaklar[11])!;
             app.Kaydet("cks_kayit", new Kayit
             {
                 ["sezon_id"] = d.Sezon, ["tckn"] = o.Metin("tckn"), ["ad_soyad"] = o.Metin("ad_soyad_unvan"),
-                ["mahalle_koy"] = aidatsiz.Metin("mahalle_koy"), ["ada"] = aidatsiz.Metin("ada"), ["parsel_no"] = aidatsiz.Metin("parsel_no"),
-                ["urun_adi"] = "Silajlık mısır", ["alan_dekar"] = aidatsiz.Ondalik("sulanabilir_alan_dekar"),
+                ["mahalle_koy"] = beyansizParsel.Metin("mahalle_koy"), ["ada"] = beyansizParsel.Metin("ada"), ["parsel_no"] = beyansizParsel.Metin("parsel_no"),
+                ["urun_adi"] = "Silajlık mısır", ["alan_dekar"] = beyansizParsel.Ondalik("sulanabilir_alan_dekar"),
             }, null, null, KaydetSecenek.SessizSecenek);
         }
         // A registry row tied to no member or parcel in the database.

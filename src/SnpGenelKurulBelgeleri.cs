@@ -64,7 +64,7 @@ public static class SnpGenelKurulBelgeleri
         var gorur = Snp.KimlikGorur(app);
         BelgeServisi.TabloYaz(b,
             new[] { "Sıra", "Ortak no", "Ad soyad / unvan", "TCKN", "Asaleten", "Vekâleten (vekil)", "İmza" },
-            ort.Select((o, i) => (IReadOnlyList<string>)new[]
+            ort.Select((o, i) => new[]
             {
                 (i + 1).ToString(Snp.Inv), o.Metin("ortak_no"), K(o.Metin("ad_soyad_unvan")),
                 gorur ? o.Metin("tckn") : Snp.Maske(o.Metin("tckn")), "□", "", "",
@@ -104,7 +104,7 @@ public static class SnpGenelKurulBelgeleri
         var gorur = Snp.KimlikGorur(app);
         BelgeServisi.TabloYaz(b,
             new[] { "Ortak no", "Ad soyad / unvan", "TCKN / VKN", "Köy", "Giriş tarihi", "Taahhüt sermaye", "Ödenen sermaye" },
-            ort.Select(o => (IReadOnlyList<string>)new[]
+            ort.Select(o => new[]
             {
                 o.Metin("ortak_no"), K(o.Metin("ad_soyad_unvan")),
                 gorur ? (o.Metin("kisi_turu") == "tuzel" ? o.Metin("vkn") : o.Metin("tckn")) : Snp.Maske(o.Metin("kisi_turu") == "tuzel" ? o.Metin("vkn") : o.Metin("tckn")),

@@ -211,15 +211,15 @@ public static class SnpTestler
             var son = Tr.TarihEkle(sezon.Metin("beyan_son_tarihi"), 5, "day");
             var id = app.Kaydet("urun_beyan", new Kayit { ["sezon_id"] = sezon.Id, ["ortak_id"] = o, ["beyan_tarihi"] = son },
                 kalemler: new[] { new Kayit { ["parsel_id"] = p, ["urun_id"] = urun.Id, ["ekili_dekar"] = 10, ["tespit_dekar"] = 12, ["sulama_yontemi"] = "damla" } });
-            var kab = app.Bul("urun_beyan", id);
-            var kal = app.Kalemler("urun_beyan", id)[0];
-            var bekl = Snp.BeyanSatirUcreti(10, 12, urun.Ondalik("dekar_ucreti"), "damla",
+            var beyan = app.Bul("urun_beyan", id);
+            var kalem = app.Kalemler("urun_beyan", id)[0];
+            var beklenen = Snp.BeyanSatirUcreti(10, 12, urun.Ondalik("dekar_ucreti"), "damla",
                 urun.Ondalik("damla_yagmurlama_indirim"), true, sezon.Ondalik("gec_beyan_artis")).Tutar;
             //   Tespit beyandan büyükse uyumsuzdur.
-            app.Dogrula(kab.Bool("gec_beyan"), "Son tarihten sonraki beyan geç beyan işaretlenmeli.");
-            app.Dogrula(kal.Ondalik("satir_tutar") == bekl && kab.Ondalik("tahmini_ucret") == bekl,
-                "Satır tutarı " + bekl + " olmalı, bulunan: " + kal.Ondalik("satir_tutar"));
-            app.Dogrula(kab.Metin("kontrol_durumu") == "uyumsuz", "Tespit beyandan büyükse beyan uyumsuz olmalı.");
+            app.Dogrula(beyan.Bool("gec_beyan"), "Son tarihten sonraki beyan geç beyan işaretlenmeli.");
+            app.Dogrula(kalem.Ondalik("satir_tutar") == beklenen && beyan.Ondalik("tahmini_ucret") == beklenen,
+                "Satır tutarı " + beklenen + " olmalı, bulunan: " + kalem.Ondalik("satir_tutar"));
+            app.Dogrula(beyan.Metin("kontrol_durumu") == "uyumsuz", "Tespit beyandan büyükse beyan uyumsuz olmalı.");
         });
 
         d.Test("İhraç edilen ortakta çıkış karar no zorunludur; vefatta mirasçı olmadan beyan açılmaz", app =>
@@ -270,9 +270,9 @@ public static class SnpTestler
             var bas = new DateTime(2026, 6, 10, 16, 0, 0);
             // A 15-hour window from 16:00 crosses midnight, so the split must continue into the
             // next day's slices. Expected result: 2 + 5 + 8 = 15 hours.
-            var p = Snp.DilimAyristir(bas, bas.AddHours(15), Snp.Dilimler.Varsayilan);
-            app.Dogrula(p.Gunduz == 2 && p.Puant == 5 && p.Gece == 8,
-                "16:00–07:00: gündüz 2, puant 5, gece 8 saat olmalı; bulunan " + p.Gunduz + " / " + p.Puant + " / " + p.Gece);
+            var ayrisim = Snp.DilimAyristir(bas, bas.AddHours(15), Snp.Dilimler.Varsayilan);
+            app.Dogrula(ayrisim.Gunduz == 2 && ayrisim.Puant == 5 && ayrisim.Gece == 8,
+                "16:00–07:00: gündüz 2, puant 5, gece 8 saat olmalı; bulunan " + ayrisim.Gunduz + " / " + ayrisim.Puant + " / " + ayrisim.Gece);
 
             var kay = Kaynak(app, puantYok: false);
             var h = Hidrant(app, kay);
@@ -325,15 +325,15 @@ public static class SnpTestler
             var bas = SezonGunu(app, 33).AddHours(22);
             // 400 / 288 ≈ 1.39, which is above the 1.10 bound. 100 / 288 ≈ 0.35, which is below
             // the 0.50 bound.
-            var fazla = Sulama(app, h, o, bas, 2, 1000, 1400);          //   400 m³ — beklenenin %138'i
+            var fazla = Sulama(app, h, o, bas, 2, 1000, 1400);          //   400 m³ — beklenenin %139'u
             // Each reading starts where the previous one ended, so meter continuity holds. The
             // records are three hours apart on one hydrant, so they do not overlap.
-            var o2 = Sulama(app, h, o, bas.AddHours(3), 2, 1400, 1680);      //   280 m³ — normal
-            var u = Sulama(app, h, o, bas.AddHours(6), 2, 1680, 1780);       //   100 m³ — %35
+            var normalKayit = Sulama(app, h, o, bas.AddHours(3), 2, 1400, 1680);      //   280 m³ — normal
+            var dusukKayit = Sulama(app, h, o, bas.AddHours(6), 2, 1680, 1780);       //   100 m³ — %35
             app.Dogrula(app.Bul("sulama_kaydi", fazla).Bool("sayac_supheli"), "400 m³ (beklenen 288) şüpheli olmalı.");
-            app.Dogrula(!app.Bul("sulama_kaydi", o2).Bool("sayac_supheli"), "280 m³ normal olmalı.");
-            app.Dogrula(app.Bul("sulama_kaydi", u).Bool("sayac_supheli"), "100 m³ (%35) şüpheli olmalı.");
-            app.Dogrula(app.Bul("sulama_kaydi", o2).Ondalik("m3") == 280m, "m³ = (son − ilk) × çarpan olmalı.");
+            app.Dogrula(!app.Bul("sulama_kaydi", normalKayit).Bool("sayac_supheli"), "280 m³ normal olmalı.");
+            app.Dogrula(app.Bul("sulama_kaydi", dusukKayit).Bool("sayac_supheli"), "100 m³ (%35) şüpheli olmalı.");
+            app.Dogrula(app.Bul("sulama_kaydi", normalKayit).Ondalik("m3") == 280m, "m³ = (son − ilk) × çarpan olmalı.");
         });
 
         d.Test("Gerekli hacim ve süre: 20 da × 50 mm / 0,85 = 1.176 m³; 40 lt/sn ile 8,2 saat", app =>
@@ -354,19 +354,19 @@ public static class SnpTestler
             var h2 = Hidrant(app, kay);
             var sezon = Sezon(app);
             var urun = Urun(app, "Yonca");
-            var ilk = new List<long>();
+            var ortaklar = new List<long>();
             //   Üç ortak, üç parsel; üçüncüsü borçlu (bekletilir).
             for (var i = 0; i < 3; i++)
             {
                 var o = Ortak(app);
-                ilk.Add(o);
+                ortaklar.Add(o);
                 var pp = Parsel(app, o, kay, i == 0 ? h1 : h2, 15);
                 app.Kaydet("urun_beyan", new Kayit { ["sezon_id"] = sezon, ["ortak_id"] = o },
                     kalemler: new[] { new Kayit { ["parsel_id"] = pp, ["urun_id"] = urun, ["ekili_dekar"] = 15, ["sulama_yontemi"] = "yagmurlama" } });
             }
             // This writes straight to the database instead of going through Kaydet, so the third
             // member is marked as removed from the plan without any sanction rules running.
-            app.Db.Guncelle("ortak", new Kayit { ["su_kesme_durumu"] = "plandan_cikarildi" }, ilk[2]);
+            app.Db.Guncelle("ortak", new Kayit { ["su_kesme_durumu"] = "plandan_cikarildi" }, ortaklar[2]);
 
             var bas = SezonGunu(app, 50).AddHours(6);
             var oneri = Snp.OtomatikSirala(app, kay, sezon, bas, bas.AddDays(3));
@@ -379,7 +379,7 @@ public static class SnpTestler
             // The first row must start exactly at the night start. Later rows may follow it.
             app.Dogrula(oneri.Satirlar[0].Baslangic.TimeOfDay == dilim.Gece, "İlk satır gece başlangıcında olmalı: " + oneri.Satirlar[0].Baslangic);
             app.Dogrula(oneri.Satirlar.All(s => !Snp.PuantaGiriyor(s.Baslangic, s.Bitis, dilim)), "Puant diliminde sulama olmamalı.");
-            app.Dogrula(oneri.Bekletilen.Count == 1 && oneri.Bekletilen[0].OrtakId == ilk[2], "Borçlu ortak bekletilmeli.");
+            app.Dogrula(oneri.Bekletilen.Count == 1 && oneri.Bekletilen[0].OrtakId == ortaklar[2], "Borçlu ortak bekletilmeli.");
 
             var p = Snp.PlanKaydet(app, kay, sezon, bas, bas.AddDays(3), oneri);
             app.Dogrula(app.Bul("sulama_plani", p).Tam("bekletilen_ortak_sayisi") == 1, "Planda bir bekletilen ortak görünmeli.");
@@ -415,19 +415,19 @@ public static class SnpTestler
         {
             var kay = Kaynak(app, tahsis: 1000);            //   Yıllık tahsis 1.000 m³
             var h = Hidrant(app, kay);
-            var u = Ortak(app);
-            var p = Parsel(app, u, kay, h, 10);
+            var o = Ortak(app);
+            var p = Parsel(app, o, kay, h, 10);
             //   Sulama bu yıl içinde kalsın: üç gün önce 22:00; yıl değişiyorsa 2 Ocak 22:00.
             var bas = Saat.Bugun.AddDays(-3).AddHours(22);
             if (bas.Year != Saat.Bugun.Year) bas = new DateTime(Saat.Bugun.Year, 1, 2, 22, 0, 0);
-            Sulama(app, h, u, bas, 2, 0, 850);                    //   850 m³ → %85
+            Sulama(app, h, o, bas, 2, 0, 850);                    //   850 m³ → %85
             var kay2 = app.Bul("su_kaynagi", kay);
             // 850 / 1,000 = 85%, which is past the 80% warning level. The warning date is a
             // ten-character date text.
             app.Dogrula(kay2.Ondalik("tahsis_kullanim_orani") == 85m && kay2.Metin("tahsis_uyari_tarihi").Length == 10,
                 "%85 kullanımda uyarı tarihi yazılmalı.");
             // The meter continues from 850, so this record adds 200 m³: 1,050 / 1,000 = 105%.
-            Sulama(app, h, u, bas.AddHours(3), 2, 850, 1050);     //   +200 m³ → %105
+            Sulama(app, h, o, bas.AddHours(3), 2, 850, 1050);     //   +200 m³ → %105
             app.Dogrula(app.Bul("su_kaynagi", kay).Ondalik("tahsis_kullanim_orani") >= 100m, "Kullanım %100'ü geçmeli.");
 
             var plan = app.Kaydet("sulama_plani", new Kayit
@@ -435,7 +435,7 @@ public static class SnpTestler
                 ["su_kaynagi_id"] = kay, ["sezon_id"] = Sezon(app),
                 ["donem_baslangic"] = Snp.TarihSaatMetni(Saat.Bugun.AddDays(1)),
                 ["donem_bitis"] = Snp.TarihSaatMetni(Saat.Bugun.AddDays(3))
-            }, kalemler: new[] { new Kayit { ["ortak_id"] = u, ["parsel_id"] = p, ["hidrant_id"] = h, ["sure_saat"] = 2,
+            }, kalemler: new[] { new Kayit { ["ortak_id"] = o, ["parsel_id"] = p, ["hidrant_id"] = h, ["sure_saat"] = 2,
                 ["plan_baslangic"] = Snp.TarihSaatMetni(Saat.Bugun.AddDays(1).AddHours(22)) } });
             //   %100'ü geçen kaynakta teknik sorumlu yayınlayamaz; yönetici/onay verirse olur.
             RolIle(app, "teknik", () => app.Dogrula(Engellendi(() => app.Kaydet("sulama_plani", new Kayit { ["durum"] = "yayinlandi", ["yayin_onayi"] = 1 }, plan)),
@@ -525,19 +525,19 @@ public static class SnpTestler
 
             //   Kuruş farkı: üç ortak birer saat, fatura 100 ₺.
             var kay2 = Kaynak(app, debi: 120, puantYok: false);
-            var ois = new[] { Ortak(app), Ortak(app), Ortak(app) };
-            foreach (var o in ois) Sulama(app, Hidrant(app, kay2, 40), o, g + dilim.Gece, 1);
+            var ortaklar = new[] { Ortak(app), Ortak(app), Ortak(app) };
+            foreach (var o in ortaklar) Sulama(app, Hidrant(app, kay2, 40), o, g + dilim.Gece, 1);
             var fat2 = app.Kaydet("elektrik_fatura", new Kayit
             {
                 ["fatura_no"] = Kod("TF"), ["su_kaynagi_id"] = kay2, ["donem_baslangic"] = Snp.TarihMetni(SezonGunu(app, 40)),
                 ["donem_bitis"] = Snp.TarihMetni(SezonGunu(app, 70)), ["tarife_turu"] = "uc_zamanli",
                 ["kwh_t3_gece"] = 50, ["birim_t3"] = 2, ["toplam_tutar"] = 100
             });
-            var s2b = Snp.PaylastirmaHesapla(app, fat2, "dilimli_saat");
+            var s2 = Snp.PaylastirmaHesapla(app, fat2, "dilimli_saat");
             // 100 / 3 = 33.333…, and three rounded shares of 33.33 leave 0.01. Exactly one share
             // takes that cent, making it 33.34.
-            app.Dogrula(s2b.PayToplami == 100m && s2b.KurusFarki == 0.01m && s2b.Paylar.Count(p => p.Pay == 33.34m) == 1
-                && s2b.Paylar.Count(p => p.Pay == 33.33m) == 2, "Kuruş farkı (0,01) en büyük paya eklenmeli; paylar: " + string.Join(" / ", s2b.Paylar.Select(p => p.Pay)));
+            app.Dogrula(s2.PayToplami == 100m && s2.KurusFarki == 0.01m && s2.Paylar.Count(p => p.Pay == 33.34m) == 1
+                && s2.Paylar.Count(p => p.Pay == 33.33m) == 2, "Kuruş farkı (0,01) en büyük paya eklenmeli; paylar: " + string.Join(" / ", s2.Paylar.Select(p => p.Pay)));
         });
 
         d.Test("Sulama olmayan dilimin bedeli diğer dilimlere saat oranında aktarılır", app =>
@@ -598,21 +598,21 @@ public static class SnpTestler
             var o2 = Ortak(app);
             var g = SezonGunu(app, 48);
             var dilim = Snp.DilimleriBul(app, Snp.TarihMetni(g));
-            var ka = Sulama(app, Hidrant(app, kay, 40), o1, g + dilim.Gece, 4);
+            var kayit = Sulama(app, Hidrant(app, kay, 40), o1, g + dilim.Gece, 4);
             Sulama(app, Hidrant(app, kay, 40), o2, g + dilim.Gece, 2);
             var f = Fatura(app, kay, toplam: 1000m, t2: 50m);
             // The return value is the number of members charged. Two members irrigated, so two
             // accruals are expected.
             app.Dogrula(Snp.PaylastirmaKesinlestir(app, f) == 2, "İki ortağa tahakkuk oluşmalı.");
-            app.Dogrula(app.Bul("sulama_kaydi", ka).Tam("elektrik_fatura_id") == f, "Kayıt faturaya bağlanmalı.");
+            app.Dogrula(app.Bul("sulama_kaydi", kayit).Tam("elektrik_fatura_id") == f, "Kayıt faturaya bağlanmalı.");
             //   Paylaştırılmış fatura ve bağlı sulama kaydı kilitli; paylaştırma yeniden çalışmaz.
             app.Dogrula(Engellendi(() => Snp.PaylastirmaKesinlestir(app, f)), "Paylaştırılmış fatura yeniden paylaştırılmamalı.");
-            app.Dogrula(Engellendi(() => app.Kaydet("sulama_kaydi", new Kayit { ["not"] = "değişiklik" }, ka)),
+            app.Dogrula(Engellendi(() => app.Kaydet("sulama_kaydi", new Kayit { ["not"] = "değişiklik" }, kayit)),
                 "Paylaştırılmış kayıt değiştirilmemeli.");
             //   Hiç mahsup edilmemiş paylaştırma geri alınır; kayıt serbest bırakılır.
             Snp.PaylastirmaGeriAl(app, f);
             app.Dogrula(app.Say("tahakkuk", new Kosul { ["kaynak_fatura_id"] = f, ["durum !="] = "iptal" }) == 0
-                && app.Bul("sulama_kaydi", ka).Bos("elektrik_fatura_id"), "Geri almada tahakkuklar iptal, kayıt serbest olmalı.");
+                && app.Bul("sulama_kaydi", kayit).Bos("elektrik_fatura_id"), "Geri almada tahakkuklar iptal, kayıt serbest olmalı.");
             // After the undo, sharing must work again. The payment then offsets the new accruals,
             // and that offset is what blocks the second undo.
             Snp.PaylastirmaKesinlestir(app, f);
@@ -648,7 +648,7 @@ public static class SnpTestler
             var t = Tahakkuk(app, o, 900m, "diger", 3);
             var taksitler = app.Listele("taksit", new Kosul { ["tahakkuk_id"] = t }, "vade_tarihi ASC");
             //   650 ₺: ilk iki taksit kapanır, üçüncüye 50 ₺ yazılır.
-            var t1 = Tahsilat(app, o, 650m);
+            Tahsilat(app, o, 650m);
             var sonra = app.Listele("taksit", new Kosul { ["tahakkuk_id"] = t }, "vade_tarihi ASC");
             app.Dogrula(sonra[0].Ondalik("kalan") == 0m && sonra[1].Ondalik("kalan") == 0m && sonra[2].Ondalik("kalan") == 250m
                 && sonra[2].Metin("durum") == "kismi", "650 ₺ önce ilk iki taksiti kapatmalı, üçüncüye 50 ₺ yazmalı.");
@@ -697,7 +697,7 @@ public static class SnpTestler
             // The accrual is dated 100 days ago, but the test expects 70 days of delay. The delay
             // is therefore not counted from the accrual date itself.
             var t = Tahakkuk(app, o, 1000m, "diger", tarih: Tr.TarihEkle(Tr.Bugun(), -100, "day"));
-            var taksit = Enumerable.First(app.Listele("taksit", new Kosul { ["tahakkuk_id"] = t }));
+            var taksit = app.Listele("taksit", new Kosul { ["tahakkuk_id"] = t }).First();
             var onizleme = Snp.GecikmeOnizle(app).FirstOrDefault(s => s.Taksit.Id == taksit.Id);
             app.Dogrula(onizleme is not null && onizleme.Gun == 70, "70 gün gecikme görünmeli.");
             // The rate is taken from the season rather than assumed, so the check holds whatever
@@ -707,7 +707,7 @@ public static class SnpTestler
             Snp.GecikmeTahakkukEt(app, new[] { onizleme });
             //   Aynı taksit tablosundaki aralık bir daha önerilmemeli.
             app.Dogrula(Snp.GecikmeOnizle(app).All(s => s.Taksit.Id != taksit.Id), "Aynı aralık ikinci kez tahakkuk edilmemeli.");
-            var gecikme = Enumerable.Single(app.Listele("tahakkuk", new Kosul { ["ortak_id"] = o, ["tur"] = "gecikme" }));
+            var gecikme = app.Listele("tahakkuk", new Kosul { ["ortak_id"] = o, ["tur"] = "gecikme" }).Single();
             app.Dogrula(gecikme.Ondalik("toplam") == onizleme.Tutar && gecikme.Metin("durum") == "kesinlesti", "Gecikme tahakkuku kesinleşmeli.");
         });
 
@@ -792,7 +792,7 @@ public static class SnpTestler
         {
             var o = Ortak(app);
             var t = Tahakkuk(app, o, 500m);
-            var taksit = Enumerable.First(app.Listele("taksit", new Kosul { ["tahakkuk_id"] = t }));
+            var taksit = app.Listele("taksit", new Kosul { ["tahakkuk_id"] = t }).First();
             var kayit = new Kayit { ["kanal"] = "sms", ["tur"] = "borc", ["ortak_id"] = o, ["taksit_id"] = taksit.Id,
                 ["mesaj"] = Snp.BorcMesaji(app, app.Bul("ortak", o), taksit) };
             // Copies are saved so the second attempt sends identical fields, unaffected by
