@@ -79,34 +79,34 @@ internal sealed class IzgaraPaneli : Panel
     public double Bosluk { get; init; }
     public double MinGenislik { get; init; }
 
-    private int Adet(double w) => double.IsInfinity(w) ? Sutun
+    private int SutunSayisi(double w) => double.IsInfinity(w) ? Sutun
         : Math.Max(1, Math.Min(Sutun, (int)((w + Bosluk) / (MinGenislik + Bosluk))));
 
-    private double Sutunu(double w, int n) => double.IsInfinity(w) ? Math.Max(MinGenislik, 200) : (w - Bosluk * (n - 1)) / n;
+    private double SutunGenisligi(double w, int n) => double.IsInfinity(w) ? Math.Max(MinGenislik, 200) : (w - Bosluk * (n - 1)) / n;
 
     protected override Size MeasureOverride(Size alan)
     {
-        int n = Adet(alan.Width);
-        double cw = Sutunu(alan.Width, n), h = 0, satir = 0;
+        int n = SutunSayisi(alan.Width);
+        double sutunGenisligi = SutunGenisligi(alan.Width, n), h = 0, satir = 0;
         for (int i = 0; i < InternalChildren.Count; i++)
         {
-            InternalChildren[i].Measure(new Size(cw, double.PositiveInfinity));
+            InternalChildren[i].Measure(new Size(sutunGenisligi, double.PositiveInfinity));
             satir = Math.Max(satir, InternalChildren[i].DesiredSize.Height);
             if (i % n == n - 1 || i == InternalChildren.Count - 1) { h += satir + (h > 0 ? Bosluk : 0); satir = 0; }
         }
-        return new Size(double.IsInfinity(alan.Width) ? cw * n + Bosluk * (n - 1) : alan.Width, h);
+        return new Size(double.IsInfinity(alan.Width) ? sutunGenisligi * n + Bosluk * (n - 1) : alan.Width, h);
     }
 
     protected override Size ArrangeOverride(Size boyut)
     {
-        int n = Adet(boyut.Width);
-        double cw = Sutunu(boyut.Width, n), y = 0;
+        int n = SutunSayisi(boyut.Width);
+        double sutunGenisligi = SutunGenisligi(boyut.Width, n), y = 0;
         for (int bas = 0; bas < InternalChildren.Count; bas += n)
         {
             double satir = 0;
             for (int i = bas; i < Math.Min(bas + n, InternalChildren.Count); i++) satir = Math.Max(satir, InternalChildren[i].DesiredSize.Height);
             for (int i = bas; i < Math.Min(bas + n, InternalChildren.Count); i++)
-                InternalChildren[i].Arrange(new Rect((i - bas) * (cw + Bosluk), y, cw, satir));
+                InternalChildren[i].Arrange(new Rect((i - bas) * (sutunGenisligi + Bosluk), y, sutunGenisligi, satir));
             y += satir + Bosluk;
         }
         return boyut;

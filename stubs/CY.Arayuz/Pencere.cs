@@ -203,7 +203,7 @@ internal sealed class Pencere
         var icerik = Ui.Dikey(12,
             Ui.Yazi(m.Ad + " " + m.Surum, false, 20, true),
             Ui.Yazi(sektor.GirisBasligi, true, 13, false, true),
-            Ui.Dikey(3, m.GirisMaddeleri.Select(x => (UIElement?)Ui.Yazi("• " + x.Split('|')[^1], false, 12, false, true)).ToArray()),
+            Ui.Dikey(3, m.GirisMaddeleri.Select(x => Ui.Yazi("• " + x.Split('|')[^1], false, 12, false, true)).ToArray()),
             Ui.Ipucu("Giriş ekranı yerine: bir kullanıcı seçin ya da oturum açmadan tam yetkiyle devam edin."),
             secim,
             Ui.Buton("Devam", "ana", "onay", () => { tamam = true; w!.Close(); }));
@@ -435,7 +435,7 @@ internal sealed class Pencere
             foreach (var c in kalemKolonlari) satirlar.Columns.Add(c.Ad);
             if (kayit != null)
                 foreach (var r in App.Kalemler(tablo, kayit.Id))
-                    satirlar.Rows.Add(kalemKolonlari.Select(c => (object)Yazi(r[c.Ad])).Prepend(r.Id.ToString(Inv)).ToArray());
+                    satirlar.Rows.Add(kalemKolonlari.Select(c => Yazi(r[c.Ad])).Prepend(r.Id.ToString(Inv)).ToArray());
             satirlar.AcceptChanges();
             satirlar.RowChanged += (_, _) => kalemDegisti = true;
             satirlar.RowDeleted += (_, _) => kalemDegisti = true;
@@ -484,12 +484,12 @@ internal sealed class Pencere
                     foreach (DataRow r in satirlar.Rows)
                     {
                         if (r.RowState == DataRowState.Deleted) continue;
-                        var sk = new Kayit();
+                        var kalemKaydi = new Kayit();
                         foreach (var (a, tur) in kalemKolonlari)
-                            if ((r[a] as string ?? "").Trim() is { Length: > 0 } t) sk[a] = Deger(a, t, tur);
-                        if (!sk.Anahtarlar.Any()) continue;
-                        if (r["id"] is string kid && kid.Length > 0) sk["id"] = long.Parse(kid, Inv);
-                        kalemler.Add(sk);
+                            if ((r[a] as string ?? "").Trim() is { Length: > 0 } t) kalemKaydi[a] = Deger(a, t, tur);
+                        if (!kalemKaydi.Anahtarlar.Any()) continue;
+                        if (r["id"] is string kalemId && kalemId.Length > 0) kalemKaydi["id"] = long.Parse(kalemId, Inv);
+                        kalemler.Add(kalemKaydi);
                     }
                 }
                 long yeni = App.Kaydet(tablo, k, id, kalemler);

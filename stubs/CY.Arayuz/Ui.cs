@@ -11,7 +11,7 @@ namespace CY.Arayuz;
 
 public static class Ui
 {
-    private static readonly GridLengthConverter Uzunluk = new();
+    private static readonly GridLengthConverter UzunlukCevirici = new();
 
     // ----------------------------------------------------------- yerleşim
 
@@ -255,29 +255,29 @@ public static class Ui
     public static UIElement Tablo(IEnumerable<TabloSutunu> sutunlar, IEnumerable<IEnumerable<object?>> satirlar, IEnumerable<object?>? toplam = null,
         Action<int>? acEylem = null, string? bosMetin = null, bool cizgili = false, Func<int, string?>? satirRengi = null, bool sayac = false)
     {
-        var s = sutunlar.ToList();
+        var sutunListesi = sutunlar.ToList();
         var satirListesi = satirlar.Select(r => r.ToList()).ToList();
         if (satirListesi.Count == 0) return Yazi(bosMetin ?? "Kayıt yok.", true, 13, false, true);
 
         var g = new Grid();
-        foreach (var c in s)
-            g.ColumnDefinitions.Add(new ColumnDefinition { Width = (GridLength)Uzunluk.ConvertFromInvariantString(c.Genislik)!, MinWidth = c.EnAz });
+        foreach (var c in sutunListesi)
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = (GridLength)UzunlukCevirici.ConvertFromInvariantString(c.Genislik)!, MinWidth = c.EnAz });
 
         void Satir(int r, IReadOnlyList<object?> hucreler, bool kalin, Brush? zemin)
         {
             g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var arka = new Border { Background = zemin ?? Brushes.Transparent, BorderBrush = Renk.Cizgi, BorderThickness = new Thickness(0, 0, 0, 1) };
             Grid.SetRow(arka, r);
-            Grid.SetColumnSpan(arka, Math.Max(1, s.Count));
+            Grid.SetColumnSpan(arka, Math.Max(1, sutunListesi.Count));
             g.Children.Add(arka);
-            for (int i = 0; i < Math.Min(s.Count, hucreler.Count); i++)
+            for (int i = 0; i < Math.Min(sutunListesi.Count, hucreler.Count); i++)
             {
-                var e = hucreler[i] as UIElement ?? Yazi(Cevir.Metin(hucreler[i]), false, 13, kalin, s[i].Kaydir);
+                var e = hucreler[i] as UIElement ?? Yazi(Cevir.Metin(hucreler[i]), false, 13, kalin, sutunListesi[i].Kaydir);
                 if (e is FrameworkElement fe)
                 {
                     fe.Margin = new Thickness(6, 5, 6, 5);
-                    fe.HorizontalAlignment = s[i].Sag ? HorizontalAlignment.Right : HorizontalAlignment.Left;
-                    if (s[i].Sag && fe is TextBlock t) t.TextAlignment = TextAlignment.Right;
+                    fe.HorizontalAlignment = sutunListesi[i].Sag ? HorizontalAlignment.Right : HorizontalAlignment.Left;
+                    if (sutunListesi[i].Sag && fe is TextBlock t) t.TextAlignment = TextAlignment.Right;
                 }
                 Grid.SetRow(e, r);
                 Grid.SetColumn(e, i);
@@ -285,7 +285,7 @@ public static class Ui
             }
         }
 
-        Satir(0, s.Select(c => (object?)Yazi(c.Baslik, true, 12, true)).ToList(), true, null);
+        Satir(0, sutunListesi.Select(c => (object?)Yazi(c.Baslik, true, 12, true)).ToList(), true, null);
         for (int i = 0; i < satirListesi.Count; i++)
         {
             var renk = satirRengi?.Invoke(i);

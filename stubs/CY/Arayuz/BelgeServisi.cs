@@ -6,8 +6,8 @@ namespace CY.Arayuz;
 
 public static class BelgeServisi
 {
-    /// <summary>A stand-alone writer (batch letters), headed with the company, title, subtitle and date.</summary>
-    public static BelgeYazici Yazici(Uygulama app, string baslik, string? altBaslik, object? p4, DateTime tarih, bool yatay = false)
+    /// <summary>A stand-alone writer (batch letters), headed with the company, title, subtitle and date; <paramref name="ek"/> is null at every caller and unused.</summary>
+    public static BelgeYazici Yazici(Uygulama app, string baslik, string? altBaslik, object? ek, DateTime tarih, bool yatay = false)
         => new(app.Firma.Ad, baslik, altBaslik, tarih, app.SektorAyarMetin("belge_alt_notu", "")) { Yatay = yatay };
 
     public static void TabloYaz(BelgeIcerigi hedef, IReadOnlyList<string> basliklar, IEnumerable<IReadOnlyList<string>> satirlar,

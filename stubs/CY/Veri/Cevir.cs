@@ -43,8 +43,8 @@ public static class Cevir
         _ => v.ToString() ?? "",
     };
 
-    private static readonly string[] Gunler = ["yyyy-MM-dd", "d.M.yyyy", "d/M/yyyy"];
-    private static readonly string[] Anlar =
+    private static readonly string[] GunBicimleri = ["yyyy-MM-dd", "d.M.yyyy", "d/M/yyyy"];
+    private static readonly string[] AnBicimleri =
         ["yyyy-MM-dd H:mm:ss", "yyyy-MM-dd H:mm", "yyyy-MM-ddTH:mm:ss", "yyyy-MM-ddTH:mm", "d.M.yyyy H:mm:ss", "d.M.yyyy H:mm", "d/M/yyyy H:mm:ss", "d/M/yyyy H:mm"];
 
     /// <summary>A stored date (<c>yyyy-MM-dd</c>), date-time (<c>yyyy-MM-dd HH:mm[:ss]</c>) or typed date; null when none.</summary>
@@ -58,9 +58,9 @@ public static class Cevir
     {
         var s = Regex.Replace(metin.Trim(), @"\s+", " ");
         saatli = false;
-        if (DateTime.TryParseExact(s, Gunler, Inv, DateTimeStyles.None, out tarih)) return true;
+        if (DateTime.TryParseExact(s, GunBicimleri, Inv, DateTimeStyles.None, out tarih)) return true;
         saatli = true;
-        return DateTime.TryParseExact(s, Anlar, Inv, DateTimeStyles.None, out tarih);
+        return DateTime.TryParseExact(s, AnBicimleri, Inv, DateTimeStyles.None, out tarih);
     }
 
     /// <summary>A typed date as the stored text (<c>yyyy-MM-dd</c>, with a time <c>yyyy-MM-dd HH:mm:ss</c>); null when it is not one.</summary>

@@ -33,7 +33,7 @@ public sealed class TabloTanimi
     [JsonPropertyName("gorunum")] public string? Gorunum { get; init; }
     [JsonPropertyName("numara")] public NumaraTanimi? Numara { get; init; }
     [JsonPropertyName("kalem")] public KalemTanimi? Kalem { get; init; }
-    /// <summary>Column → SQL expression filled on every save, before the hooks run.</summary>
+    /// <summary>Column → SQL expression filled on every save, before the hooks run and again after them.</summary>
     [JsonPropertyName("turetilen")] public Dictionary<string, string> Turetilen { get; init; } = new();
     /// <summary>Column → the detail-line column whose sum it holds.</summary>
     [JsonPropertyName("kalem_toplami")] public Dictionary<string, string> KalemToplami { get; init; } = new();

@@ -3,7 +3,7 @@ using CY.Veri;
 namespace SuNobetiPro.Tests;
 
 /// <summary>
-/// Fresh records for the job tests, in a village and block range of their own so the demo's and the
+/// Fresh records for the page and rule tests, in a village and block range of their own so the demo's and the
 /// self-tests' matching (ÇKS, bank) never meets them; their season lies six years back so the active
 /// season stays as the demo made it.
 /// </summary>
@@ -44,7 +44,7 @@ internal static class Kur
     });
 
     /// <summary>
-    /// The job tests' season: 2 instalments a month apart from 15 November, a main crop at 500 ₺/da and a
+    /// These tests' season: 2 instalments a month apart from 15 November, a main crop at 500 ₺/da and a
     /// second crop, losses borne by the cooperative, electricity shared by hours.
     /// </summary>
     public static (long Sezon, long Urun, int Yil) Sezon(Uygulama app)
