@@ -63,17 +63,17 @@ public static class PaylastirmaSayfasi
         anahtarSecim.IsEnabled = !paylasildi;
         anahtarSecim.Degisti += (_, _) => b.Parametre("anahtar", anahtarSecim.SeciliDeger).Yenile();
 
-        var girdi = Ui.Dikey(16, Ui.Kart(SnpArayuz.Satir(
+        var govde = Ui.Dikey(16, Ui.Kart(SnpArayuz.Satir(
             Ui.Yazi("Fatura"), faturaSecim, Ui.Yazi("Anahtar"), anahtarSecim)));
 
         if (paylasildi)
         {
             // Counts only charges that are not cancelled, so after a reversal the banner would not
             // count the cancelled ones.
-            var baglanti = app.Db.DegerTam("SELECT COUNT(*) FROM `tahakkuk`"
+            var tahakkukSayisi = app.Db.DegerTam("SELECT COUNT(*) FROM `tahakkuk`"
                 + " WHERE `kaynak_fatura_id` = ? AND `durum` <> 'iptal'", fatura.Id);
-            girdi.Children.Add(Ui.Uyari(
-                $"Bu fatura {Tr.TarihSaatBicim(fatura.Metin("paylastirma_tarihi"))} tarihinde {baglanti} ortağa paylaştırıldı"
+            govde.Children.Add(Ui.Uyari(
+                $"Bu fatura {Tr.TarihSaatBicim(fatura.Metin("paylastirma_tarihi"))} tarihinde {tahakkukSayisi} ortağa paylaştırıldı"
                 + $" ({Snp.Etiket(Snp.AnahtarAdlari, fatura["paylastirma_anahtari"])}). Yeniden paylaştırılamaz;"
                 + " tahsilat mahsubu yoksa geri alınabilir.", "basari"));
         }
@@ -82,12 +82,12 @@ public static class PaylastirmaSayfasi
         // bill or key.
         if (hata != null || sonuc == null)
         {
-            girdi.Children.Add(Ui.Uyari(hata ?? "Paylaştırma hesaplanamadı.", "hata"));
-            return new SayfaIcerigi(girdi) { AltBaslik = fatura.Metin("fatura_no") };
+            govde.Children.Add(Ui.Uyari(hata ?? "Paylaştırma hesaplanamadı.", "hata"));
+            return new SayfaIcerigi(govde) { AltBaslik = fatura.Metin("fatura_no") };
         }
 
         // ---- özet
-        girdi.Children.Add(Ui.DengeliIzgara(new[]
+        govde.Children.Add(Ui.DengeliIzgara(new[]
         {
             Ui.Istatistik("Fatura toplamı", Tr.ParaBicim(sonuc.ToplamTutar), "simsek", "mavi",
                 Tr.SayiBicim(sonuc.DilimKwh.Sum(), 0) + " kWh"),
@@ -102,7 +102,7 @@ public static class PaylastirmaSayfasi
         }, 4));
 
         foreach (var uyari in sonuc.Uyarilar)
-            girdi.Children.Add(Ui.Uyari(uyari, "uyari"));
+            govde.Children.Add(Ui.Uyari(uyari, "uyari"));
 
         // ---- dilimler
         var dilimler = Enumerable.Range(0, 3).Select(z =>
@@ -116,7 +116,7 @@ public static class PaylastirmaSayfasi
             return new object[] { Snp.DilimAdlari[z], Tr.SayiBicim(kwh, 0),
                 Tr.ParaBicim(sonuc.DilimBedeli[z]), Snp.Saatlik(saat) };
         }).ToList();
-        girdi.Children.Add(Ui.Kart(Ui.Tablo(new TabloSutunu[] { "Dilim", "kWh:sag", "Enerji bedeli:sag", "Sulama saati:sag" },
+        govde.Children.Add(Ui.Kart(Ui.Tablo(new TabloSutunu[] { "Dilim", "kWh:sag", "Enerji bedeli:sag", "Sulama saati:sag" },
             dilimler, new object[] { "Toplam", Tr.SayiBicim(sonuc.DilimKwh.Sum(), 0), Tr.ParaBicim(sonuc.EnerjiBedeli),
                 Snp.Saatlik(sonuc.Paylar.Sum(p => p.Saat)) }), "Dilim bedelleri",
             altBaslik: "Anahtar: " + Snp.Etiket(Snp.AnahtarAdlari, sonuc.Anahtar)
@@ -131,7 +131,7 @@ public static class PaylastirmaSayfasi
             new("Gece", true), new("m³", true), new("Pay", true),
             new("Yönetim", true), new("Toplam", true)
         };
-        girdi.Children.Add(Ui.Kart(Ui.Tablo(sutunlar,
+        govde.Children.Add(Ui.Kart(Ui.Tablo(sutunlar,
             paylar.Select(p => new object[] { p.Ad, p.Koy, Snp.Saatlik(p.Gunduz), Snp.Saatlik(p.Puant),
                 Snp.Saatlik(p.Gece), Snp.M3(p.M3), Tr.ParaBicim(p.Pay), Tr.ParaBicim(p.YonetimPayi),
                 Tr.ParaBicim(p.Toplam) }),
@@ -141,13 +141,13 @@ public static class PaylastirmaSayfasi
             i => Gezgin.Ac("ortak", paylar[i].OrtakId), "Kayıt bulunamadı.", true, null, true),
             "Ortak payları (şeffaf döküm)", altBaslik: $"Yönetim gideri %{Tr.SayiKisa(sonuc.YonetimOrani, 2)} ayrı kalem olarak tahakkuk eder."));
 
-        var sf = new SayfaIcerigi(girdi) { AltBaslik = fatura.Metin("fatura_no") + " · "
+        var sf = new SayfaIcerigi(govde) { AltBaslik = fatura.Metin("fatura_no") + " · "
             + Tr.TarihBicim(fatura.Metin("donem_baslangic")) + " – " + Tr.TarihBicim(fatura.Metin("donem_bitis")) };
         sf.Aksiyonlar.Add(Ui.Buton("Excel", "hayalet", "excel", () =>
             DisaAktar.Tablo(app, "elektrik-paylastirma-" + fatura.Metin("fatura_no"), "Paylaştırma",
                 new[] { "Ortak", "Köy", "Gündüz saat", "Puant saat", "Gece saat", "Toplam saat", "m³", "kWh",
                     "Pay", "Yönetim gideri", "Toplam" },
-                paylar.Select(p => (System.Collections.Generic.IReadOnlyList<object>)new object[] { p.Ad, p.Koy,
+                paylar.Select(p => new object[] { p.Ad, p.Koy,
                     p.Gunduz, p.Puant, p.Gece, p.Saat, p.M3, p.Kwh, p.Pay, p.YonetimPayi, p.Toplam }))));
         sf.Aksiyonlar.Add(Ui.Buton("Cetvel (PDF)", "ikincil", "yazdir", () =>
         { if (!paylasildi) Snp.PaylastirmaOnizlendi(app, fatura.Id); Gezgin.Yazdir("elektrik_fatura", fatura.Id, "paylastirma-cetveli"); }));
@@ -162,7 +162,8 @@ public static class PaylastirmaSayfasi
                 // matching what will be charged.
                 if (!Ileti.Sor($"{sonuc.Paylar.Count} ortak için toplam {Tr.ParaBicim(sonuc.HedefTutar + sonuc.Paylar.Sum(p => p.YonetimPayi))}"
                     + " elektrik payı tahakkuk edilecek. Onaylıyor musunuz?", "Paylaştırmayı kesinleştir", "Kesinleştir", "Vazgeç")) return;
-                // Finalizes with the key the calculation actually used, not the raw URL value.
+                // Finalizes with the resolved requested key, not the raw URL value; finalising falls
+                // back from it the same way this preview did.
                 // Refresh and notifications run only when Dene reports success.
                 if (KayitIslemleri.Dene(app, () => Snp.PaylastirmaKesinlestir(app, fatura.Id, sonuc.IstenenAnahtar)))
                 { KayitIslemleri.Duyur("elektrik_fatura", fatura.Id); KayitIslemleri.Duyur("tahakkuk", 0);

@@ -65,13 +65,13 @@ namespace SuNobetiPro
             if (siradaki != null)
             {
                 string tel = app.Db.DegerMetin("SELECT `telefon` FROM `ortak` WHERE `id` = ?", siradaki.Tam("ortak_id"));
-                string ad2 = app.GorunumAdi("ortak", siradaki.Tam("ortak_id"));
+                string siradakiAdi = app.GorunumAdi("ortak", siradaki.Tam("ortak_id"));
                 // The notify card appears only when the farmer's number passes the mobile-phone
                 // check. With no usable number, the next turn is still found but nothing is
                 // offered.
                 if (Snp.CepTelefonu(tel))
                     govde.Children.Add(Ui.Kart(Ui.Yatay(12,
-                        Ui.Yazi("Sıradaki: " + ad2 + " · " + Snp.KisaZaman(siradaki.Metin("plan_baslangic")), false, 13, true),
+                        Ui.Yazi("Sıradaki: " + siradakiAdi + " · " + Snp.KisaZaman(siradaki.Metin("plan_baslangic")), false, 13, true),
                         Ui.Buton("\"Sıran geldi\" gönder", "basari", "whatsapp", () =>
                         {
                             // The message greets the farmer by full name or title from the "ortak"
@@ -256,7 +256,7 @@ namespace SuNobetiPro
                 if (KayitIslemleri.Dene(app, () => id = app.Kaydet("sulama_kaydi", new Kayit
                 {
                     ["parsel_id"] = parsel.SeciliDeger,
-                    ["hidrant_id"] = string.IsNullOrEmpty(hidrant.SeciliDeger) ? (object)null : hidrant.SeciliDeger,
+                    ["hidrant_id"] = string.IsNullOrEmpty(hidrant.SeciliDeger) ? null : hidrant.SeciliDeger,
                     ["su_kaynagi_id"] = kaynak.Id, ["baslangic"] = bas.Deger, ["bitis"] = bit.Deger,
                     ["sayac_ilk"] = ilk.Deger, ["sayac_son"] = son.Deger,
                     ["tur"] = tur.SeciliDeger, ["veri_kaynagi"] = "saha_girisi",
@@ -265,8 +265,8 @@ namespace SuNobetiPro
             });
 
             return Ui.Kart(Ui.Dikey(12,
-                Ui.Form(((UIElement)parsel, AlanGenisligi.Tam), ((UIElement)hidrant, AlanGenisligi.Yarim), ((UIElement)tur, AlanGenisligi.Yarim),
-                    ((UIElement)bas, AlanGenisligi.Yarim), ((UIElement)bit, AlanGenisligi.Yarim), ((UIElement)ilk, AlanGenisligi.Yarim), ((UIElement)son, AlanGenisligi.Yarim)),
+                Ui.Form((parsel, AlanGenisligi.Tam), (hidrant, AlanGenisligi.Yarim), (tur, AlanGenisligi.Yarim),
+                    (bas, AlanGenisligi.Yarim), (bit, AlanGenisligi.Yarim), (ilk, AlanGenisligi.Yarim), (son, AlanGenisligi.Yarim)),
                 kaydet), "Plan dışı sulama", null, "Gündüz, puant ve gece saatleri kayıtta kendiliğinden ayrıştırılır.");
         }
     }

@@ -50,12 +50,12 @@ namespace SuNobetiPro
             if (Snp.ParaGorur(app))
             {
                 decimal bakiye = Snp.Bakiye(app, k.Id);
-                decimal vadeli = Snp.VadesiGecmis(app, k.Id);
+                decimal vadesiGecmis = Snp.VadesiGecmis(app, k.Id);
                 string son = Snp.SonTahsilat(app, k.Id);
 
                 icerik.Add(Kutular(
                     Ui.Istatistik("Bakiye", P(bakiye), "cuzdan", bakiye > 0 ? "turuncu" : "yesil", bakiye < 0 ? "Avans / alacak" : null),
-                    Ui.Istatistik("Vadesi geçmiş", P(vadeli), "saat", vadeli > 0 ? "kirmizi" : "gri", vadeli > 0 ? Snp.EnBuyukGecikme(app, k.Id) + " gün gecikme" : null),
+                    Ui.Istatistik("Vadesi geçmiş", P(vadesiGecmis), "saat", vadesiGecmis > 0 ? "kirmizi" : "gri", vadesiGecmis > 0 ? Snp.EnBuyukGecikme(app, k.Id) + " gün gecikme" : null),
                     Ui.Istatistik("İşlettiği alan", Snp.Da(Snp.IsletilenDekar(app, k.Id)), "harita", "mavi", isletilen + " parsel"),
                     Ui.Istatistik("Son tahsilat", son.Length > 0 ? Tr.TarihBicim(son) : "—", "fis", "gri")
                 ));
@@ -256,8 +256,7 @@ namespace SuNobetiPro
             {
                 icerik.Add(Ui.UstBaslik("Bugün"));
                 icerik.Add(Ui.Tablo(["Saat", "Ortak", "Hidrant", "Durum"],
-                    bugun.Select(s => new object[] { Snp.SaatKismi(s.Metin("plan_baslangic")) + "–" + Snp.SaatKismi(s.Metin("plan_bitis")), app.GorunumAdi("ortak", s.Tam("ortak_id")), app.GorunumAdi("hidrant", s.Tam("hidrant_id")), Ui.SecimRozeti(app, "sulama_plani_kalem", "durum", s["durum"]) }),
-                    (IEnumerable<object>)null));
+                    bugun.Select(s => new object[] { Snp.SaatKismi(s.Metin("plan_baslangic")) + "–" + Snp.SaatKismi(s.Metin("plan_bitis")), app.GorunumAdi("ortak", s.Tam("ortak_id")), app.GorunumAdi("hidrant", s.Tam("hidrant_id")), Ui.SecimRozeti(app, "sulama_plani_kalem", "durum", s["durum"]) })));
             }
 
             icerik.Add(Ui.Yatay(8,
@@ -422,8 +421,8 @@ namespace SuNobetiPro
         {
             if (!Snp.ParaGorur(app)) return null;
             decimal toplam = app.Db.DegerOndalik("SELECT COALESCE(SUM(`kalan`),0) FROM `taksit` WHERE `durum` IN ('acik','kismi')");
-            decimal vadeli = app.Db.DegerOndalik("SELECT COALESCE(SUM(`kalan`),0) FROM `taksit` WHERE `durum` IN ('acik','kismi') AND `vade_tarihi` < ?", Tr.Bugun());
-            long vadeliOrtak = app.Db.DegerTam("SELECT COUNT(DISTINCT `ortak_id`) FROM `taksit` WHERE `durum` IN ('acik','kismi') AND `vade_tarihi` < ?", Tr.Bugun());
+            decimal vadesiGecmis = app.Db.DegerOndalik("SELECT COALESCE(SUM(`kalan`),0) FROM `taksit` WHERE `durum` IN ('acik','kismi') AND `vade_tarihi` < ?", Tr.Bugun());
+            long vadesiGecmisOrtak = app.Db.DegerTam("SELECT COUNT(DISTINCT `ortak_id`) FROM `taksit` WHERE `durum` IN ('acik','kismi') AND `vade_tarihi` < ?", Tr.Bugun());
             decimal makbuz = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `tahsilat` WHERE `iptal` = 0 AND `tarih` >= ?", Tr.AyBasi(null));
             long adet = app.Db.DegerTam("SELECT COUNT(*) FROM `tahsilat` WHERE `iptal` = 0 AND `tarih` >= ?", Tr.AyBasi(null));
             long cikarilan = app.Db.DegerTam("SELECT COUNT(*) FROM `ortak` WHERE `su_kesme_durumu` = 'plandan_cikarildi'");
@@ -431,7 +430,7 @@ namespace SuNobetiPro
 
             return Ui.DengeliIzgara(new UIElement[] {
                 Ui.Istatistik("Toplam alacak", P(toplam), "cuzdan", "mavi", "Açık taksitler", () => Gezgin.Liste("taksit", new { durum = "acik" })),
-                Ui.Istatistik("Vadesi geçmiş", P(vadeli), "saat", vadeli > 0 ? "kirmizi" : "yesil", vadeliOrtak + " ortak", () => Gezgin.Rapor("borc-yaslandirma")),
+                Ui.Istatistik("Vadesi geçmiş", P(vadesiGecmis), "saat", vadesiGecmis > 0 ? "kirmizi" : "yesil", vadesiGecmisOrtak + " ortak", () => Gezgin.Rapor("borc-yaslandirma")),
                 Ui.Istatistik("Bu ay tahsilat", P(makbuz), "fis", "yesil", adet + " makbuz", () => Gezgin.Liste("tahsilat")),
                 Ui.Istatistik("Su nöbetinden çıkarılan", cikarilan.ToString(Snp.Inv), "uyari", cikarilan > 0 ? "turuncu" : "gri", onerilen > 0 ? onerilen + " öneri onay bekliyor" : "Borç eşiğine göre", () => Gezgin.Sayfa("tahsilat-masasi", new { sekme = "borclar" })) },
                 4, 16, 220);
@@ -471,7 +470,7 @@ namespace SuNobetiPro
                     // A missing due date shows a dash. A negative count means the due date has
                     // passed, and 3 days or fewer is marked red.
                     int? kalan = f.Bos("son_odeme_tarihi") ? null : Tr.GunFarki(Tr.Bugun(), f.Metin("son_odeme_tarihi"));
-                    var etiket = kalan == null ? (UIElement)Ui.Yazi("—", false, 13, false, true)
+                    var etiket = kalan == null ? Ui.Yazi("—", false, 13, false, true)
                         : Ui.Rozet(kalan < 0 ? -kalan + " gün geçti" : kalan + " gün", kalan <= 3 ? "kirmizi" : kalan <= 7 ? "sari" : "gri");
                     return new object[] { f.Metin("fatura_no"), app.GorunumAdi("su_kaynagi", f.Tam("su_kaynagi_id")), P(f.Ondalik("toplam_tutar")), etiket };
                 }),
@@ -524,7 +523,7 @@ namespace SuNobetiPro
                 acEylem: i => Gezgin.Ac("su_kaynagi", kaynaklar[i].Id));
             // The note appears only when some cell starts with "≈", which happens only on
             // estimated rows. Keep that prefix if the formatting of estimates changes.
-            return satirlar.Any(s => s.Any(h => h is string z && z.StartsWith('≈'))) ? Ui.Dikey(6, tablo, Ui.Ipucu("≈ Bu ayın faturası gelmedi; son faturanın kWh/m³ ve birim maliyetiyle tahmin edildi.")) : (object)tablo;
+            return satirlar.Any(s => s.Any(h => h is string z && z.StartsWith('≈'))) ? Ui.Dikey(6, tablo, Ui.Ipucu("≈ Bu ayın faturası gelmedi; son faturanın kWh/m³ ve birim maliyetiyle tahmin edildi.")) : tablo;
         }
 
         public static object PanoTahsis(Uygulama app)
@@ -572,7 +571,7 @@ namespace SuNobetiPro
         {
             var liste = app.Listele("ortak", new Kosul { ["su_kesme_durumu"] = new[] { "plandan_cikarildi", "uyari" } }, "ad_soyad_unvan ASC", 8);
             if (liste.Count == 0) return Ui.Bos("Su nöbetinden çıkarılan ortak yok.", "onay");
-            // Para bölümü yalnız küme varken getirilir: tabloda alan yoksa sorgu da yok.
+            // Vadesi geçmiş sütunu yalnız para yetkisi varken eklenir; sütun yoksa sorgu da yapılmaz.
             bool para = Snp.ParaGorur(app);
             var sutunlar = new List<TabloSutunu> { "Ortak", "Durum" };
             if (para) sutunlar.Add(new TabloSutunu("Vadesi geçmiş", true));
@@ -601,7 +600,7 @@ namespace SuNobetiPro
             if (supheli > 0) icerik.Add(Ui.ListeOgesi("Şüpheli sayaç kaydı", supheli + " kayıt incelenmeli", "kirmizi", acEylem: () => Gezgin.Liste("sulama_kaydi", new { sayac_supheli = 1 })));
             long fatura = app.Say("elektrik_fatura", new Kosul { ["paylastirma_durumu"] = new[] { "bekliyor", "onizleme" } });
             if (fatura > 0) icerik.Add(Ui.ListeOgesi("Paylaştırılmamış fatura", fatura + " fatura bekliyor", "sari", acEylem: () => Gezgin.Liste("elektrik_fatura", new { paylastirma_durumu = "bekliyor" })));
-            return icerik.Count == 0 ? Ui.Bos("Arıza, şüpheli sayaç ya da bekleyen fatura yok.", "onay") : (object)Ui.Dikey(2, icerik.ToArray());
+            return icerik.Count == 0 ? Ui.Bos("Arıza, şüpheli sayaç ya da bekleyen fatura yok.", "onay") : Ui.Dikey(2, icerik.ToArray());
         }
 
         public static object PanoYasalTarihler(Uygulama app)

@@ -56,21 +56,21 @@ namespace SuNobetiPro
                 Istatistik("Vadesi geçmiş", P(satirlar.Sum(s => s.deger[2] + s.deger[3] + s.deger[4] + s.deger[5])), "saat", "kirmizi", $"180+ gün: {P(satirlar.Sum(s => s.deger[5]))}"),
                 Istatistik("Birikmiş gecikme", P(satirlar.Sum(s => s.deger[6])), "yuzde", "sari", "Henüz tahakkuk edilmemiş") }, 4, 16, 220));
             // Köy toplamları + tüm ortaklar tablosu
-            var renkli = new List<object[]>();
+            var tabloSatirlari = new List<object[]>();
             // Members with an empty village are gathered under one placeholder key. GroupBy keeps
             // first-seen order, and because the rows come sorted by village, each subtotal row
             // lands right after its members.
             foreach (var g in satirlar.GroupBy(s => s.koy.Length > 0 ? s.koy : "(Köy belirtilmemiş)"))
             {
-                renkli.AddRange(g.Select(s => s.satir));
+                tabloSatirlari.AddRange(g.Select(s => s.satir));
                 var top = new decimal[7];
                 foreach (var x in g) for (int i = 0; i < 7; i++) top[i] += x.deger[i];
                 // The subtotal row carries no per-member date, status or phone, so those columns
                 // are left blank to keep it the same width as the headers.
-                renkli.Add(new object[] { Kalin(g.Key + " toplamı"), "", Kalin(P(top[0])), P(top[1]), P(top[2]), P(top[3]), P(top[4]), P(top[5]), P(top[6]), "", "", "" });
+                tabloSatirlari.Add(new object[] { Kalin(g.Key + " toplamı"), "", Kalin(P(top[0])), P(top[1]), P(top[2]), P(top[3]), P(top[4]), P(top[5]), P(top[6]), "", "", "" });
             }
             govde.Children.Add(TabloKarti(app, "Ortak borç yaşlandırma", "borc-yaslandirma",
-                new[] { "Ortak", "Köy", "Açık borç:sag", "Vadesi gelmemiş:sag", "0–30 gün:sag", "31–90 gün:sag", "91–180 gün:sag", "180+ gün:sag", "Gecikme:sag", "Son tahsilat", "Su kesme", "Telefon" }, renkli,
+                new[] { "Ortak", "Köy", "Açık borç:sag", "Vadesi gelmemiş:sag", "0–30 gün:sag", "31–90 gün:sag", "91–180 gün:sag", "180+ gün:sag", "Gecikme:sag", "Son tahsilat", "Su kesme", "Telefon" }, tabloSatirlari,
                 new object[] { "Genel toplam", "", P(satirlar.Sum(s => s.deger[0])), P(satirlar.Sum(s => s.deger[1])), P(satirlar.Sum(s => s.deger[2])),
                     P(satirlar.Sum(s => s.deger[3])), P(satirlar.Sum(s => s.deger[4])), P(satirlar.Sum(s => s.deger[5])), P(satirlar.Sum(s => s.deger[6])), "", "", "" },
                 Tr.TarihUzun(bugun, false) + " itibarıyla"));
@@ -175,11 +175,11 @@ namespace SuNobetiPro
                 ArayuzUzantilari.Parametre(ArayuzUzantilari.Parametre(b, "bas", basG.Deger.GetValueOrDefault(bas).ToString("yyyy-MM-dd", Snp.Inv)), "bit", bitG.Deger.GetValueOrDefault(bit).ToString("yyyy-MM-dd", Snp.Inv)).Yenile()) })));
             // Both bounds are inclusive here, unlike the season queries, because tarih is compared
             // as a date string.
-            var t = app.Listele("tahsilat", new Kosul { ["tarih >="] = Snp.TarihMetni(bas), ["tarih <="] = Snp.TarihMetni(bit) }, "tarih ASC");
-            var gecerli = t.Where(t => !t.Bool("iptal")).ToList();
+            var tahsilatlar = app.Listele("tahsilat", new Kosul { ["tarih >="] = Snp.TarihMetni(bas), ["tarih <="] = Snp.TarihMetni(bit) }, "tarih ASC");
+            var gecerli = tahsilatlar.Where(t => !t.Bool("iptal")).ToList();
             govde.Children.Add(DengeliIzgara(new UIElement[] { Istatistik("Toplam tahsilat", P(gecerli.Sum(t => t.Ondalik("tutar"))), "cuzdan", "yesil", $"{gecerli.Count} makbuz"),
                 Istatistik("Nakit", P(Sekil(["nakit"])), "para", "mavi"), Istatistik("Banka (havale, POS)", P(Sekil(["havale_eft", "pos"])), "gelen", "mor"),
-                Istatistik("Kontör yükleme", P(Sekil(["kart_kontor_yukleme"])), "kart", "turkuaz", $"{t.Count(t => t.Bool("iptal"))} iptal") }, 4, 16, 220));
+                Istatistik("Kontör yükleme", P(Sekil(["kart_kontor_yukleme"])), "kart", "turkuaz", $"{tahsilatlar.Count(t => t.Bool("iptal"))} iptal") }, 4, 16, 220));
             // Declared after its first use in the stat cards above; a local function can be called
             // before its declaration, and it reads gecerli, so cancelled receipts never count
             // toward a payment-method total.
@@ -192,7 +192,7 @@ namespace SuNobetiPro
                     gunluk.Add(new object[] { Tr.TarihBicim(g.Key), app.KullaniciAdi(kisi.Key.Item1), app.Goster("tahsilat", "odeme_sekli", kisi.Key.Item2), kisi.Count().ToString(Snp.Inv), P(kisi.Sum(t => t.Ondalik("tutar"))) });
             govde.Children.Add(TabloKarti(app, "Gün, tahsil eden ve ödeme şekli", "tahsilat-gunlugu", new[] { "Gün", "Tahsil eden", "Şekil", "Makbuz:sag", "Tutar:sag" }, gunluk,
                 new object[] { "Toplam", "", "", gecerli.Count.ToString(Snp.Inv), P(gecerli.Sum(t => t.Ondalik("tutar"))) }));
-            var iptaller = t.Where(t => t.Bool("iptal")).Select(t => new object[] {
+            var iptaller = tahsilatlar.Where(t => t.Bool("iptal")).Select(t => new object[] {
                 t.Metin("makbuz_no"), Tr.TarihBicim(t.Metin("tarih")), app.GorunumAdi("ortak", t.Tam("ortak_id")), P(t.Ondalik("tutar")), t.Metin("iptal_nedeni") }).ToList();
             if (iptaller.Count > 0)
                 govde.Children.Add(TabloKarti(app, "İptal edilen makbuzlar", "tahsilat-iptal", new[] { "Makbuz", "Tarih", "Ortak", "Tutar:sag", "Gerekçe" }, iptaller));

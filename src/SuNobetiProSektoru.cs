@@ -49,12 +49,12 @@ public sealed class SuNobetiProSektoru : ArayuzSektoru
         {
             // A legal entity is identified by its tax number and a person by the national ID, so
             // the shown value depends on the member type.
-            string s = k.Metin("kisi_turu") == "tuzel" ? k.Metin("vkn") : k.Metin("tckn");
+            string kimlikNo = k.Metin("kisi_turu") == "tuzel" ? k.Metin("vkn") : k.Metin("tckn");
             // Without the identity permission the full number is hidden: users who may see money
             // get a masked form, others get only a fixed placeholder, and an empty number stays
             // empty so a missing number is not mistaken for a hidden one.
-            if (!Snp.KimlikGorur(app)) return Snp.ParaGorur(app) ? Snp.Maske(s) : s.Length > 0 ? "•••" : "";
-            return s;
+            if (!Snp.KimlikGorur(app)) return Snp.ParaGorur(app) ? Snp.Maske(kimlikNo) : kimlikNo.Length > 0 ? "•••" : "";
+            return kimlikNo;
         });
         d.Sanal("ortak", "toplam_dekar", (k, app) => Snp.IsletilenDekar(app, k.Id));
         // Balance and overdue debt return null rather than zero when the user may not see money,
@@ -316,12 +316,12 @@ public sealed class SuNobetiProSektoru : ArayuzSektoru
 
         // Bills still awaiting allocation or in preview are picked newest period first, to show
         // the preview state of the allocation page.
-        var eslestirmeBekleyen = app.Listele("elektrik_fatura",
+        var paylastirmaBekleyen = app.Listele("elektrik_fatura",
             new Kosul { ["paylastirma_durumu"] = new[] { "bekliyor", "onizleme" } }, "donem_bitis DESC", 1).FirstOrDefault();
-        if (eslestirmeBekleyen != null)
+        if (paylastirmaBekleyen != null)
         {
             yield return new EkranSenaryosu("sayfa-elektrik-paylastirma-onizleme", "s:elektrik-paylastirma",
-                new { fatura = eslestirmeBekleyen.Id });
+                new { fatura = paylastirmaBekleyen.Id });
         }
         // A bill already allocated is shown separately so the final state of the same page is
         // covered.
@@ -356,10 +356,10 @@ public sealed class SuNobetiProSektoru : ArayuzSektoru
         yield return new EkranSenaryosu("sayfa-tahsilat-masasi-banka", "s:tahsilat-masasi", new { sekme = "banka" });
 
         // Su nöbetinden çıkarılmış ortak — kırmızı işaret.
-        var planda = app.Listele("ortak", new Kosul { ["su_kesme_durumu"] = "plandan_cikarildi" }, "id ASC", 1).FirstOrDefault();
-        if (planda != null)
+        var plandanCikarilan = app.Listele("ortak", new Kosul { ["su_kesme_durumu"] = "plandan_cikarildi" }, "id ASC", 1).FirstOrDefault();
+        if (plandanCikarilan != null)
         {
-            yield return new EkranSenaryosu("liste-ortak-borclu", "v:ortak", planda.Id);
+            yield return new EkranSenaryosu("liste-ortak-borclu", "v:ortak", plandanCikarilan.Id);
         }
     }
 

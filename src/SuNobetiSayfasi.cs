@@ -194,7 +194,7 @@ public static class SuNobetiSayfasi
             i => cakisan.Contains(i) ? "kirmizi" : null, true);
         // When PlanDenetle returns a message, it is shown as an error above the table rather than
         // replacing it.
-        return hata == null ? tablo : (UIElement)Ui.Dikey(10, Ui.Uyari(hata, "hata"), tablo);
+        return hata == null ? tablo : Ui.Dikey(10, Ui.Uyari(hata, "hata"), tablo);
     }
 
     /// <summary>Aynı hidranta bindirilmiş (süresi çakışan) satırlar.</summary>
@@ -272,9 +272,9 @@ public static class SuNobetiSayfasi
     /// <summary>
     /// Staff who cannot see money amounts get a fixed text instead of the row's debt note.
     /// </summary>
-    private static UIElement BekletilenTablosu(Uygulama app, IEnumerable<Snp.PlanSatiri> l) => Ui.Tablo(
+    private static UIElement BekletilenTablosu(Uygulama app, IEnumerable<Snp.PlanSatiri> bekletilenler) => Ui.Tablo(
         ["Ortak", "Parsel", "Gereken süre:sag", "Not"],
-        l.Select(s => (object[])[s.OrtakAdi, s.ParselAdi, Snp.Saatlik(s.Sure),
+        bekletilenler.Select(s => (object[])[s.OrtakAdi, s.ParselAdi, Snp.Saatlik(s.Sure),
             Snp.ParaGorur(app) ? s.Not : "Sıraya alınmaz"]),
         bosMetin: "Kayıt bulunamadı.");
 
@@ -315,20 +315,20 @@ public static class SuNobetiSayfasi
             int hedef = i + yon;
             // A move past either end of the list is ignored.
             if (hedef < 0 || hedef >= planli.Count) return;
-            var kalkan = planli[i];
+            var tasinan = planli[i];
             var diger = planli[hedef];
-            // The two rows swap places. The moved row takes the neighbour's start, and the other
-            // row starts where the first one now ends, so the pair stays back to back without a
+            // The two rows swap places. The row that ends up first takes the pair's first start, and
+            // the other starts where that one now ends, so the pair stays back to back without a
             // gap. The change is saved at once.
             if (yon < 0)
             {
-                kalkan.Baslangic = diger.Baslangic;
-                diger.Baslangic = kalkan.Bitis;
+                tasinan.Baslangic = diger.Baslangic;
+                diger.Baslangic = tasinan.Bitis;
             }
             else
             {
-                diger.Baslangic = kalkan.Baslangic;
-                kalkan.Baslangic = diger.Bitis;
+                diger.Baslangic = tasinan.Baslangic;
+                tasinan.Baslangic = diger.Bitis;
             }
             Kaydet(planli);
         }
@@ -352,25 +352,25 @@ public static class SuNobetiSayfasi
                 Ui.SimgeButon("asagi", "Aşağı taşı", () => Tasi(i, +1)));
         }
 
-        var son = Ui.Dikey(16);
+        var govde = Ui.Dikey(16);
         // This warning is shown to everyone. Publishing past the allocation is gated separately in
         // DurumDugmesi.
         if (kaynak.Ondalik("tahsis_kullanim_orani") >= 100)
-            son.Children.Add(Ui.Uyari("Kaynağın DSİ tahsisi doldu (" + Snp.Yuzde(kaynak.Ondalik("tahsis_kullanim_orani"), 1) +
+            govde.Children.Add(Ui.Uyari("Kaynağın DSİ tahsisi doldu (" + Snp.Yuzde(kaynak.Ondalik("tahsis_kullanim_orani"), 1) +
                 "): plan yalnızca yönetici onayıyla yayınlanabilir.", "hata"));
-        son.Children.Add(Ui.DengeliIzgara([
+        govde.Children.Add(Ui.DengeliIzgara([
             Ui.Istatistik("Satır", planli.Count.ToString(Snp.Inv), "liste", "mavi", Snp.Saatlik(plan.Ondalik("planlanan_toplam_saat"))),
             Ui.Istatistik("Gece oranı", Snp.Yuzde(plan.Ondalik("gece_orani"), 0), "ay", "mor"),
             Ui.Istatistik("Sulandı", planli.Count(s => s.Durum == "sulandi").ToString(Snp.Inv), "onay", "yesil"),
             Ui.Istatistik("Bekletilen", bekletilen.Count.ToString(Snp.Inv), "uyari",
                 bekletilen.Count > 0 ? "kirmizi" : "gri")]));
-        son.Children.Add(Ui.Kart(SatirTablosu(app, planli, denetim, ek),
+        govde.Children.Add(Ui.Kart(SatirTablosu(app, planli, denetim, ek),
             "Sulama sırası", null,
             duzenlenebilir
                 ? "Başlangıç saatini değiştirip \"Saatleri kaydet\"e basın; çakışan satırlar kırmızıdır ve kaydedilmez."
                 : null));
         if (bekletilen.Count > 0)
-            son.Children.Add(Ui.Kart(BekletilenTablosu(app, bekletilen), "Borç nedeniyle bekletilenler"));
+            govde.Children.Add(Ui.Kart(BekletilenTablosu(app, bekletilen), "Borç nedeniyle bekletilenler"));
 
         var eylem = new List<UIElement>
         {
@@ -405,7 +405,7 @@ public static class SuNobetiSayfasi
             eylem.Add(Ui.Buton("Sıra SMS kuyruğu", "ikincil", "mesaj", () => SmsKuyrugu(app, b, plan, planli)));
             eylem.Add(DurumDugmesi(app, b, plan, "kapandi", "Kapat", "kilit"));
         }
-        var icerik = new SayfaIcerigi(son, "Su nöbeti planı — " + plan.Metin("plan_no"))
+        var icerik = new SayfaIcerigi(govde, "Su nöbeti planı — " + plan.Metin("plan_no"))
         {
             AltBaslik = kaynak.Metin("kaynak_kodu") + " · " +
                 Tr.TarihSaatBicim(plan.Metin("donem_baslangic")) + " – " +
@@ -424,8 +424,8 @@ public static class SuNobetiSayfasi
                 // when the allocation use is at or above 100. Other cases save the status with no
                 // prompt.
                 if (durum == "yayinlandi" && Snp.Yonetici(app) &&
-                    Cevir.Ondalik(app.Db.DegerOndalik("SELECT `tahsis_kullanim_orani` FROM `su_kaynagi` WHERE `id` = ?",
-                        plan.Tam("su_kaynagi_id"))) >= 100)
+                    app.Db.DegerOndalik("SELECT `tahsis_kullanim_orani` FROM `su_kaynagi` WHERE `id` = ?",
+                        plan.Tam("su_kaynagi_id")) >= 100)
                 {
                     if (!Ileti.Sor("Kaynağın DSİ tahsisi doldu. Planı yönetici onayıyla yayınlamak istiyor musunuz?",
                         "Tahsis aşımı", "Onayla ve yayınla", "Vazgeç")) return;

@@ -50,7 +50,7 @@ public static class TahsilatMasasiSayfasi
         govde.Children.Add(Ui.Kart(SnpArayuz.Satir(arama, Ui.Buton("Ara", "ikincil", "ara", Ara))));
 
         // A missing or non-numeric "ortak" parameter counts as 0, meaning no member is selected.
-        long ortakId = b.Al("ortak") is var o0 && Cevir.SayisalMi(o0 ?? "") ? Cevir.Tam(o0) : 0;
+        long ortakId = b.Al("ortak") is var ortakParametresi && Cevir.SayisalMi(ortakParametresi ?? "") ? Cevir.Tam(ortakParametresi) : 0;
         // Automatic search needs at least 2 characters. One hit opens that member directly; no hit
         // or several hits show the list and stop here.
         if (ortakId == 0 && q.Length >= 2)
@@ -109,14 +109,14 @@ public static class TahsilatMasasiSayfasi
 
         // Tahsilat formu
         if (!app.Kimlik.Izin("tahsilat", "yaz")) return;
-        decimal? tutar0 = Tr.SayiCoz(b.Al("tutar") ?? "");
+        decimal? onizlemeTutari = Tr.SayiCoz(b.Al("tutar") ?? "");
         // A "tutar" parameter wins. Otherwise the default is the whole overdue amount, or if
         // nothing is overdue, the remaining amount of the first instalment in application order.
         // It stays empty when there are no instalments.
-        var tutar = Ui.Para("Tutar", tutar0 ?? (gecikme > 0 ? gecikme : taksitler.FirstOrDefault()?.Ondalik("kalan")));
+        var tutar = Ui.Para("Tutar", onizlemeTutari ?? (gecikme > 0 ? gecikme : taksitler.FirstOrDefault()?.Ondalik("kalan")));
         var sekil = Ui.Secim("Ödeme şekli", app.Varlik("tahsilat").Alanlar["odeme_sekli"].Secenekler.Select(kv => new SecimOgesi(kv.Key, kv.Value)), b.Al("sekil") ?? "nakit");
         var aciklama = Ui.Metin("Açıklama");
-        var mahsupAl = Ui.Buton("Mahsup önizlemesi", "ikincil", "goz", () => ArayuzUzantilari.Parametre(b, "tutar", tutar.Deger?.ToString(Snp.Inv)).Parametre("sekil", sekil.SeciliDeger).Yenile());
+        var onizleDugmesi = Ui.Buton("Mahsup önizlemesi", "ikincil", "goz", () => ArayuzUzantilari.Parametre(b, "tutar", tutar.Deger?.ToString(Snp.Inv)).Parametre("sekil", sekil.SeciliDeger).Yenile());
         var kaydet = Ui.Buton("Tahsil et ve makbuz yazdır", "ana", "cuzdan", () =>
         {
             // This checks the value now in the box, not the amount in the page parameters. A
@@ -128,12 +128,12 @@ public static class TahsilatMasasiSayfasi
             if (KayitIslemleri.Dene(app, () => id = app.Kaydet("tahsilat", new Kayit { ["tarih"] = Tr.Bugun(), ["ortak_id"] = ortak.Id, ["tutar"] = tutar.Deger, ["odeme_sekli"] = sekil.SeciliDeger, ["aciklama"] = aciklama.Deger })))
             { KayitIslemleri.Duyur("tahsilat", id); Gezgin.Yazdir("tahsilat", id, "makbuz"); b.Parametreler.Remove("tutar"); b.Yenile(); }
         });
-        var form = Ui.Dikey(12, Ui.Form((tutar, AlanGenisligi.Ucte1), (sekil, AlanGenisligi.Ucte1), (aciklama, AlanGenisligi.Ucte1)), Ui.Yatay(8, mahsupAl, kaydet));
+        var form = Ui.Dikey(12, Ui.Form((tutar, AlanGenisligi.Ucte1), (sekil, AlanGenisligi.Ucte1), (aciklama, AlanGenisligi.Ucte1)), Ui.Yatay(8, onizleDugmesi, kaydet));
         // The application preview is built from the "tutar" parameter, not from the box. It shows
         // only after "Mahsup önizlemesi" has stored a positive amount.
-        if (tutar0 is > 0)
+        if (onizlemeTutari is > 0)
         {
-            var (mahsuplar, kalan) = Snp.MahsupOnizle(app, ortak.Id, tutar0.Value);
+            var (mahsuplar, kalan) = Snp.MahsupOnizle(app, ortak.Id, onizlemeTutari.Value);
             form.Children.Add(Ui.Tablo(["Taksit", "Vade", "Tür", "Mahsup:sag", "Kalan sonra:sag"],
                 mahsuplar.Select(s => (object[])[app.GorunumAdi("taksit", s.Item1), Tr.TarihBicim(s.Item1.Metin("vade_tarihi")), s.Item2 == "gecikme" ? "Gecikme" : "Anapara", Tr.ParaBicim(s.Item3), Tr.ParaBicim(s.Item1.Ondalik("kalan") - s.Item3)]), [
                     "Toplam", "", "", Tr.ParaBicim(mahsuplar.Sum(s => s.Item3)), ""], null, "Mahsup edilecek açık taksit yok.", true));
@@ -151,18 +151,18 @@ public static class TahsilatMasasiSayfasi
         sayfa.AltBaslik = ortak.Metin("ortak_no") + " " + ortak.Metin("ad_soyad_unvan");
     }
 
-    /// <summary>No, TCKN ya da ad fragmanıyla arama. Parametreli olduğu için arama terimi enjekşon yüzeyi değil.</summary>
+    /// <summary>No, TCKN, telefon ya da ad fragmanıyla arama. Parametreli olduğu için arama terimi enjeksiyon yüzeyi değil.</summary>
     public static List<Kayit> OrtakAra(Uygulama app, string q)
     {
         // Only the digits of the query are kept, so spaces, dashes or brackets in a typed phone or
         // TCKN do not block the TCKN and phone match.
         var rakam = new string(q.Where(char.IsDigit).ToArray());
         var args = new List<object?> { app.Db.AraDegeri(q), app.Db.AraDegeri(q) };
-        var kosul = "SELECT * FROM `ortak` WHERE " + app.Db.AraIfadesi("`ad_soyad_unvan`") + " OR " + app.Db.AraIfadesi("`ortak_no`");
+        var sql = "SELECT * FROM `ortak` WHERE " + app.Db.AraIfadesi("`ad_soyad_unvan`") + " OR " + app.Db.AraIfadesi("`ortak_no`");
         // Four or more digits also search TCKN and phone. A leading zero is dropped for the phone
         // pattern, so "0532 111" gives "%0532111%" for TCKN and "%532111%" for phone.
-        if (rakam.Length >= 4) { kosul += " OR `tckn` LIKE ? OR `telefon` LIKE ?"; args.Add("%" + rakam + "%"); args.Add("%" + (rakam.StartsWith('0') ? rakam[1..] : rakam) + "%"); }
-        return app.Db.Satirlar(kosul + " ORDER BY `ortak_no` LIMIT 30", args);
+        if (rakam.Length >= 4) { sql += " OR `tckn` LIKE ? OR `telefon` LIKE ?"; args.Add("%" + rakam + "%"); args.Add("%" + (rakam.StartsWith('0') ? rakam[1..] : rakam) + "%"); }
+        return app.Db.Satirlar(sql + " ORDER BY `ortak_no` LIMIT 30", args);
     }
 
     // ---------------------------------------------------------------- borç listesi ve toplu bildirim
@@ -268,15 +268,15 @@ public static class TahsilatMasasiSayfasi
             // since the page was drawn gets no warning letter.
             var secili = secimler.Where(x => x.Kutu.IsChecked == true && Snp.VadesiGecmis(app, x.O.Id) > 0).ToList();
             if (secili.Count == 0) { Gezgin.Bildir("uyari", "Vadesi geçmiş borcu olan ortak seçin."); return; }
-            var ozel = BelgeServisi.Yazici(app, "İhtarname", secili.Count + " ortak", null, DateTime.Today);
+            var yazici = BelgeServisi.Yazici(app, "İhtarname", secili.Count + " ortak", null, DateTime.Today);
             for (int i = 0; i < secili.Count; i++)
             {
                 // A page break goes between members, never before the first, so each letter starts
                 // on a new page with no blank first page.
-                if (i > 0) ozel.SayfaSonu();
-                SnpBelgeler.IhtarnameGovdesi(ozel, app, secili[i].O);
+                if (i > 0) yazici.SayfaSonu();
+                SnpBelgeler.IhtarnameGovdesi(yazici, app, secili[i].O);
             }
-            DisaAktar.Pdf(app, ozel, "ihtarname-" + Tr.Bugun());
+            DisaAktar.Pdf(app, yazici, "ihtarname-" + Tr.Bugun());
             KayitIslemleri.Duyur("taksit");
         }));
     }
@@ -293,7 +293,7 @@ public static class TahsilatMasasiSayfasi
         var ortaklar = app.Db.Satirlar("SELECT `id`, `ortak_no`, `ad_soyad_unvan` FROM `ortak` ORDER BY `ortak_no`")
             .Select(o => new SecimOgesi(o.Id.ToString(Snp.Inv), o.Metin("ortak_no") + " " + o.Metin("ad_soyad_unvan"))).ToList();
 
-        var kutu = Ui.Tablo([new TabloSutunu("Tarih", false, "Auto", 0, false), new TabloSutunu("Açıklama", false, "2*", 0, false), new TabloSutunu("Tutar", true, "Auto", 0, false), new TabloSutunu("Eşleşen ortak", false, "240", 0, false), new TabloSutunu("Yöntem", false, "Auto", 0, false), new TabloSutunu("", false, "Auto", 0, false)],
+        var tablo = Ui.Tablo([new TabloSutunu("Tarih", false, "Auto", 0, false), new TabloSutunu("Açıklama", false, "2*", 0, false), new TabloSutunu("Tutar", true, "Auto", 0, false), new TabloSutunu("Eşleşen ortak", false, "240", 0, false), new TabloSutunu("Yöntem", false, "Auto", 0, false), new TabloSutunu("", false, "Auto", 0, false)],
             liste.Select(h =>
             {
                 // The suggested member from the import is preselected when present; otherwise the
@@ -314,7 +314,7 @@ public static class TahsilatMasasiSayfasi
                 return (object[])[Tr.TarihBicim(h.Metin("tarih")), h.Metin("aciklama"), Tr.ParaBicim(h.Ondalik("tutar")), secim, Ui.SecimRozeti(app, "banka_hareket", "eslesme_yontemi", h["eslesme_yontemi"]), islem!];
             }),
             null, null, "Bekleyen banka hareketi yok.", true, null, true);
-        govde.Children.Add(Ui.Kart(kutu, "Bekleyen hareketler", null, liste.Count + " hareket · " + Tr.ParaBicim(liste.Sum(h => h.Ondalik("tutar")))));
+        govde.Children.Add(Ui.Kart(tablo, "Bekleyen hareketler", null, liste.Count + " hareket · " + Tr.ParaBicim(liste.Sum(h => h.Ondalik("tutar")))));
 
         var islenen = app.Listele("banka_hareket", new Kosul { ["durum"] = "tahsilata_donustu" }, "tarih DESC", 8);
         if (islenen.Count > 0)

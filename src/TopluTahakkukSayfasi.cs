@@ -162,10 +162,10 @@ public static partial class TopluTahakkukSayfasi
             return;
         }
 
-        var sec = Cevir.SayisalMi(b.Al("id") ?? "") ? Cevir.Tam(b.Al("id")) : 0L;
+        var seciliId = Cevir.SayisalMi(b.Al("id") ?? "") ? Cevir.Tam(b.Al("id")) : 0L;
         // An id that is missing, non-numeric or no longer among the undistributed expenses falls
         // back to the newest one, since the list is ordered by date descending.
-        var gider = giderler.FirstOrDefault(g => g.Id == sec) ?? giderler[0];
+        var gider = giderler.FirstOrDefault(g => g.Id == seciliId) ?? giderler[0];
 
         var secim = Ui.Secim(null, giderler.Select(g => new SecimOgesi(g.Id.ToString(Snp.Inv), g.Metin("gider_no") + " · " + app.Goster("gider", "kategori", g["kategori"]) + " · " + Tr.ParaBicim(g.Ondalik("tutar") + g.Ondalik("kdv"), "₺"))), gider.Id.ToString(Snp.Inv));
         secim.Width = 380;
